@@ -1,0 +1,12 @@
+/*
+ * Declares starting and stopping taskbar flashing for a given window handle.
+ */
+using Microsoft.UI.Xaml;
+
+namespace ValbeRia.Services;
+
+public interface ITaskbarService
+{
+    void StartFlashing(nint hwnd);
+    void StopFlashing(nint hwnd);
+}

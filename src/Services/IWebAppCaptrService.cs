@@ -1,0 +1,14 @@
+/*
+ * Declares web-app capture handling of one event within a session. A null result means no entry is
+ * returned.
+ */
+using System.Threading;
+using System.Threading.Tasks;
+using ValbeRia.States;
+
+namespace ValbeRia.Services;
+
+public interface IWebAppCaptrService
+{
+    Task<CaptureEventEntry?> HandleEventAsync(CaptureEventEntry entry, string sessionId, int captureIndex, CancellationToken cancellationToken = default);
+}

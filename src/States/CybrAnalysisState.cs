@@ -1,0 +1,8 @@
+/*
+ * Declares CybrAnalysisState as a class with no members.
+ */
+namespace ValbeRia.States;
+
+public class CybrAnalysisState
+{
+}

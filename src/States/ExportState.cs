@@ -1,0 +1,8 @@
+/*
+ * Declares ExportState as a class with no members.
+ */
+namespace ValbeRia.States;
+
+public class ExportState
+{
+}

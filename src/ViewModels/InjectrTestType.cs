@@ -1,0 +1,10 @@
+/*
+ * Distinguishes the two Injectr test types: REST and SOAP.
+ */
+namespace ValbeRia.ViewModels;
+
+public enum InjectrTestType
+{
+    Rest,
+    Soap
+}
