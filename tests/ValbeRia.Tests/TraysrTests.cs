@@ -1,0 +1,87 @@
+using Microsoft.Extensions.DependencyInjection;
+using ValbeRia.Modules.Cybr.Traysr.Models;
+using ValbeRia.Modules.Cybr.Traysr.Services;
+
+namespace ValbeRia.Tests;
+
+public class TraysrTests
+{
+    [Fact]
+    public async Task FullAssessmentReportShowsItsCountsAndTrustScore()
+    {
+        // The collectors as ServiceConfigurator hands them to TraysrAssessmentService.
+        var service = new TraysrAssessmentService(new TraysrAssessmentService.TraysrAssessmentDependencies
+        {
+            AgentDiscoveryService = new AgentDiscoveryService(),
+            McpDiscoveryService = new McpDiscoveryService(),
+            ProcessTraysrService = new ProcessTraysrService(),
+            NetworkTraysrService = new NetworkTraysrService(),
+            FileActivityTraysrService = new FileActivityTraysrService(),
+            TrustScoringService = new TrustScoringService()
+        });
+
+        var report = await service.RunFullAssessmentAsync();
+        var html = new TraysrReportBuilder().BuildHtml(report);
+
+        Assert.Equal(TraysrAssessmentMode.FullAssessment, report.Mode);
+        Assert.NotEmpty(report.Processes);
+        Assert.Contains($"Trust score: {report.TrustScore.Score}/100", html);
+        Assert.Contains($"Process records scanned: {report.Processes.Count}", html);
+        Assert.Contains($"Network records scanned: {report.NetworkActivity.Count}", html);
+        Assert.Contains($"Agent records scanned: {report.Agents.Count}", html);
+    }
+
+    [Fact]
+    public void AgentsWithoutSignatureOrTrustedVendorLowerTheScore()
+    {
+        var report = new TraysrAssessmentReport();
+        report.Agents.Add(new AgentDetectionResult { Name = "Agent" });
+
+        var score = new TrustScoringService().Calculate(report);
+
+        // 70 - 6 (unsigned) - 5 (untrusted vendor)
+        Assert.Equal(59, score.Score);
+        Assert.Equal(TraysrRiskLevel.High, score.OverallRisk);
+        Assert.Equal(2, score.NegativeSignals.Count);
+    }
+
+    [Fact]
+    public void McpShellAndBroadPermissionsCostOncePerServer()
+    {
+        var report = new TraysrAssessmentReport();
+        var server = new McpServerDetectionResult { Name = "srv", HasShellAccess = true, IsSigned = true };
+        server.Permissions.AddRange(["read:all", "write:all"]);
+        report.McpServers.Add(server);
+
+        var score = new TrustScoringService().Calculate(report);
+
+        Assert.Equal(70 - 10 - 8 + 2, score.Score);
+    }
+
+    [Fact]
+    public void ProcessBaselineIsCappedAndHighRiskProcessesCount()
+    {
+        var report = new TraysrAssessmentReport();
+        for (var i = 0; i < 15; i++)
+            report.Processes.Add(new ProcessRiskSnapshot { RiskLevel = TraysrRiskLevel.Low });
+        for (var i = 0; i < 3; i++)
+            report.Processes.Add(new ProcessRiskSnapshot { RiskLevel = TraysrRiskLevel.Critical });
+
+        var score = new TrustScoringService().Calculate(report);
+
+        Assert.Equal(70 + 10 - 6, score.Score);
+    }
+
+    [Fact]
+    public void ScoreIsClampedAtZero()
+    {
+        var report = new TraysrAssessmentReport();
+        for (var i = 0; i < 10; i++)
+            report.Agents.Add(new AgentDetectionResult { Name = $"a{i}" });
+
+        var score = new TrustScoringService().Calculate(report);
+
+        Assert.Equal(0, score.Score);
+        Assert.Equal(TraysrRiskLevel.Critical, score.OverallRisk);
+    }
+}
