@@ -1,8 +1,9 @@
 /*
  * Binds the page's XAML-declared controls to typed fields and attaches this class's event handlers
- * to them, all in one pass through ConnectLayoutElements. Each field is looked up by name in the
- * page's name scope and cast to the type it is declared with. Until that method runs every field
- * below is null, so any code that reads one must run after it. Many handlers are shared between
+ * to them, all in one pass through ConnectLayoutElements. The fields are the ones the XAML compiler
+ * generates for MainPage.xaml's named elements; each is looked up by name in the page's name scope
+ * and cast to its type. The constructor calls this method right after InitializeComponent, so the
+ * handlers are attached before any other start-up step runs. Many handlers are shared between
  * several controls, so those handlers have to tell their sources apart by the sender argument
  * rather than by which control they were attached to.
  */
@@ -16,163 +17,6 @@ namespace ValbeRia.Views
 {
     public sealed partial class MainPage : Page
     {
-        /// <summary>
-        /// The root grid is the one element here that receives page-wide key presses; key events
-        /// raised inside child controls bubble up to it unless a child handler marks them handled.
-        /// </summary>
-        private Grid RootGrid;
-        private Grid AppPickerOverlay;
-        private Grid ExportOptionsOverlay;
-        /// <summary>
-        /// Dialogs are held as fields so that their primary and secondary button events can be
-        /// wired once here rather than each time a dialog is shown.
-        /// </summary>
-        private ContentDialog TrackrSessionDialog;
-        private StackPanel TrackrSessionLinkPanel;
-        private ComboBox TrackrSessionFillCombo;
-        private ComboBox TrackrSessionStrokeCombo;
-        private ComboBox TrackrSessionLaneCombo;
-        private ListView TrackrSessionLinksList;
-        private TextBox TrackrSessionDescriptionTextBox;
-        private TextBox TrackrSessionTitleTextBox;
-        private Button MaprPrintButton;
-        private StackPanel AnnotationButtonsPanel;
-        private Grid SessionFooterButtonsPanel;
-        private StackPanel ExportStatusPanel;
-        private Button ExportPdfButton;
-        private Button ExportSelectedButton;
-        private TextBlock ExportStatusText;
-        /// <summary>
-        /// The two progress rectangles are paired with their own TranslateTransform fields, which
-        /// are looked up by name as well, so a transform must carry an x:Name in the markup for the
-        /// lookup to find it.
-        /// </summary>
-        private Rectangle ExportProgressBar;
-        private TranslateTransform ExportProgressTransform;
-        private StackPanel MaprZoomPanel;
-        private Button MaprCenterNodeButton;
-        private Slider MaprZoomSlider;
-        private TextBlock MaprZoomValueText;
-        private Button OpenSessionFooterButton;
-        private Button SaveSessionFooterButton;
-        private Button SaveSessionAsFooterButton;
-        private Button ArrowAnnotationButton;
-        private Button TextAnnotationButton;
-        private Button BoxAnnotationButton;
-        private Button DeleteAnnotationButton;
-        private CheckBox ExportTestSessionCheckBox;
-        private CheckBox ExportChartersCheckBox;
-        private CheckBox ExportCybrCheckBox;
-        private ToggleSwitch ExportOptimizedToggle;
-        private ComboBox ExportTrackrSessionCombo;
-        private ComboBox ExportTrackrLaneCombo;
-        private Border AppPickerDialogBorder;
-        private CheckBox AppPickerShowDuplicatesCheckBox;
-        private CheckBox AppPickerBuddyCheckBox;
-        private Button AppPickerStartButton;
-        private ItemsRepeater AppPickerList;
-        private Grid CaptrPanel;
-        private Grid ChartrPanel;
-        private Grid CybrPanel;
-        private Border CybrModeSelectorPanel;
-        private Border MaprListPanel;
-        private Border InjectrListPanel;
-        private Border InjectrSection;
-        private Grid InjectrRequestGrid;
-        private ContentDialog InjectrNewTestDialog;
-        private Border InjectrRestPanel;
-        private StackPanel InjectrSoapPanel;
-        private Border InjectrSoapRawPanel;
-        private Border InjectrSoapPickerPanel;
-        private Border CybrSection;
-        private Border MaprSection;
-        private ScrollViewer MaprScrollViewer;
-        private Grid MaprSurfaceContainer;
-        private ScaleTransform MaprSurfaceScaleTransform;
-        private Canvas MaprLinkCanvas;
-        private Canvas MaprCanvas;
-        private ScrollViewer CybrIntroScroll;
-        private Grid CybrResultsContainer;
-        private Grid CybrOfflineResultsContainer;
-        private Button CybrReturnToReportButton;
-        private WebView2 CybrOfflineWebView;
-        private WebView2 CybrWebView;
-        private StackPanel CybrOnlineControls;
-        private StackPanel CybrOfflineControls;
-        private TextBlock CybrOfflineSelectedLabel;
-        private Button CybrOfflineBrowseButton;
-        private Button CybrOfflineRunButton;
-        private Button CybrOfflineStopButton;
-        private TextBox CybrUrlEntry;
-        private Button CybrOnlineRunButton;
-        private Button CybrOnlineStopButton;
-        private ListBox InjectrTestList;
-        private ListBox MaprMindMapList;
-        private StackPanel CybrLoadingContainer;
-        private TextBlock CybrLoadingText;
-        private Rectangle CybrProgressBar;
-        private TranslateTransform CybrProgressTransform;
-        private Button CybrOnlineModeButton;
-        private Button CybrOfflineModeButton;
-        private Grid LearnrSection;
-        private StackPanel LearnrLegacySection;
-        private Grid ChartrSection;
-        private Grid TrackrSection;
-        private ListView TrackrDoneList;
-        private ListView TrackrInProgressList;
-        private ListView TrackrToDoList;
-        private TextBox LearnrKnowledgeTextBoxCol1;
-        private TextBox LearnrKnowledgeTextBoxCol2;
-        private TextBox LearnrKnowledgeTextBoxCol3;
-        private TextBox LearnrKnowledgeTextBoxCol4;
-        private Grid LearnrTilePanel;
-        private StackPanel CaptrIntroContainer;
-        private Border CaptrRecordingContainer;
-        private Grid CaptrRecordingLayoutGrid;
-        /// <summary>
-        /// Column definitions are not controls but can still be named in XAML and found with
-        /// FindName, which lets the recording layout resize its three columns from code.
-        /// </summary>
-        private ColumnDefinition CaptrThumbColumn;
-        private ColumnDefinition CaptrImageColumn;
-        private ColumnDefinition CaptrEventsColumn;
-        private ContentDialog AnnotationStyleDialog;
-        private ContentDialog TextAnnotationStyleDialog;
-        private ListBox CaptrEventsList;
-        private Image CaptrFocusedImage;
-        private Canvas CaptrAnnotationCanvas;
-        private Canvas CaptrOverlayCanvas;
-        private CheckBox TextAnnotationFillTransparentCheckBox;
-        private Slider TextAnnotationFontSizeSlider;
-        private ComboBox TextAnnotationFontCombo;
-        private ComboBox TextAnnotationFillColorCombo;
-        private ComboBox TextAnnotationFontColorCombo;
-        private ComboBox TextAnnotationStrokeColorCombo;
-        private Slider TextAnnotationStrokeThicknessSlider;
-        private TextBox TextAnnotationTextBox;
-        private StackPanel AnnotationHeadSizePanel;
-        private CheckBox AnnotationFillTransparentCheckBox;
-        private ComboBox AnnotationFillColorCombo;
-        private ComboBox AnnotationStrokeColorCombo;
-        private Slider AnnotationHeadSizeSlider;
-        private Slider AnnotationStrokeThicknessSlider;
-        private ListBox CaptrThumbList;
-        private Border IntroDescriptionBorder;
-        private TextBlock IntroLicenseActiveText;
-        private Button IntroPurchaseButton;
-        private Grid IntroLicenseActivationGrid;
-        private Button IntroActivateLicenseButton;
-        private TextBox IntroLicenseKeyTextBox;
-        private TextBlock IntroDescriptionText;
-        private Border IntroCaptrCircle;
-        private Border IntroChartrCircle;
-        private Border IntroCybrCircle;
-        /// <summary>
-        /// HeaderView is a project control that raises its own events instead of exposing buttons,
-        /// so the page subscribes to those events at the end of ConnectLayoutElements.
-        /// </summary>
-        private HeaderView Header;
-
         /// <summary>
         /// Walks the name scope once, casting each lookup to its field type and subscribing
         /// handlers in the same step. If a name is missing, FindName returns null and the next
@@ -193,8 +37,8 @@ namespace ValbeRia.Views
             // event handled.
             AppPickerOverlay.PointerPressed += OnAppPickerOverlayPointerPressed;
 
-            // The export overlay gets no handler of its own; its buttons and the lane combo are
-            // wired further down.
+            // The export overlay gets no handler of its own; its buttons are wired in the markup
+            // and the lane combo further down.
             ExportOptionsOverlay = (Grid)FindName(nameof(ExportOptionsOverlay));
 
             TrackrSessionDialog = (ContentDialog)FindName(nameof(TrackrSessionDialog));

@@ -105,6 +105,7 @@ namespace ValbeRia.Views
             DataContext = viewModel;
             ViewModel.PropertyChanged += OnViewModelPropertyChanged;
             InitializeComponent();
+            ConnectLayoutElements();
             InitializeHeaderActions();
 
             // FindName returns null for a name absent from the loaded XAML, and casting null
