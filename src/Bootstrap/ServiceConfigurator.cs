@@ -67,7 +67,6 @@ public static class ServiceConfigurator
         services.AddSingleton<RecordingService>();
         services.AddSingleton<IRecordingService>(sp => sp.GetRequiredService<RecordingService>());
         services.AddSingleton<IRecordingOrchestratorService>(sp => sp.GetRequiredService<RecordingService>());
-        services.AddSingleton<ToolTipService>();
         services.AddSingleton<VelneroCybrScannerService>();
         services.AddSingleton<OfflineCybrScanService>();
         services.AddSingleton<IAgentDiscoveryService, AgentDiscoveryService>();
@@ -99,7 +98,6 @@ public static class ServiceConfigurator
         services.AddSingleton<ITaskbarService, TaskbarService>();
         services.AddSingleton<IScreenCaptureService, ScreenCaptureService>();
         services.AddSingleton<IWindowListService, WindowListService>();
-        services.AddSingleton<IDisplayListService, DisplayListService>();
         services.AddSingleton<IOverlayService, OverlayService>();
         services.AddSingleton<IRecorderBuddyService, RecorderBuddyService>();
         services.AddSingleton<IBillingService, BillingService>();

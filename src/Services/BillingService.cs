@@ -48,7 +48,14 @@ public sealed class BillingService : IBillingService
         _httpClient = httpClient;
         _stateFilePath = stateFilePath;
         _utcNow = utcNow;
-        _persistedState = LoadState(new LoadStateRequest(stateFilePath)) ?? new PersistedBillingState { TrialStartedUtc = utcNow() };
+        var loadedState = LoadState(new LoadStateRequest(stateFilePath));
+        _persistedState = loadedState ?? new PersistedBillingState { TrialStartedUtc = utcNow() };
+        if (loadedState is null)
+        {
+            // The first run saves the trial start, so the trial runs from it on every later launch.
+            Task.Run(SaveStateAsync).GetAwaiter().GetResult();
+        }
+
         CurrentState = BuildBillingState(_persistedState);
     }
 

@@ -28,6 +28,7 @@ public sealed partial class SubscriptionPage : Page
 
     private async void SubscriptionPage_LoadedAsync(object sender, RoutedEventArgs e)
     {
+        await ViewModel.InitializeAsync();
     }
 
     private async void SubscribeButton_ClickAsync(object sender, RoutedEventArgs e)

@@ -29,8 +29,9 @@ public sealed partial class TrialExpiredPage : Page
 
     private async void TrialExpiredPage_LoadedAsync(object sender, RoutedEventArgs e)
     {
-        // Runs on every Loaded event, passing the onboarding coordinator whatever window the
-        // resolver returns.
+        // Runs on every Loaded event: fills the view model, then passes the onboarding coordinator
+        // whatever window the resolver returns.
+        await ViewModel.InitializeAsync();
         await Services.OnboardingCoordinator.TryShowForNewUserAsync(WindowResolver.TryGet());
     }
 

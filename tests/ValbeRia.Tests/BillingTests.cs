@@ -1,0 +1,56 @@
+using System.Net;
+using ValbeRia.Services;
+
+namespace ValbeRia.Tests;
+
+public class BillingTests : IDisposable
+{
+    private static readonly DateTimeOffset Start = new(2026, 12, 1, 0, 0, 0, TimeSpan.Zero);
+    private readonly string _statePath = Path.Combine(Path.GetTempPath(), $"billing-{Guid.NewGuid():N}.json");
+
+    public void Dispose() => File.Delete(_statePath);
+
+    private BillingService Billing(DateTimeOffset now, HttpMessageHandler? handler = null) =>
+        new(_statePath, () => now, new HttpClient(handler ?? new HttpClientHandler()));
+
+    [Fact]
+    public void TrialStartSurvivesTheNextLaunchAndExpiresAfterSevenDays()
+    {
+        Billing(Start);
+
+        var sixDaysLater = Billing(Start.AddDays(6)).CurrentState;
+        var eightDaysLater = Billing(Start.AddDays(8)).CurrentState;
+
+        Assert.Equal(Start.AddDays(7), sixDaysLater.TrialExpirationDateUtc);
+        Assert.False(sixDaysLater.IsTrialExpired);
+        Assert.True(eightDaysLater.IsTrialExpired);
+    }
+
+    [Fact]
+    public async Task KeyTheLicenceServerRefusesLeavesTheStateUnpaid()
+    {
+        Environment.SetEnvironmentVariable("VELNERO_LEMON_API_KEY", "test-api-key");
+        var refusing = new AnsweringHandler("""{"valid":false,"error":"license_key not found"}""");
+        Billing(Start);
+        var billing = Billing(Start.AddDays(8), refusing);
+
+        var result = await billing.ActivateLicenseKeyAsync("KEY-UNKNOWN");
+
+        Assert.True(refusing.Called);
+        Assert.Equal(BillingPurchaseResult.Failed, result);
+        Assert.False(billing.CurrentState.HasLifetimeLicense);
+        Assert.False(billing.CurrentState.HasActiveSubscription);
+        Assert.True(billing.CurrentState.IsTrialExpired);
+    }
+
+    private sealed class AnsweringHandler(string json) : HttpMessageHandler
+    {
+        public bool Called { get; private set; }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Called = true;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) });
+        }
+    }
+}
