@@ -171,7 +171,7 @@ public class BrowserCaptrService : IBrowserCaptrService
         };
     }
 
-    private static bool IsGenericBrowserMetadata(CaptureEventEntry entry)
+    internal static bool IsGenericBrowserMetadata(CaptureEventEntry entry)
     {
         // Generic only when all three fields are blank or generic; one meaningful field makes the
         // whole entry meaningful.
