@@ -9,13 +9,14 @@ internal static class CrashLogger
 {
     /// <summary>
     /// Evaluated once; the packaged app-data lookup throws when the process has no package
-    /// identity, which yields null and skips that path.
+    /// identity, which yields null and skips that path. Off Windows there is no WinRT to ask: a
+    /// failed WinRT start leaves an object whose finalizer ends the process.
     /// </summary>
     private static readonly Lazy<string?> _packagedLocalStatePath = new(() =>
     {
         try
         {
-            return Windows.Storage.ApplicationData.Current.LocalFolder.Path;
+            return OperatingSystem.IsWindows() ? Windows.Storage.ApplicationData.Current.LocalFolder.Path : null;
         }
         catch
         {
