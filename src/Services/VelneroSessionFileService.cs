@@ -16,6 +16,11 @@ namespace ValbeRia.Services;
 /// </summary>
 internal static class VelneroSessionFileService
 {
+    /// <summary>
+    /// Extension of session files, offered by the open and save pickers.
+    /// </summary>
+    internal const string SessionFileExtension = ".velnero";
+
     internal static Task SaveAsync<TState>(
         string path,
         TState state,

@@ -1,15 +1,11 @@
 /*
- * Holds MainPage's shared static data and the small types its handlers pass around, plus the call
- * that ends a screen recording. The static members are the app picker border brushes, the browser
- * process markers, a cache of hex color strings, the tip and quote text for each Learnr category,
- * and the map from Trackr list names to lanes. The annotation classes pair each XAML shape on the
- * capture overlay with its geometry and style values. The request classes bundle event arguments
- * and indexes into one object per operation, so each handler step takes a single named input.
- * StopRecordingAsync hands the stop request to the recording service and returns its
- * RecordingResult.
+ * Holds MainPage's shared static data and the small types its handlers pass around. The static
+ * members are the app picker border brushes, the browser process markers, the tip and quote text
+ * for each Learnr category, and the map from Trackr list names to lanes. The annotation classes
+ * pair each XAML shape on the capture overlay with its geometry and style values. The request
+ * classes bundle event arguments and indexes into one object per operation, so each handler step
+ * takes a single named input.
  */
-using ValbeRia.Constants;
-using ValbeRia.Diagnostics;
 using ValbeRia.Services;
 using ValbeRia.States;
 using ValbeRia.ViewModels;
@@ -67,8 +63,6 @@ public sealed partial class MainPage : Page
     /// match.
     /// </summary>
     private static readonly string[] _browserProcessMarkers = new[] { "chrome", "msedge", "firefox", "opera", "brave", "iexplore" };
-    // === Cached Formatters ===
-    private static readonly ConcurrentDictionary<uint, string> _hexColorCache = new();
     // === Reusable Objects ===
     private static readonly HoverDescriptionValue _emptyHoverDescription = new() { Value = string.Empty };
     /// <summary>
@@ -1140,11 +1134,4 @@ public sealed partial class MainPage : Page
         /// </summary>
         public required CaptureEntry Capture { get; init; }
     }
-    /// <summary>
-    /// Waits for the recording service to stop and returns its result. ConfigureAwait(false) lets
-    /// the continuation inside this method run on any thread, but a caller that awaits this method
-    /// still resumes on its own captured context. Any exception from StopAsync reaches the caller.
-    /// </summary>
-    private async Task<RecordingResult> StopRecordingAsync()
-        => await _recordingService.StopAsync().ConfigureAwait(false);
 }

@@ -35,7 +35,7 @@ public sealed partial class MainPage : Page
     /// Wraps only the overlay container size, and since the property is required, a context cannot
     /// be created without it.
     /// </summary>
-    private sealed class FocusedCaptureContext
+    private sealed partial class FocusedCaptureContext
     {
         public required OverlayContainerSize ContainerSize { get; init; }
     }

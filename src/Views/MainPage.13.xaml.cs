@@ -31,7 +31,6 @@ using Colors = Microsoft.UI.Colors;
 using ColorHelper = Microsoft.UI.ColorHelper;
 using ValbeRia.Services;
 using ValbeRia.ViewModels;
-using ValbeRia.Helpers;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -72,11 +71,12 @@ public sealed partial class MainPage : Page
         await Launcher.LaunchFileAsync(await StorageFile.GetFileFromPathAsync(path));
     }
 
-    private async void OnOpenSessionClick(object sender, RoutedEventArgs e)
+    private async void OnOpenSessionAsync(object sender, RoutedEventArgs e)
     {
         FileOpenPicker picker = new()
         {
-            FileTypeFilter = { ".velnero" }
+            FileTypeFilter = { VelneroSessionFileService.SessionFileExtension },
+            SuggestedStartLocation = PickerLocationId.DocumentsLibrary
         };
         InitializeWithWindow.Initialize(picker, _windowService.Hwnd);
         StorageFile? file = await picker.PickSingleFileAsync();
@@ -153,25 +153,6 @@ public sealed partial class MainPage : Page
         picker.FileTypeChoices.Add(request.DisplayName, [request.Extension]);
         StorageFile? file = await picker.PickSaveFileAsync();
         return file?.Path;
-    }
-
-    private static async Task SaveMaprSectionAsPngAsync(FrameworkElement element, string outputPath)
-    {
-        RenderTargetBitmap bitmap = new();
-        // The pixel buffer is BGRA8 with premultiplied alpha, which matches the format given to
-        // the encoder below.
-        await bitmap.RenderAsync(element);
-        IBuffer pixels = await bitmap.GetPixelsAsync();
-        using InMemoryRandomAccessStream stream = new();
-        BitmapEncoder encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream);
-        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight, 96, 96, pixels.ToArray());
-        await encoder.FlushAsync();
-        // Rewinds after encoding, otherwise the copy would start at the end and write an empty
-        // file.
-        stream.Seek(0);
-        // File.Create overwrites an existing file at the chosen path.
-        await using FileStream fileStream = File.Create(outputPath);
-        await stream.AsStreamForRead().CopyToAsync(fileStream);
     }
 
     private async Task PickCybrOfflinePackageAsync()

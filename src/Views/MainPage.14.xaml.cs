@@ -55,9 +55,13 @@ public sealed partial class MainPage : Page
     {
         FileSavePicker fileSavePicker = new FileSavePicker
         {
-            SuggestedFileName = "session"
+            SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
+            // The current file's name without its extension, or "session" when there is none.
+            SuggestedFileName = string.IsNullOrWhiteSpace(_currentSessionPath)
+                ? "session"
+                : System.IO.Path.GetFileNameWithoutExtension(_currentSessionPath)
         };
-        fileSavePicker.FileTypeChoices.Add("Velnero session", new List<string> { ".velnero" });
+        fileSavePicker.FileTypeChoices.Add("Velnero session", new List<string> { VelneroSessionFileService.SessionFileExtension });
         // Desktop WinUI 3 pickers have no owner window of their own, so the main window handle
         // must be attached before PickSaveFileAsync or the picker fails.
         InitializeWithWindow.Initialize(fileSavePicker, _windowService.Hwnd);
@@ -69,22 +73,6 @@ public sealed partial class MainPage : Page
 
         await SaveSessionToPathAsync(file.Path);
         _currentSessionPath = file.Path;
-    }
-
-    /// <summary>
-    /// ContentDialog in WinUI 3 needs the page's XamlRoot to know where to appear. ShowAsync also
-    /// throws if another ContentDialog is already open on the same root.
-    /// </summary>
-    private async Task ShowLicenseActivationMessageAsync(string message)
-    {
-        ContentDialog contentDialog = new ContentDialog
-        {
-            Title = "License activation",
-            Content = message,
-            CloseButtonText = "OK",
-            XamlRoot = XamlRoot
-        };
-        await contentDialog.ShowAsync();
     }
 
     /// <summary>
@@ -336,7 +324,7 @@ public sealed partial class MainPage : Page
     /// the reference or stream is missing, the stream is empty, or any step throws. A non-null
     /// stream belongs to the caller, who must dispose it.
     /// </summary>
-    private static async Task<IRandomAccessStreamWithContentType> GetClipboardBitmapStreamAsync()
+    private static async Task<IRandomAccessStreamWithContentType?> GetClipboardBitmapStreamAsync()
     {
         DataPackageView content = Clipboard.GetContent();
         if (!content.Contains(StandardDataFormats.Bitmap))

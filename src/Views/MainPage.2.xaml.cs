@@ -10,7 +10,6 @@
  */
 using System;
 using System.Linq;
-using ValbeRia.Interfaces;
 using ValbeRia.Services;
 using ValbeRia.ViewModels;
 using ValbeRia.States;

@@ -178,49 +178,6 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
         await SaveSessionAsAsync();
     }
 
-    private async void OnOpenSessionAsync(object sender, RoutedEventArgs e)
-    {
-        // The filter restricts the picker to the session file extension.
-        var picker = new FileOpenPicker();
-        picker.FileTypeFilter.Add(VelneroSessionFileService.SessionFileExtension);
-        picker.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
-
-        // Desktop WinUI pickers must be tied to the owning window handle before they are shown.
-        var hwnd = GetCurrentWindowHandle();
-        InitializeWithWindow.Initialize(picker, hwnd);
-
-        // A cancelled picker returns null and leaves the open session untouched.
-        var file = await picker.PickSingleFileAsync();
-        if (file is null)
-        {
-            return;
-        }
-
-        await LoadSessionFromFileAsync(file);
-    }
-
-    private async Task SaveSessionAsAsync()
-    {
-        var picker = new FileSavePicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
-        picker.FileTypeChoices.Add("Velnero Session", new List<string> { VelneroSessionFileService.SessionFileExtension });
-        // The suggested name reuses the current file's name without its extension, or "Session"
-        // when there is none.
-        picker.SuggestedFileName = string.IsNullOrWhiteSpace(_currentSessionPath)
-            ? "Session"
-            : Path.GetFileNameWithoutExtension(_currentSessionPath);
-
-        var hwnd = GetCurrentWindowHandle();
-        InitializeWithWindow.Initialize(picker, hwnd);
-
-        var file = await picker.PickSaveFileAsync();
-        if (file is null)
-        {
-            return;
-        }
-
-        await SaveSessionToPathAsync(file.Path);
-    }
-
     private async Task SaveSessionToPathAsync(string path)
     {
         // Runs before BuildSessionState, so whatever it stores is in place when the state is
@@ -535,8 +492,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
             // "*" lets the picker accept any file type.
             picker.FileTypeFilter.Add("*");
 
-            var hwnd = GetCurrentWindowHandle();
-            InitializeWithWindow.Initialize(picker, hwnd);
+            InitializeWithWindow.Initialize(picker, _windowService.Hwnd);
             var file = await picker.PickSingleFileAsync();
             if (file == null)
                 return;

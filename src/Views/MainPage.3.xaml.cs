@@ -1,12 +1,11 @@
 /*
  * Drives the main page's capture workflow and its Cybr scan panel. An app-picker overlay lets the
- * user choose a window or the desktop, which sets the recording target and the capture service
- * kind before recording starts and the panels switch to Captr. Captures are browsed in a thumbnail
- * list, where Delete removes their files and per-capture state and Ctrl+V inserts a clipboard
- * bitmap as a new WebP capture after the selection. Mode handlers keep the header indicator texts,
- * the Mapr footer controls and the Cybr pane visibility in step with ViewModel and _uiState. The
- * online scan downloads a page, can follow a PDF link, and returns the extracted text with a flag
- * saying whether a recognised result was found.
+ * user choose a window or the desktop, and Start or a double tap hands it to
+ * StartRecordingForWindowAsync, which picks its capture service kind. Captures are browsed in a
+ * thumbnail list, where Delete removes their files and per-capture state and Ctrl+V inserts a
+ * clipboard bitmap as a new WebP capture after the selection. Mode handlers keep the header
+ * indicator texts, the Mapr footer controls and the Cybr pane visibility in step with ViewModel
+ * and _uiState.
  */
 using Windows.UI;
 using System.Collections.Generic;
@@ -17,7 +16,6 @@ using Microsoft.UI.Xaml.Documents;
 using System.Linq;
 using System.Diagnostics;
 using DiagnosticsProcess = System.Diagnostics.Process;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -44,6 +42,11 @@ using RectInt32 = Windows.Graphics.RectInt32;
 using SizeInt32 = Windows.Graphics.SizeInt32;
 using Image = System.Drawing.Image;
 using Path = System.IO.Path;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using ValbeRia.States;
+using ValbeRia.ViewModels;
 
 namespace ValbeRia.Views;
 
@@ -93,35 +96,6 @@ public sealed partial class MainPage : Page
     }
 
     /// <summary>
-    /// Awaits the recording service first, so UI state flips to recording only after the start call
-    /// completes; if that call throws, the flags and buttons are left unchanged.
-    /// </summary>
-    private async Task StartRecordingAsync(StartRecordingRequest request)
-    {
-        await _recordingService.StartRecordingAsync();
-
-        _uiState.IsRecording = true;
-        _uiState.IsPaused = false;
-        // Recording always lands on the Captr panel in Captr sub-mode, and the WebView and
-        // backdrop image are hidden and viewer focus is reset before UpdatePanels recomputes the
-        // layout.
-        _uiState.CurrentPanel = PanelMode.Captr;
-        ViewModel.SelectedCaptrPanelMode = CaptrPanelMode.Captr;
-
-        // BrowserButton doubles as the stop control while recording, and StopRecordingAsync
-        // restores its record caption.
-        BrowserButton.Content = "■ Stop";
-        BrowserButton.IsEnabled = true;
-        WebView.Visibility = Visibility.Collapsed;
-        AppBackdropImage.Source = null;
-        AppBackdropImage.Visibility = Visibility.Collapsed;
-        ResetViewerFocusState();
-
-        UpdatePanels();
-        UpdateExportButtons();
-    }
-
-    /// <summary>
     /// Start is ignored until an item has been tapped; OnAppPickerItemTapped also keeps the Start
     /// button disabled while nothing is selected.
     /// </summary>
@@ -132,7 +106,7 @@ public sealed partial class MainPage : Page
             return;
         }
 
-        await StartRecordingForSelectedWindowAsync(_selectedAppWindow);
+        await StartRecordingForWindowAsync(_selectedAppWindow);
     }
 
     private void OnAppPickerCancel(object sender, RoutedEventArgs e)
@@ -214,32 +188,7 @@ public sealed partial class MainPage : Page
         }
 
         e.Handled = true;
-        await StartRecordingForSelectedWindowAsync(_selectedAppWindow);
-    }
-
-    /// <summary>
-    /// Process tracking is turned off, and the capture service kind and target handle are stored,
-    /// before StartRecordingAsync runs; the picker is closed before recording begins. The desktop
-    /// uses a zero handle, and any other window uses its own Hwnd.
-    /// </summary>
-    private async Task StartRecordingForSelectedWindowAsync(WindowListItem selectedWindow)
-    {
-        _isProcessTrackingEnabled = false;
-        var selectedKind = GetCaptrServiceKindForWindow(selectedWindow);
-
-        _activeCaptrServiceKind = selectedKind;
-        _recordingService.RecordingTargetHwnd = selectedWindow.IsDesktop ? nint.Zero : selectedWindow.Hwnd;
-        HideAppPicker();
-        await StartRecordingAsync(new StartRecordingRequest { IsProcessTrackingEnabled = false });
-
-        if (selectedWindow.IsDesktop)
-        {
-            _recordingService.RecordingTargetHwnd = nint.Zero;
-        }
-        UpdateDesktopModeForRecordingTarget();
-        // The bounds refresh is started without awaiting, so this method returns while it may
-        // still be running, and its exceptions are not observed here.
-        _ = RefreshSelectedWindowChangedBoundsAsync(force: true);
+        await StartRecordingForWindowAsync(_selectedAppWindow);
     }
 
     /// <summary>
@@ -315,25 +264,6 @@ public sealed partial class MainPage : Page
         return title.Contains("whatsapp", StringComparison.OrdinalIgnoreCase) ||
             title.Contains("whatsapp.root", StringComparison.OrdinalIgnoreCase) ||
             processName.Contains("whatsapp", StringComparison.OrdinalIgnoreCase);
-    }
-
-    /// <summary>
-    /// Works in the reverse order of StartRecordingAsync: the service stops first, then the flags
-    /// clear and the button returns to its record caption. The current panel and the selected
-    /// capture are kept, and overlays and export buttons refresh for the stopped state.
-    /// </summary>
-    private async Task StopRecordingAsync()
-    {
-        await _recordingService.StopRecordingAsync();
-
-        _uiState.IsRecording = false;
-        _uiState.IsPaused = false;
-        
-        BrowserButton.Content = "● Record";
-        BrowserButton.IsEnabled = true;
-
-        UpdateOverlays();
-        UpdateExportButtons();
     }
 
     /// <summary>
@@ -427,7 +357,7 @@ public sealed partial class MainPage : Page
             return;
         }
 
-        IRandomAccessStreamWithContentType? sourceStream = await TryOpenClipboardBitmapStreamAsync();
+        IRandomAccessStreamWithContentType? sourceStream = await GetClipboardBitmapStreamAsync();
         if (sourceStream is null)
         {
             return;
@@ -502,22 +432,6 @@ public sealed partial class MainPage : Page
     }
 
     /// <summary>
-    /// Returns null when the clipboard holds no bitmap; otherwise the caller owns the opened stream
-    /// and must dispose it.
-    /// </summary>
-    private static async Task<IRandomAccessStreamWithContentType?> TryOpenClipboardBitmapStreamAsync()
-    {
-        DataPackageView dataPackage = Clipboard.GetContent();
-        if (!dataPackage.Contains(StandardDataFormats.Bitmap))
-        {
-            return null;
-        }
-
-        RandomAccessStreamReference bitmapReference = await dataPackage.GetBitmapAsync();
-        return await bitmapReference.OpenReadAsync();
-    }
-
-    /// <summary>
     /// Both names share one UTC stamp with millisecond precision, so the image and its thumbnail
     /// pair up by name and sort in paste order.
     /// </summary>
@@ -560,8 +474,8 @@ public sealed partial class MainPage : Page
             Timestamp: DateTime.UtcNow,
             ImagePath: request.ImagePath,
             ThumbPath: request.ThumbPath,
-            Width: request.Width,
-            Height: request.Height,
+            ScreenWidth: request.Width,
+            ScreenHeight: request.Height,
             ScreenLeft: request.SelectedCapture.ScreenLeft,
             ScreenTop: request.SelectedCapture.ScreenTop,
             CpuPercent: request.SelectedCapture.CpuPercent,
@@ -899,141 +813,6 @@ public sealed partial class MainPage : Page
     private static string FormatCybrHtml(CybrHtmlFormatRequest request)
     {
         return $"<html><body style='font-family:Roboto; background:#ffffff; color:#111; padding:16px'><h2>{request.Heading}</h2><p>{request.Body}</p></body></html>";
-    }
-
-    /// <summary>
-    /// Returns the result text and a flag that is true only when a recognised result was extracted;
-    /// every failure other than cancellation yields an empty string and false. Cancellation is
-    /// rethrown so callers can abort the scan.
-    /// </summary>
-    private async Task<(string Text, bool IsRealNumber)> AttemptOnlineScanAsync(Uri uri, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
-    {
-        if (uri is null)
-        {
-            return ("", false);
-        }
-
-        // The 10-second timeout applies only to this first request.
-        using var httpClient = new HttpClient();
-        httpClient.Timeout = TimeSpan.FromSeconds(10);
-        HttpResponseMessage? response;
-        try
-        {
-            response = await httpClient.GetAsync(uri, cancellationToken) as HttpResponseMessage;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch
-        {
-            return ("", false);
-        }
-
-        if (response is null || !response.IsSuccessStatusCode)
-        {
-            return ("", false);
-        }
-
-        string body;
-        try
-        {
-            var bodyBytes = new MemoryStream();
-            // The body is decoded as UTF-8 regardless of any charset the response declares.
-            await response.Content.CopyToAsync(bodyBytes, cancellationToken);
-            var bytes = bodyBytes.ToArray();
-            body = System.Text.Encoding.UTF8.GetString(bytes);
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch
-        {
-            return ("", false);
-        }
-
-        if (string.IsNullOrWhiteSpace(body))
-        {
-            return ("", false);
-        }
-
-        string ellipsisText;
-        // A result recognised directly in the page body takes precedence; it is reported through
-        // progress and returned without looking for a PDF.
-        if (TryAppendWhoisParityOutput(body, out ellipsisText))
-        {
-            progress?.Report(ellipsisText);
-            return (ellipsisText, true);
-        }
-
-        // The link is resolved against the response's final request URI, which can differ from uri
-        // after redirects. PDF download failures fall through to returning the page body with
-        // false.
-        string? pdfLink = TryFindPdfLink(response.RequestMessage?.RequestUri ?? uri, body);
-        if (!string.IsNullOrWhiteSpace(pdfLink))
-        {
-            var pdfUri = new Uri(pdfLink);
-            using var pdfClient = new HttpClient();
-            HttpResponseMessage? pdfResponse;
-            try
-            {
-                pdfResponse = await pdfClient.GetAsync(pdfUri, cancellationToken) as HttpResponseMessage;
-            }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
-            catch
-            {
-                pdfResponse = null;
-            }
-
-            if (pdfResponse?.IsSuccessStatusCode == true)
-            {
-                var pdfBytes = await pdfResponse.Content.ReadAsByteArrayAsync(cancellationToken) as byte[];
-                if (pdfBytes is not null)
-                {
-                    // The raw PDF text is reported to progress before parsing, then tried in turn
-                    // against the same parity check, an expiry value from top-level key/value
-                    // pairs, a month/year expiry, and finally the first ISO-style date anywhere in
-                    // the text. The ISO-style date is a four-digit year with two-digit month and
-                    // day and an optional UTC time. If none match, the PDF text is returned with
-                    // false.
-                    string pdfText = ExtractPdfTextHelpers.ExtractPdfText(pdfBytes);
-                    progress?.Report(pdfText);
-
-                    string whoisOut;
-                    if (TryAppendWhoisParityOutput(pdfText, out whoisOut))
-                    {
-                        return (whoisOut, true);
-                    }
-
-                    var kv = ParsingHelpers.ParseTopLevelKeyValuePairs(pdfText);
-                    string? pdfExpiry = DomainParsingService.GetDomainExpiryFromKeyValue(kv);
-                    if (!string.IsNullOrWhiteSpace(pdfExpiry))
-                    {
-                        return ($"Expiry Date: {pdfExpiry}", true);
-                    }
-
-                    string monthYearFromPdf = DomainParsingService.ExtractExpiryMonthYear(pdfText);
-                    if (!string.IsNullOrWhiteSpace(monthYearFromPdf))
-                    {
-                        return ($"Expiry Month/Year: {monthYearFromPdf}", true);
-                    }
-
-                    var isoMatch = System.Text.RegularExpressions.Regex.Match(pdfText, @"(\d{4}-\d{2}-\d{2})(T\d{2}:\d{2}:\d{2}Z)?", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
-                    if (isoMatch.Success)
-                    {
-                        return ($"Expiry Date: {isoMatch.Value}", true);
-                    }
-
-                    return (pdfText, false);
-                }
-            }
-        }
-
-        return (body, false);
     }
 
     /// <summary>

@@ -63,7 +63,6 @@ using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using Windows.UI.Composition;
 using Windows.System;
-using QuestPDF.Drawing;
 using SkiaSharp;
 using System.Drawing.Drawing2D;
 using ValbeRia.States;
@@ -756,22 +755,5 @@ public sealed partial class MainPage : Page
             // example, selecting "B2" then "a1" against captures A1, b2, c3 returns A1 and b2.
             // Captures that share an ID are all included.
             return ViewModel.Captures.Where(c => selectedIds.Contains(c.Id)).ToList();
-        }
-
-        /// <summary>
-        /// Offers a single file type choice built from the request's label and extension, and
-        /// suggests the request's file name. A cancelled picker gives a null file, so the method
-        /// returns null.
-        /// </summary>
-        private async Task<string?> PickSaveFileAsync(SaveFileRequest request)
-        {
-            var savePicker = new FileSavePicker();
-            // The picker is prepared with the main window before it is shown.
-            SaveFilePickerHelper.PrepareWithMainWindow(savePicker);
-            savePicker.FileTypeChoices.Add(request.PickerTypeLabel, [request.Extension]);
-            savePicker.SuggestedFileName = request.SuggestedFileName;
-
-            var saveFile = await savePicker.PickSaveFileAsync();
-            return saveFile?.Path;
         }
 }

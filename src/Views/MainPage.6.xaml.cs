@@ -61,7 +61,7 @@ using WinGraphicsDirectX = Windows.Graphics.DirectX;
 #pragma warning disable CA1416
 namespace ValbeRia.Views
 {
-    public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page, Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
     {
         // -- Trackr Export Helpers -- //
 
@@ -278,15 +278,15 @@ namespace ValbeRia.Views
                 // Arrows use the Start/End pair and HeadSize; the point fields X/Y, FontSize and
                 // the font fields have no meaning for this type and are set to 0 or null.
                 entries.Add(new CaptureAnnotationEntry(
-                    Type: "arrow",
+                    Kind: "arrow",
                     CanvasWidth: canvasWidth,
                     CanvasHeight: canvasHeight,
                     StartX: arrow.Start.X,
                     StartY: arrow.Start.Y,
                     EndX: arrow.End.X,
                     EndY: arrow.End.Y,
-                    X: 0,
-                    Y: 0,
+                    PositionX: 0,
+                    PositionY: 0,
                     StrokeThickness: arrow.StrokeThickness,
                     HeadSize: arrow.HeadSize,
                     FontSize: 0,
@@ -294,7 +294,7 @@ namespace ValbeRia.Views
                     FillColor: ToHexColor(arrow.FillBrush.Color),
                     FontColor: null,
                     FontFamily: null,
-                    Content: null));
+                    Text: null));
             }
         }
 
@@ -315,15 +315,15 @@ namespace ValbeRia.Views
                 // A box is stored as two corner points in StartX to EndY with no head or text
                 // data; its fill colour is kept alongside the stroke.
                 entries.Add(new CaptureAnnotationEntry(
-                    Type: "box",
+                    Kind: "box",
                     CanvasWidth: canvasWidth,
                     CanvasHeight: canvasHeight,
                     StartX: box.Start.X,
                     StartY: box.Start.Y,
                     EndX: box.End.X,
                     EndY: box.End.Y,
-                    X: 0,
-                    Y: 0,
+                    PositionX: 0,
+                    PositionY: 0,
                     StrokeThickness: box.StrokeThickness,
                     HeadSize: 0,
                     FontSize: 0,
@@ -331,7 +331,7 @@ namespace ValbeRia.Views
                     FillColor: ToHexColor(box.FillBrush.Color),
                     FontColor: null,
                     FontFamily: null,
-                    Content: null));
+                    Text: null));
             }
         }
 
@@ -353,15 +353,15 @@ namespace ValbeRia.Views
                 // the only type that fills FontSize, FontColor, FontFamily (the family's Source
                 // string) and Content.
                 entries.Add(new CaptureAnnotationEntry(
-                    Type: "text",
+                    Kind: "text",
                     CanvasWidth: canvasWidth,
                     CanvasHeight: canvasHeight,
                     StartX: 0,
                     StartY: 0,
                     EndX: 0,
                     EndY: 0,
-                    X: text.Position.X,
-                    Y: text.Position.Y,
+                    PositionX: text.Position.X,
+                    PositionY: text.Position.Y,
                     StrokeThickness: text.StrokeThickness,
                     HeadSize: 0,
                     FontSize: text.FontSize,
@@ -369,7 +369,7 @@ namespace ValbeRia.Views
                     FillColor: ToHexColor(text.FillBrush.Color),
                     FontColor: ToHexColor(text.FontBrush.Color),
                     FontFamily: text.FontFamily.Source,
-                    Content: text.Content));
+                    Text: text.Content));
             }
         }
 

@@ -7,16 +7,10 @@
  * interaction or dialog has one. Fixed limits for markers, image quality, mind-map surface size
  * and zoom are constants, and a Win32 import reads raw key state.
  */
-using ValbeRia.Backgrounds;
 using ValbeRia.Managers;
-using ValbeRia.Modules.Capr;
 using ValbeRia.Modules.Cybr;
 using ValbeRia.Modules.Cybr.Traysr.Models;
-using ValbeRia.Modules.Cybr.Traysr.Normalization;
 using ValbeRia.Modules.Cybr.Traysr.Services;
-using ValbeRia.Modules.File;
-using ValbeRia.Modules.Knowr;
-using ValbeRia.Modules.Snappr;
 using ValbeRia.Services;
 using ValbeRia.States;
 using ValbeRia.ViewModels;
@@ -33,10 +27,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
-using QuestPDF.Drawing;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
@@ -354,4 +344,8 @@ public sealed partial class MainPage : Page
     /// </summary>
     [DllImport("user32.dll", EntryPoint = "GetKeyState")]
     private static extern short GetKeyState(int nVirtKey);
+    /// <summary>
+    /// Virtual-key code of either Ctrl key, for GetKeyState.
+    /// </summary>
+    private const int VK_CONTROL = 0x11;
 }
