@@ -3,11 +3,13 @@
  * circles, the licence activation area, and a tiles-and-columns tips browser. Hovering or choosing
  * a mode rewrites one shared text block and highlights the matching circle, and leaving a circle
  * restores the welcome text with links. Activating a key goes through the billing service, which
- * is then read again to pick one of three presentation states for the licence controls. Choosing a
+ * is then read again to pick one of three presentation states for the licence controls; Purchase
+ * shows the subscription page in a dialog and reads the state again once it closes. Choosing a
  * tips tile looks up that category's entries, numbers them and splits them across four text boxes,
  * and recolours every tile.
  */
 using ValbeRia.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
@@ -184,7 +186,7 @@ public sealed partial class MainPage
         try
         {
             var activationResult = await _billingService.ActivateLicenseKeyAsync(licenseKey);
-            if (activationResult == BillingPurchaseResult.Success)
+            if (activationResult == BillingPurchaseResult.Succeeded)
             {
                 await _billingService.RefreshAsync();
                 await UpdateIntroLicenseActivationPresentationAsync();
@@ -321,6 +323,34 @@ public sealed partial class MainPage
     private async void OnIntroPurchaseClickAsync(object sender, RoutedEventArgs e)
     {
         await LaunchPurchaseFlowAsync(mode: null);
+    }
+
+    /// <summary>
+    /// Shows the registered SubscriptionPage in a dialog over this page, where the purchase mode
+    /// (subscription or full app) is chosen and a key can be activated; mode is null because no
+    /// caller chooses one beforehand. The user closes the dialog, and the licence controls are then
+    /// refreshed, since a purchase or an activation may have changed the billing state. A failure
+    /// is logged, not shown.
+    /// </summary>
+    private async Task LaunchPurchaseFlowAsync(string? mode)
+    {
+        try
+        {
+            var dialog = new ContentDialog
+            {
+                Title = "Purchase",
+                Content = ((App)Application.Current).Services.GetRequiredService<SubscriptionPage>(),
+                CloseButtonText = "Close",
+                XamlRoot = this.XamlRoot
+            };
+
+            await dialog.ShowAsync();
+            await UpdateIntroLicenseActivationPresentationAsync();
+        }
+        catch (Exception ex)
+        {
+            CrashLogger.Write("MainPage.LaunchPurchaseFlowAsync", ex);
+        }
     }
 
     /// <summary>

@@ -516,7 +516,21 @@ public partial class MainPage
         // a file of the same name is overwritten.
         var outputPath = Path.Combine(AppFolderResolver.CreateAppFolder(AppFolderNames.Mapr), $"{SanitizeFileNameSegment(ViewModel.SelectedMaprMindMap?.Name ?? "mind-map")}.png");
         await SaveMaprSectionAsPngAsync(MaprSection, outputPath);
-        _eventService.RecordEvent(new EventRecordRequest($"Mapr print exported to {outputPath}", ViewModel.SelectedMaprMindMap?.Name));
+        _eventService.RecordEvent(new EventRecordRequest
+        {
+            Description = $"Mapr print exported to {outputPath}",
+            ElementName = ViewModel.SelectedMaprMindMap?.Name
+        });
+    }
+
+    /// <summary>
+    /// Replaces each character that a file name may not hold with '_', so a map name such as
+    /// "Login/Logout?" becomes "Login_Logout_".
+    /// </summary>
+    private static string SanitizeFileNameSegment(string segment)
+    {
+        char[] invalid = Path.GetInvalidFileNameChars();
+        return new string(segment.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
     }
 
     private bool ShouldSkipMaprPrint()
@@ -542,11 +556,11 @@ public partial class MainPage
         var buffer = await renderTargetBitmap.GetPixelsAsync();
         using var stream = File.Open(outputPath, FileMode.Create, FileAccess.Write, FileShare.None);
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream.AsRandomAccessStream());
-        // Pixels come back as BGRA8 at the rendered size and are written at 96 DPI with alpha
-        // ignored.
+        // Pixels come back as BGRA8 with premultiplied alpha at the rendered size and are written
+        // at 96 DPI in that same format.
         encoder.SetPixelData(
             BitmapPixelFormat.Bgra8,
-            BitmapAlphaMode.Ignore,
+            BitmapAlphaMode.Premultiplied,
             (uint)renderTargetBitmap.PixelWidth,
             (uint)renderTargetBitmap.PixelHeight,
             96,
