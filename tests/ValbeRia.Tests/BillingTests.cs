@@ -26,6 +26,18 @@ public class BillingTests : IDisposable
         Assert.True(eightDaysLater.IsTrialExpired);
     }
 
+    [Theory]
+    [InlineData(false, false, 8, false)]
+    [InlineData(false, false, 6, true)]
+    [InlineData(true, false, 30, true)]
+    [InlineData(false, true, 30, true)]
+    public void GateOpensForLifetimeSubscriptionOrRunningTrial(bool lifetime, bool subscription, int daysAfterStart, bool entitled)
+    {
+        File.WriteAllText(_statePath, $$"""{"TrialStartedUtc":"{{Start:O}}","HasLifetimeLicense":{{(lifetime ? "true" : "false")}},"HasActiveSubscription":{{(subscription ? "true" : "false")}}}""");
+
+        Assert.Equal(entitled, App.IsEntitled(Billing(Start.AddDays(daysAfterStart)).CurrentState));
+    }
+
     [Fact]
     public async Task KeyTheLicenceServerRefusesLeavesTheStateUnpaid()
     {

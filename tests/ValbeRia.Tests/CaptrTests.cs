@@ -11,12 +11,10 @@ public class CaptrTests
     [Fact]
     public async Task RecordingOpensASessionAndStopHandsItBack()
     {
-        // The collaborators as ServiceConfigurator hands them to RecordingService.
-        var state = new CaptureState();
-        var events = new EventService(state);
-        var ocr = new OcrEnrichmentService();
-        var recorder = new RecordingService(state, events, new ScreenCaptureService(), new SystemMetricsService(),
-            new BrowserCaptrService(ocr), new WebAppCaptrService(ocr), new DesktopAppCaptrService());
+        var services = ServiceConfigurator.BuildServiceProvider();
+        var state = services.GetRequiredService<CaptureState>();
+        var events = services.GetRequiredService<IEventService>();
+        var recorder = services.GetRequiredService<IRecordingOrchestratorService>();
 
         await recorder.StartAsync(CaptrServiceKind.DesktopAppCaptr);
         var sessionId = state.ActiveSessionId;

@@ -11,7 +11,7 @@ namespace ValbeRia.Tests;
 public class CybrTests
 {
     // As ServiceConfigurator joins them: the scanner and the offline service handed to the manager.
-    private static CybrAnalysisManager CreateManager() => new(new VelneroCybrScannerService(), new OfflineCybrScanService());
+    private static CybrAnalysisManager CreateManager() => ServiceConfigurator.BuildServiceProvider().GetRequiredService<CybrAnalysisManager>();
 
     [Fact]
     public async Task OfflineScanReportsEachFaultyPageInTheHtml()

@@ -12,8 +12,7 @@ public class ExportTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("export-tests").FullName;
 
-    // As ServiceConfigurator joins them: IPdfExporter → PdfExporter, handed to ExportManager.
-    private readonly ExportManager _manager = new(new PdfExporter());
+    private readonly ExportManager _manager = ServiceConfigurator.BuildServiceProvider().GetRequiredService<ExportManager>();
 
     public void Dispose() => Directory.Delete(_dir, true);
 

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using ValbeRia.Modules.Cybr.Traysr.Models;
 using ValbeRia.Modules.Cybr.Traysr.Services;
 
@@ -9,19 +8,11 @@ public class TraysrTests
     [Fact]
     public async Task FullAssessmentReportShowsItsCountsAndTrustScore()
     {
-        // The collectors as ServiceConfigurator hands them to TraysrAssessmentService.
-        var service = new TraysrAssessmentService(new TraysrAssessmentService.TraysrAssessmentDependencies
-        {
-            AgentDiscoveryService = new AgentDiscoveryService(),
-            McpDiscoveryService = new McpDiscoveryService(),
-            ProcessTraysrService = new ProcessTraysrService(),
-            NetworkTraysrService = new NetworkTraysrService(),
-            FileActivityTraysrService = new FileActivityTraysrService(),
-            TrustScoringService = new TrustScoringService()
-        });
+        var services = ServiceConfigurator.BuildServiceProvider();
+        var service = services.GetRequiredService<ITraysrAssessmentService>();
 
         var report = await service.RunFullAssessmentAsync();
-        var html = new TraysrReportBuilder().BuildHtml(report);
+        var html = services.GetRequiredService<ITraysrReportBuilder>().BuildHtml(report);
 
         Assert.Equal(TraysrAssessmentMode.FullAssessment, report.Mode);
         Assert.NotEmpty(report.Processes);
