@@ -23,6 +23,33 @@ public class TraysrTests
     }
 
     [Fact]
+    public async Task McpConfigKeyedUnderMcpServersIsDiscovered()
+    {
+        // Cursor's %UserProfile%\.cursor\mcp.json keys its servers under "mcpServers".
+        var home = Path.Combine(Path.GetTempPath(), $"traysr-{Guid.NewGuid():N}");
+        var previous = Environment.GetEnvironmentVariable("UserProfile");
+        Environment.SetEnvironmentVariable("UserProfile", Path.Combine(home, "user"));
+        try
+        {
+            var configPath = Environment.ExpandEnvironmentVariables("%UserProfile%\\.cursor\\mcp.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(configPath)!);
+            File.WriteAllText(configPath, """{ "mcpServers": { "files": { "command": "npx", "args": ["-y", "server-filesystem"] } } }""");
+
+            var servers = await ServiceConfigurator.BuildServiceProvider().GetRequiredService<IMcpDiscoveryService>().DiscoverAsync();
+
+            var server = Assert.Single(servers, s => s.ConfigurationPath == configPath);
+            Assert.Equal("files", server.Name);
+            Assert.Equal("npx", server.ExecutablePath);
+            Assert.Equal(TraysrRiskLevel.Low, server.RiskLevel);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("UserProfile", previous);
+            Directory.Delete(home, recursive: true);
+        }
+    }
+
+    [Fact]
     public void AgentsWithoutSignatureOrTrustedVendorLowerTheScore()
     {
         var report = new TraysrAssessmentReport();

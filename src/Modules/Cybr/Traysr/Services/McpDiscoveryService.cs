@@ -4,8 +4,9 @@
  * expands each entry. It then resolves the entry to one existing file, or, when it holds "**", to
  * every .json file below the part before the wildcard whose name contains "mcp". Each file that
  * TraysrSupport returns as JSON goes to ParseConfig, which yields one result per entry under a
- * top-level "servers" object. Risk is scored by counting indicator messages, so permissions must
- * be read before ApplyRisk runs.
+ * top-level "servers" object (VS Code's format) or "mcpServers" object (Cursor's and Claude's).
+ * Risk is scored by counting indicator messages, so permissions must be read before ApplyRisk
+ * runs.
  */
 using System;
 using System.Collections.Generic;
@@ -120,9 +121,9 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
         }
 
         /// <summary>
-        /// Expects the shape { "servers": { "&lt;name&gt;": { ... } } }. Any other root kind, a
-        /// missing servers key, or a servers value that is not an object yields no results rather
-        /// than failing.
+        /// Expects the shape { "servers": { "&lt;name&gt;": { ... } } }, or the same under
+        /// "mcpServers". Any other root kind, a missing key, or a value that is not an object
+        /// yields no results rather than failing.
         /// </summary>
         private static IEnumerable<McpServerDetectionResult> ParseConfig(string path, JsonDocument document)
         {
@@ -132,7 +133,7 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
                 yield break;
             }
 
-            if (!root.TryGetProperty("servers", out var servers))
+            if (!root.TryGetProperty("servers", out var servers) && !root.TryGetProperty("mcpServers", out servers))
             {
                 yield break;
             }
