@@ -780,9 +780,11 @@ public sealed partial class MainPage : Page
             return;
         }
 
+        // Content-Type is skipped: the StringContent already carries it, and adding it again
+        // would send both values in one header.
         foreach (var (key, value) in headers)
         {
-            if (key.StartsWith("Content-", StringComparison.OrdinalIgnoreCase))
+            if (key.StartsWith("Content-", StringComparison.OrdinalIgnoreCase) && !key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
             {
                 request.Content.Headers.TryAddWithoutValidation(key, value);
             }
