@@ -83,6 +83,9 @@ namespace ValbeRia.Views
         {
             ViewModel.MaprMindMaps.Clear();
             _maprMindMapStates.Clear();
+            // The shown map's id goes with the states, so the selection change below saves no
+            // canvas of the previous session over a loaded map of the same id.
+            _currentMaprMindMapId = null;
             foreach (var map in state.MindMaps)
             {
                 ViewModel.MaprMindMaps.Add(new MaprMindMap { Id = map.MindMapId, Name = map.Name });
