@@ -11,6 +11,7 @@ namespace ValbeRia.Services;
 internal static class AppFolderNames
 {
     internal const string Mapr = "mapr";
+    internal const string Captures = "captures";
 }
 
 internal static class AppFolderResolver

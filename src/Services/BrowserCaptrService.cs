@@ -121,7 +121,7 @@ public class BrowserCaptrService : IBrowserCaptrService
     /// Decides whether a Chromium browser-content event should attempt OCR fallback.
     /// We only enrich generic click metadata; non-click events keep their existing behavior.
     /// </summary>
-    private static bool ShouldRunOcrEnrichment(CaptureEventEntry entry)
+    internal static bool ShouldRunOcrEnrichment(CaptureEventEntry entry)
     {
         // Chromium docs: https://source.chromium.org/chromium/chromium/src/+/main:ui/accessibility/README.md
         // A common production signature is virtualized AX data: the event exists, but element details
@@ -171,7 +171,7 @@ public class BrowserCaptrService : IBrowserCaptrService
         };
     }
 
-    internal static bool IsGenericBrowserMetadata(CaptureEventEntry entry)
+    private static bool IsGenericBrowserMetadata(CaptureEventEntry entry)
     {
         // Generic only when all three fields are blank or generic; one meaningful field makes the
         // whole entry meaningful.
@@ -221,7 +221,7 @@ public class BrowserCaptrService : IBrowserCaptrService
         return description.Contains("wheel", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool HasAnyElementMetadata(CaptureEventEntry entry)
+    internal static bool HasAnyElementMetadata(CaptureEventEntry entry)
     {
         return !string.IsNullOrWhiteSpace(entry.ElementName) ||
                !string.IsNullOrWhiteSpace(entry.ControlType) ||

@@ -19,7 +19,7 @@ public sealed class OcrEnrichmentService : IOcrEnrichmentService
 
     public async Task<CaptureEventEntry> TryEnrichWithOcrAsync(CaptureEventEntry entry)
     {
-        if (entry.ScreenX < 0 || entry.ScreenY < 0)
+        if ((entry.ScreenX, entry.ScreenY) == (-1, -1))
         {
             return entry;
         }

@@ -143,14 +143,15 @@ public sealed class RecordingService : IRecordingService, IRecordingOrchestrator
     /// </summary>
     private void OnEventRecorded(CaptureEventEntry entry)
     {
-        if (entry.ScreenX >= 0 && entry.Description.Contains("click", StringComparison.OrdinalIgnoreCase))
+        if ((entry.ScreenX, entry.ScreenY) != (-1, -1) && entry.Description.Contains("click", StringComparison.OrdinalIgnoreCase))
         {
             _ = CaptureFrameAsync();
         }
     }
 
     /// <summary>
-    /// Never throws: a failed screenshot is logged, and the events stay buffered for the next one.
+    /// Never throws: a failed screenshot is logged. The events are taken before the screen is
+    /// grabbed, so input that comes while it is grabbed and encoded joins the next screenshot.
     /// </summary>
     private async Task CaptureFrameAsync()
     {
@@ -165,9 +166,10 @@ public sealed class RecordingService : IRecordingService, IRecordingOrchestrator
 
             var sessionId = _captureState.ActiveSessionId!;
             var index = _captures.Count;
+            var buffered = await _eventService.FlushEventsAsync();
             var file = await _screenCaptureService.CaptureAsync(sessionId, index);
             var metrics = _systemMetricsService.GetCurrent();
-            var events = await JoinAsync(await _eventService.FlushEventsAsync(), sessionId, index, file.ScreenLeft, file.ScreenTop, file.ScreenWidth, file.ScreenHeight);
+            var events = await JoinAsync(buffered, sessionId, index, file.ScreenLeft, file.ScreenTop, file.ScreenWidth, file.ScreenHeight);
             _captures.Add(new CaptureEntry(
                 Guid.NewGuid().ToString("N"),
                 timestamp,
@@ -202,7 +204,7 @@ public sealed class RecordingService : IRecordingService, IRecordingOrchestrator
         var joined = new List<CaptureEventEntry>();
         foreach (var entry in events)
         {
-            var placed = entry.ScreenX < 0 ? entry : entry with
+            var placed = (entry.ScreenX, entry.ScreenY) == (-1, -1) ? entry : entry with
             {
                 NormalizedX = (double)(entry.ScreenX - left) / width,
                 NormalizedY = (double)(entry.ScreenY - top) / height

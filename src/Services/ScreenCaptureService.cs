@@ -22,8 +22,6 @@ public sealed class ScreenCaptureService : IScreenCaptureService
     private const int _smCyvirtualscreen = 79;
     private const int _webpQuality = 100;
     private const int _thumbnailSize = 200;
-    private static readonly string _capturesFolder = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "velnero", "captures");
 
     /// <summary>
     /// Runs on the thread pool, as grabbing and encoding a full screen takes a moment. Example:
@@ -37,8 +35,7 @@ public sealed class ScreenCaptureService : IScreenCaptureService
         var width = User32Interop.GetSystemMetrics(_smCxvirtualscreen);
         var height = User32Interop.GetSystemMetrics(_smCyvirtualscreen);
 
-        var folder = Path.Combine(_capturesFolder, sessionId);
-        Directory.CreateDirectory(folder);
+        var folder = AppFolderResolver.CreateAppFolder(Path.Combine(AppFolderNames.Captures, sessionId));
         var imagePath = Path.Combine(folder, $"capture_{index:D4}.webp");
         var thumbPath = Path.Combine(folder, $"capture_{index:D4}_thumb.webp");
 

@@ -89,7 +89,7 @@ public sealed class SystemMetricsService : ISystemMetricsService
             for (var i = 0; i < count; i++)
             {
                 var item = Marshal.PtrToStructure<CounterItem>(buffer + i * itemSize);
-                if (item.Status == 0)
+                if (item.Status is 0 or 1)
                 {
                     sum += item.Value;
                 }

@@ -30,17 +30,14 @@ public class WebAppCaptrService : IWebAppCaptrService
             return null;
         }
 
-        if (entry.Description.Contains("click", StringComparison.OrdinalIgnoreCase) &&
-            BrowserCaptrService.IsGenericBrowserMetadata(entry))
+        if (BrowserCaptrService.ShouldRunOcrEnrichment(entry))
         {
             entry = await _ocrEnrichmentService.TryEnrichWithOcrAsync(entry);
         }
 
         // Runs after recognition, so a wheel event that gained a label is kept.
         if (entry.Description.Contains("wheel", StringComparison.OrdinalIgnoreCase) &&
-            string.IsNullOrWhiteSpace(entry.ElementName) &&
-            string.IsNullOrWhiteSpace(entry.ControlType) &&
-            string.IsNullOrWhiteSpace(entry.AutomationId))
+            !BrowserCaptrService.HasAnyElementMetadata(entry))
         {
             return null;
         }
