@@ -130,8 +130,9 @@ public sealed class PdfExporter : IPdfExporter
             writer.Heading($"Charter {number}", 13);
             writer.Field("Mission", charter.Mission);
             writer.Field("Scope", charter.Scope);
-            // Focus areas are entered one per line.
+            // Focus areas are entered one per line (a WinUI text box ends its lines with \r).
             var areas = charter.FocusAreas
+                .ReplaceLineEndings("\n")
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(area => "- " + area);
             writer.Field("Focus areas", string.Join("\n", areas));
@@ -243,7 +244,7 @@ public sealed class PdfExporter : IPdfExporter
     {
         using var font = new SKFont(PageWriter.Typeface(a.FontFamily), (float)a.FontSize * s);
         using var textPaint = new SKPaint { IsAntialias = true, Color = ParseColor(a.FontColor) };
-        var lines = (a.Text ?? string.Empty).Split('\n');
+        var lines = (a.Text ?? string.Empty).ReplaceLineEndings("\n").Split('\n');
         var lineHeight = font.Spacing;
         var inset = (float)(a.StrokeThickness + 6) * s;
         var width = lines.Max(line => font.MeasureText(line));
@@ -404,7 +405,7 @@ public sealed class PdfExporter : IPdfExporter
 
         private static IEnumerable<string> Wrap(string text, SKFont font)
         {
-            foreach (var paragraph in (text ?? string.Empty).Replace("\r", string.Empty).Split('\n'))
+            foreach (var paragraph in (text ?? string.Empty).ReplaceLineEndings("\n").Split('\n'))
             {
                 var line = string.Empty;
                 foreach (var word in paragraph.Split(' ', StringSplitOptions.RemoveEmptyEntries))

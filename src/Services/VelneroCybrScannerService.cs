@@ -166,8 +166,8 @@ public sealed class VelneroCybrScannerService
     }
 
     /// <summary>
-    /// Returns null for a response that is not a successful HTML page, and throws for the target in
-    /// that case, since there is then nothing to scan.
+    /// Returns null for a response that is not a successful HTML page, or for a link that redirects
+    /// off the host; for the target a failed status throws, so callers can retry over http.
     /// </summary>
     private async Task<(Uri Page, string Html)?> FetchPageAsync(Uri uri, bool isTarget, CybrScanSummary summary, CancellationToken cancellationToken)
     {
@@ -184,6 +184,11 @@ public sealed class VelneroCybrScannerService
         }
 
         var page = response.RequestMessage?.RequestUri ?? uri;
+        if (!isTarget && !string.Equals(page.Host, uri.Host, StringComparison.OrdinalIgnoreCase))
+        {
+            return null;
+        }
+
         CheckHeaders(response, page, summary);
         var html = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         return (page, html);

@@ -56,8 +56,10 @@ public class CybrTests
         var port = FreePort();
         using var site = new TestSite(port, new Dictionary<string, string>
         {
-            ["/"] = $"<a href='/form'>Form</a><a href='http://localhost:{port}/elsewhere'>Off host</a><a href='/form#top'>Again</a><a href='/missing'>Gone</a>",
-            ["/form"] = "<form action='/login' method='post'><input type='password' name='p'></form>"
+            ["/"] = $"<a href='/form'>Form</a><a href='http://localhost:{port}/elsewhere'>Off host</a><a href='/form#top'>Again</a><a href='/go'>Sign in</a><a href='/missing'>Gone</a>",
+            ["/form"] = "<form action='/login' method='post'><input type='password' name='p'></form>",
+            ["/go"] = $"redirect:http://localhost:{port}/elsewhere",
+            ["/elsewhere"] = "<script>var offHost = 1;</script>"
         }, new Dictionary<string, string>
         {
             ["X-Frame-Options"] = "DENY",
@@ -68,9 +70,12 @@ public class CybrTests
 
         var (report, html) = await CreateManager().RunOnlineAsync(site.Root);
 
-        Assert.Equal(["/", "/form", "/missing"], site.Paths);
+        // The localhost link is not followed; the same-host link that redirects there is fetched but
+        // not scanned.
+        Assert.Equal(["/", "/form", "/go", "/elsewhere", "/missing"], site.Paths);
         Assert.Equal(2, report.Summary.TotalPages);
-        Assert.Equal(3, report.Summary.TotalRequests);
+        Assert.Equal(4, report.Summary.TotalRequests);
+        Assert.DoesNotContain(report.Summary.Findings, f => f.Page.Host == "localhost");
         var titles = report.Summary.Findings.Select(f => f.Title).ToList();
         Assert.Equal(2, titles.Count(t => t == "Missing Content-Security-Policy header"));
         Assert.Equal(2, titles.Count(t => t == "Cookie without HttpOnly flag"));
@@ -78,7 +83,7 @@ public class CybrTests
         Assert.DoesNotContain(titles, t => t is "Missing X-Frame-Options header" or "Missing Strict-Transport-Security header" or "Cookie without SameSite attribute");
         Assert.Contains(report.Summary.Findings, f => f.Title == "Password form submits over plain HTTP" && f.Detail == site.Root + "login");
         Assert.Contains("Pages analysed: 2", html);
-        Assert.Contains("Requests: 3", html);
+        Assert.Contains("Requests: 4", html);
         Assert.Contains($"<a href='{site.Root}form'>", html);
     }
 
@@ -141,8 +146,9 @@ public class CybrTests
     }
 
     /// <summary>
-    /// Serves the given pages as HTML with the given headers on 127.0.0.1 and answers 404 for
-    /// other paths, recording every path asked for.
+    /// Serves the given pages as HTML with the given headers on 127.0.0.1 (and as localhost, another
+    /// host), redirects where a page is "redirect:<address>" and answers 404 for other paths,
+    /// recording every path asked for.
     /// </summary>
     private sealed class TestSite : IDisposable
     {
@@ -153,6 +159,7 @@ public class CybrTests
         {
             Root = new Uri($"http://127.0.0.1:{port}/");
             _listener.Prefixes.Add(Root.AbsoluteUri);
+            _listener.Prefixes.Add($"http://localhost:{port}/");
             _listener.Start();
             _ = Task.Run(async () =>
             {
@@ -162,7 +169,11 @@ public class CybrTests
                     var path = context.Request.Url!.AbsolutePath;
                     _paths.Enqueue(path);
                     onRequest?.Invoke(path);
-                    if (pages.TryGetValue(path, out var body))
+                    if (pages.TryGetValue(path, out var body) && body.StartsWith("redirect:", StringComparison.Ordinal))
+                    {
+                        context.Response.Redirect(body["redirect:".Length..]);
+                    }
+                    else if (pages.TryGetValue(path, out body))
                     {
                         foreach (var (name, value) in headers)
                             context.Response.AddHeader(name, value);

@@ -32,7 +32,7 @@ public class ExportTests : IDisposable
                 Annotation("text", 0, 0, 0, 0, 200, 125, "Login fails here")
             ]
         };
-        var charter = new CharterEntry { Mission = "Explore checkout", Scope = "Web shop", FocusAreas = "Payments\nCoupons", Resources = "Test cards", ExpectedOutcome = "Bug list" };
+        var charter = new CharterEntry { Mission = "Explore checkout", Scope = "Web shop", FocusAreas = "Payments\rCoupons", Resources = "Test cards", ExpectedOutcome = "Bug list" };
         var output = Path.Combine(_dir, "report.pdf");
 
         await _manager.ExportCombinedAsync(new ManagerCombinedExportRequest
