@@ -206,6 +206,9 @@ public sealed partial class MainPage : Page
     /// </summary>
     private async Task StopRecordingAsync()
     {
+        // Cleared first: the stop maximizes and focuses the main window, and that activation must
+        // not start a second stop.
+        _awaitingStopOnActivate = false;
         LogCapture(new CaptureLogRequest
         {
             Message = "StopRecordingAsync begin."
@@ -307,7 +310,6 @@ public sealed partial class MainPage : Page
         }
 
         UpdateExportButtons();
-        _awaitingStopOnActivate = false;
         stopSw.Stop();
         LogCapture(new CaptureLogRequest
         {

@@ -785,9 +785,6 @@ namespace ValbeRia.Views
                 return;
             }
 
-            // As in OnWindowActivatedAsync, the awaiting flag is cleared first: the stop maximizes
-            // and focuses the main window, and that activation must not start a second stop.
-            _awaitingStopOnActivate = false;
             // The stop time handed to the recording service is 250 ms earlier than now.
             _recordingService.PrepareToStop(DateTime.UtcNow.AddMilliseconds(-250));
             await StopRecordingAsync();

@@ -275,7 +275,7 @@ namespace ValbeRia.Views
 
             foreach (var arrow in arrows)
             {
-                // Arrows use the Start/End pair and HeadSize; the point fields X/Y, FontSize and
+                // Arrows use the Start/End pair and HeadSize; the point fields PositionX/PositionY, FontSize and
                 // the font fields have no meaning for this type and are set to 0 or null.
                 entries.Add(new CaptureAnnotationEntry(
                     Kind: "arrow",
@@ -351,7 +351,7 @@ namespace ValbeRia.Views
             {
                 // Text is anchored at a single Position, so the Start/End fields are 0, and it is
                 // the only type that fills FontSize, FontColor, FontFamily (the family's Source
-                // string) and Content.
+                // string) and Text.
                 entries.Add(new CaptureAnnotationEntry(
                     Kind: "text",
                     CanvasWidth: canvasWidth,

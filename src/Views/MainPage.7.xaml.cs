@@ -455,10 +455,14 @@ public sealed partial class MainPage : Page
             return;
         }
 
-        // An explicit Content-Type line wins; otherwise the type is guessed. Example: body "
-        // {\"a\":1}" with no header gives application/json.
-        var contentType = GetHeaderValue(headerMap, "Content-Type") ?? GuessInjectrContentType(ViewModel.InjectrRestBody);
-        request.Content = new StringContent(ViewModel.InjectrRestBody, Encoding.UTF8, contentType);
+        // An explicit Content-Type line wins, sent as typed by ApplyInjectrContentHeaders; otherwise
+        // the type is guessed. Example: body "{\"a\":1}" with no header gives application/json.
+        request.Content = new StringContent(ViewModel.InjectrRestBody, Encoding.UTF8, GuessInjectrContentType(ViewModel.InjectrRestBody));
+        if (GetHeaderValue(headerMap, "Content-Type") is not null)
+        {
+            request.Content.Headers.ContentType = null;
+        }
+
         ApplyInjectrContentHeaders(request, headerMap);
     }
 
@@ -780,11 +784,9 @@ public sealed partial class MainPage : Page
             return;
         }
 
-        // Content-Type is skipped: the StringContent already carries it, and adding it again
-        // would send both values in one header.
         foreach (var (key, value) in headers)
         {
-            if (key.StartsWith("Content-", StringComparison.OrdinalIgnoreCase) && !key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
+            if (key.StartsWith("Content-", StringComparison.OrdinalIgnoreCase))
             {
                 request.Content.Headers.TryAddWithoutValidation(key, value);
             }
