@@ -67,7 +67,10 @@ public class XamlPass1 : Task
                 continue;
             var relative = (item.GetMetadata("Link") is var link && link.Length > 0 ? link : item.ItemSpec).Replace('\\', '/');
             var output = Path.Combine(OutputDirectory, relative.Replace('/', '.') + ".g.cs");
-            File.WriteAllText(output, Generate(root, xClass, relative));
+            // Written only when it changes, so that an unchanged build skips the compiler.
+            var code = Generate(root, xClass, relative);
+            if (!File.Exists(output) || File.ReadAllText(output) != code)
+                File.WriteAllText(output, code);
             generated.Add(new TaskItem(output));
         }
 
@@ -156,10 +159,13 @@ public class XamlPass1 : Task
         code.AppendLine();
         code.AppendLine("        public void Connect(int connectionId, object target)");
         code.AppendLine("        {");
-        code.AppendLine("            switch (connectionId)");
-        code.AppendLine("            {");
-        code.Append(connections);
-        code.AppendLine("            }");
+        if (connections.Length > 0)
+        {
+            code.AppendLine("            switch (connectionId)");
+            code.AppendLine("            {");
+            code.Append(connections);
+            code.AppendLine("            }");
+        }
         code.AppendLine("        }");
         code.AppendLine();
         code.AppendLine("        public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target) => null;");

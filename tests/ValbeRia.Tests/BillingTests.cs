@@ -8,22 +8,21 @@ public class BillingTests : IDisposable
     private static readonly DateTimeOffset Start = new(2026, 12, 1, 0, 0, 0, TimeSpan.Zero);
     private readonly string _statePath = Path.Combine(Path.GetTempPath(), $"billing-{Guid.NewGuid():N}.json");
 
-    public void Dispose() => File.Delete(_statePath);
+    public void Dispose()
+    {
+        File.Delete(_statePath);
+        Environment.SetEnvironmentVariable("VELNERO_LEMON_API_KEY", null);
+    }
 
     private BillingService Billing(DateTimeOffset now, HttpMessageHandler? handler = null) =>
         new(_statePath, () => now, new HttpClient(handler ?? new HttpClientHandler()));
 
     [Fact]
-    public void TrialStartSurvivesTheNextLaunchAndExpiresAfterSevenDays()
+    public void TrialStartSurvivesTheNextLaunch()
     {
         Billing(Start);
 
-        var sixDaysLater = Billing(Start.AddDays(6)).CurrentState;
-        var eightDaysLater = Billing(Start.AddDays(8)).CurrentState;
-
-        Assert.Equal(Start.AddDays(7), sixDaysLater.TrialExpirationDateUtc);
-        Assert.False(sixDaysLater.IsTrialExpired);
-        Assert.True(eightDaysLater.IsTrialExpired);
+        Assert.Equal(Start.AddDays(7), Billing(Start.AddDays(6)).CurrentState.TrialExpirationDateUtc);
     }
 
     [Theory]

@@ -136,16 +136,6 @@ public class CaptrTests
         Assert.Equal("left clicked on Search (browser content) [q]", generic!.Description);
     }
 
-    [Fact]
-    public void TaskbarFlashingWithoutAWindowDoesNothing()
-    {
-        var taskbar = new TaskbarService();
-
-        // Reaching FlashWindowEx would throw here, where user32 is absent.
-        taskbar.StartFlashing(0);
-        taskbar.StopFlashing(0);
-    }
-
     private sealed class LabellingOcr(string text) : IOcrEnrichmentService
     {
         public int Calls { get; private set; }

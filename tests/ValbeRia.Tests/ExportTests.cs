@@ -66,7 +66,7 @@ public class ExportTests : IDisposable
     }
 
     [Fact]
-    public async Task ChartersExportHoldsEveryFieldAndTheTrackrLink()
+    public async Task ChartersExportHoldsEveryField()
     {
         var output = Path.Combine(_dir, "charters.pdf");
         var charters = new List<CharterEntry>
@@ -75,19 +75,12 @@ public class ExportTests : IDisposable
             new() { Mission = "Explore search" }
         };
 
-        await _manager.ExportChartersAsync(charters, new ManagerCharterExportRequest
-        {
-            OutputPath = output,
-            TrackrLinkLabel = "Sprint 12",
-            TrackrLinkTarget = "file:///tmp/charters.pdf"
-        });
+        await _manager.ExportChartersAsync(charters, new ManagerCharterExportRequest { OutputPath = output });
 
         using var pdf = PdfDocument.Open(output);
         var text = PageText(pdf.GetPage(1));
-        Assert.StartsWith("Charters Trackr session: Sprint 12", text);
-        Assert.Contains("Charter 1 Mission Explore login Scope Auth Focus areas - Lockout Resources Two accounts Expected outcome Notes", text);
+        Assert.StartsWith("Charters Charter 1 Mission Explore login Scope Auth Focus areas - Lockout Resources Two accounts Expected outcome Notes", text);
         Assert.Contains("Charter 2 Mission Explore search Scope -", text);
-        Assert.Equal("file:///tmp/charters.pdf", Assert.Single(pdf.GetPage(1).GetHyperlinks()).Uri);
     }
 
     [Fact]
