@@ -456,10 +456,13 @@ public sealed partial class MainPage : Page
         SaveWebp(image, request.ImagePath);
     }
 
+    /// <summary>
+    /// The saved file is WebP, which GDI+ cannot decode, so SkiaSharp reads it.
+    /// </summary>
     private static ImageDimensions GetImageDimensions(ImageFileRequest request)
     {
-        using Image image = Image.FromFile(request.ImagePath);
-        return new ImageDimensions { Width = image.Width, Height = image.Height };
+        using var codec = SkiaSharp.SKCodec.Create(request.ImagePath);
+        return new ImageDimensions { Width = codec.Info.Width, Height = codec.Info.Height };
     }
 
     /// <summary>
@@ -509,20 +512,19 @@ public sealed partial class MainPage : Page
     /// </summary>
     private static void CreateThumbnail(ThumbnailRequest request)
     {
-        using var sourceImage = Image.FromFile(request.SourcePath);
+        using var sourceImage = SkiaSharp.SKBitmap.Decode(request.SourcePath);
         double scale = Math.Min(
             (double)request.MaxWidth / sourceImage.Width,
             (double)request.MaxHeight / sourceImage.Height);
         int thumbWidth = Math.Max(1, (int)(sourceImage.Width * scale));
         int thumbHeight = Math.Max(1, (int)(sourceImage.Height * scale));
 
-        using var thumb = new Bitmap(thumbWidth, thumbHeight);
-        using var gfx = Graphics.FromImage(thumb);
-        gfx.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighSpeed;
-        gfx.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
-        gfx.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighSpeed;
-        gfx.DrawImage(sourceImage, 0, 0, thumbWidth, thumbHeight);
-        SaveWebp(thumb, request.DestinationPath);
+        using var thumb = sourceImage.Resize(
+            new SkiaSharp.SKImageInfo(thumbWidth, thumbHeight),
+            new SkiaSharp.SKSamplingOptions(SkiaSharp.SKFilterMode.Linear));
+        using var encoded = thumb.Encode(SkiaSharp.SKEncodedImageFormat.Webp, _webpQuality);
+        using var output = File.Create(request.DestinationPath);
+        encoded.SaveTo(output);
     }
 
     /// <summary>

@@ -140,10 +140,10 @@ public sealed partial class MainPage
         _introDescriptionText.Inlines.Add(new Run { Text = "Join the " });
 
         // A new Hyperlink is made on every rebuild, so each link instance carries exactly one
-        // Click subscription.
+        // Click subscription, and that handler alone opens the page: a NavigateUri would open it
+        // a second time.
         var communityLink = new Hyperlink
         {
-            NavigateUri = new Uri("https://www.linkedin.com/company/sample-testing-community"),
             Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 255, 59, 48)),
             FontWeight = FontWeights.Bold,
             TextDecorations = TextDecorations.None
