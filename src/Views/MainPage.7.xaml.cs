@@ -281,13 +281,43 @@ public sealed partial class MainPage : Page
             return;
         }
 
-        // The mapped action fills SOAPAction only while the field is blank, so typed or earlier
-        // auto-filled text is kept. Example: picking A fills A's action; switching to B leaves A's
-        // action until the user clears the field.
-        if (string.IsNullOrWhiteSpace(ViewModel.InjectrSoapAction) &&
-            _injectrSoapActionByOperation.TryGetValue(ViewModel.SelectedInjectrSoapOperation, out var soapAction))
+        // SOAPAction follows the picker while the field is blank or holds an action the picker
+        // put there (one of the map's values); an operation with no mapped action blanks it. Typed
+        // text is kept. Example: picking A fills A's action; switching to B replaces it with B's.
+        if (string.IsNullOrWhiteSpace(ViewModel.InjectrSoapAction) ||
+            _injectrSoapActionByOperation.ContainsValue(ViewModel.InjectrSoapAction))
         {
-            ViewModel.InjectrSoapAction = soapAction;
+            ViewModel.InjectrSoapAction = _injectrSoapActionByOperation.TryGetValue(ViewModel.SelectedInjectrSoapOperation, out var soapAction)
+                ? soapAction
+                : string.Empty;
+        }
+    }
+
+    /// <summary>
+    /// TextBox marks a mouse double-click and every press handled before handlers set in XAML run,
+    /// so both are attached here, once per box, to receive handled events too.
+    /// </summary>
+    private void OnInjectrTestNameLoaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is not TextBox textBox)
+        {
+            return;
+        }
+
+        textBox.Loaded -= OnInjectrTestNameLoaded;
+        textBox.AddHandler(UIElement.DoubleTappedEvent, new DoubleTappedEventHandler(OnInjectrTestNameDoubleTapped), true);
+        textBox.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(OnInjectrTestNameSelected), true);
+    }
+
+    /// <summary>
+    /// A press or focus on a name selects that row's test, which the list item would otherwise
+    /// miss because the box has handled the press.
+    /// </summary>
+    private void OnInjectrTestNameSelected(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: InjectrTest test })
+        {
+            ViewModel.SelectedInjectrTest = test;
         }
     }
 
