@@ -437,7 +437,8 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
 
     /// <summary>
     /// The button's Tag holds the link string, which is opened with the default handler; the launch
-    /// result is ignored.
+    /// result is ignored. LaunchUriAsync refuses local files, so a path or file:/// link opens
+    /// through its StorageFile, as the Mapr PNG does.
     /// </summary>
     private async void OnTrackrSessionLinkClickAsync(object sender, RoutedEventArgs e)
     {
@@ -451,7 +452,14 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
             return;
         }
 
-        _ = await Launcher.LaunchUriAsync(new Uri(localPath));
+        var uri = new Uri(localPath);
+        if (uri.IsFile)
+        {
+            _ = await Launcher.LaunchFileAsync(await StorageFile.GetFileFromPathAsync(uri.LocalPath));
+            return;
+        }
+
+        _ = await Launcher.LaunchUriAsync(uri);
     }
 
     private void OnTrackrSessionLinkDeleteClick(object sender, RoutedEventArgs e)

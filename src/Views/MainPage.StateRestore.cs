@@ -269,12 +269,13 @@ namespace ValbeRia.Views
             };
 
             // When the state carries a non-empty link list, the single saved ExportLink is
-            // discarded. Each saved link is then passed through AddExportLink one by one. With a
-            // null or empty list, the single ExportLink set above is kept as it is.
+            // discarded. AddExportLink puts each link at the front, so the saved links are passed
+            // last to first and keep their saved order. With a null or empty list, the single
+            // ExportLink set above is kept as it is.
             if (state.ExportLinks is { Count: > 0 })
             {
                 session.ExportLink = null!;
-                foreach (var link in state.ExportLinks)
+                foreach (var link in Enumerable.Reverse(state.ExportLinks))
                 {
                     session.AddExportLink(new TrackrSession.ExportLinkRequest { Link = link });
                 }
