@@ -78,7 +78,7 @@ public sealed class ScreenCaptureService : IScreenCaptureService
         }
     }
 
-    private static void SaveWebp(SKImage image, string path)
+    internal static void SaveWebp(SKImage image, string path)
     {
         using var encoded = image.Encode(SKEncodedImageFormat.Webp, _webpQuality);
         using var output = File.Create(path);

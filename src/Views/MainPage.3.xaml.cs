@@ -522,9 +522,8 @@ public sealed partial class MainPage : Page
         using var thumb = sourceImage.Resize(
             new SkiaSharp.SKImageInfo(thumbWidth, thumbHeight),
             new SkiaSharp.SKSamplingOptions(SkiaSharp.SKFilterMode.Linear));
-        using var encoded = thumb.Encode(SkiaSharp.SKEncodedImageFormat.Webp, _webpQuality);
-        using var output = File.Create(request.DestinationPath);
-        encoded.SaveTo(output);
+        using var thumbImage = SkiaSharp.SKImage.FromBitmap(thumb);
+        ScreenCaptureService.SaveWebp(thumbImage, request.DestinationPath);
     }
 
     /// <summary>
