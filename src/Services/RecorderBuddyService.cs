@@ -57,7 +57,7 @@ public sealed class RecorderBuddyService : IRecorderBuddyService
 	private Window? _buddyWindow;
 	private nint _buddyHwnd;
 	/// <summary>
-	/// Set only after a non-zero handle is obtained, so a failed Activate leaves priming to be
+	/// Set only after a non-zero handle is obtained, so a failed handle read leaves priming to be
 	/// retried on the next EnsureReady call.
 	/// </summary>
 	private bool _hasBeenPrimed;
@@ -101,13 +101,12 @@ public sealed class RecorderBuddyService : IRecorderBuddyService
 			return;
 		}
 
-		// Activating the window is what gives it a native handle; GetWindowHandle is read right
-		// after for that reason.
-		_buddyWindow!.Activate();
-		_buddyHwnd = WindowNative.GetWindowHandle(_buddyWindow);
+		// The native handle exists once the Window is constructed (OverlayService reads it the same
+		// way); the window is not activated here, as that would show it before its styles.
+		_buddyHwnd = WindowNative.GetWindowHandle(_buddyWindow!);
 		if (_buddyHwnd == IntPtr.Zero)
 		{
-			Log("RecorderBuddy EnsureReady failed. hwnd=0x0 after Activate.");
+			Log("RecorderBuddy EnsureReady failed. hwnd=0x0.");
 			return;
 		}
 
@@ -551,6 +550,8 @@ public sealed class RecorderBuddyService : IRecorderBuddyService
 
 	private void ResetToMainPanel()
 	{
+		// A Hide while the observation panel was open left no-activate off; the main panel needs it.
+		RecorderBuddyNative.SetNoActivate(_buddyHwnd, true);
 		if (_mainPanel is not null)
 		{
 			_mainPanel.Visibility = Visibility.Visible;

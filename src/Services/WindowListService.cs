@@ -17,6 +17,8 @@ namespace ValbeRia.Services;
 public class WindowListService : IWindowListService
 {
     private const uint _wmGeticon = 0x007f;
+    private const uint _smtoAbortifhung = 0x0002;
+    private const uint _getIconTimeoutMs = 100;
     private const int _iconSmall = 0;
     private const int _iconBig = 1;
     private const int _iconSmall2 = 2;
@@ -52,7 +54,7 @@ public class WindowListService : IWindowListService
     private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
     [DllImport("user32.dll", CharSet = CharSet.Auto)]
-    private static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
+    private static extern IntPtr SendMessageTimeout(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam, uint fuFlags, uint uTimeout, out IntPtr lpdwResult);
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern IntPtr GetClassLongPtr(IntPtr hWnd, int nIndex);
@@ -199,7 +201,7 @@ public class WindowListService : IWindowListService
             using var process = Process.GetProcessById((int)processId);
             var processName = process.ProcessName;
             var processPath = TryGetProcessPath(process);
-            var iconUri = TryGetIconUri(hwnd, processPath, processId);
+            var iconUri = TryGetIconUri(hwnd, processPath, $"{processId}-{processName}");
             return (processName, iconUri);
         }
         catch
@@ -218,7 +220,7 @@ public class WindowListService : IWindowListService
         catch { return null; }
     }
 
-    private static Uri? TryGetIconUri(nint hwnd, string? processPath, uint processId)
+    private static Uri? TryGetIconUri(nint hwnd, string? processPath, string iconKey)
     {
         try
         {
@@ -233,10 +235,11 @@ public class WindowListService : IWindowListService
             var iconDir = Path.Combine(Path.GetTempPath(), "velnero", "app-icons");
             Directory.CreateDirectory(iconDir);
 
-            // The file is keyed by process id, so every window of one process shares a single PNG.
-            // Once it exists it is reused without rewriting. Example: process 4242 maps to
-            // velnero\app-icons\4242.png under the temp folder.
-            var iconPath = Path.Combine(iconDir, $"{processId}.png");
+            // The file is keyed by process id and name, so every window of one process shares a
+            // single PNG, and a reused id of another program gets its own. Once it exists it is
+            // reused without rewriting. Example: notepad as process 4242 maps to
+            // velnero\app-icons\4242-notepad.png under the temp folder.
+            var iconPath = Path.Combine(iconDir, $"{iconKey}.png");
             if (!File.Exists(iconPath))
             {
                 using var bitmap = icon.ToBitmap();
@@ -276,16 +279,17 @@ public class WindowListService : IWindowListService
         }
 
         // Sources are tried in order until one gives a handle: the ICON_SMALL2 message, then
-        // small, then big, then the class's large icon, then the class's small icon.
-        var iconHandle = SendMessage(hwnd, _wmGeticon, _iconSmall2, IntPtr.Zero);
+        // small, then big, then the class's large icon, then the class's small icon. A hung
+        // window's thread gets no wait (abort-if-hung), and a busy one at most the timeout.
+        SendMessageTimeout(hwnd, _wmGeticon, _iconSmall2, IntPtr.Zero, _smtoAbortifhung, _getIconTimeoutMs, out var iconHandle);
         if (iconHandle == IntPtr.Zero)
         {
-            iconHandle = SendMessage(hwnd, _wmGeticon, _iconSmall, IntPtr.Zero);
+            SendMessageTimeout(hwnd, _wmGeticon, _iconSmall, IntPtr.Zero, _smtoAbortifhung, _getIconTimeoutMs, out iconHandle);
         }
 
         if (iconHandle == IntPtr.Zero)
         {
-            iconHandle = SendMessage(hwnd, _wmGeticon, _iconBig, IntPtr.Zero);
+            SendMessageTimeout(hwnd, _wmGeticon, _iconBig, IntPtr.Zero, _smtoAbortifhung, _getIconTimeoutMs, out iconHandle);
         }
 
         if (iconHandle == IntPtr.Zero)
