@@ -210,10 +210,12 @@ public static class CaptureEventPresentationService
         var normalized = controlType.Trim();
 
         // Checks run in order and the first match wins, so a value containing both "menu" and
-        // "button" maps to "button", and "ComboBox" maps to "drop down".
+        // "button" maps to "button", and "ComboBox" maps to "drop down"; "Table" is checked before
+        // "tab", which it contains.
         if (ContainsIgnoreCase(new ContainsRequest { Value = normalized, Term = "button" })) return "button";
         if (ContainsIgnoreCase(new ContainsRequest { Value = normalized, Term = "link" }) ||
             ContainsIgnoreCase(new ContainsRequest { Value = normalized, Term = "hyperlink" })) return "link";
+        if (ContainsIgnoreCase(new ContainsRequest { Value = normalized, Term = "table" })) return "table";
         if (ContainsIgnoreCase(new ContainsRequest { Value = normalized, Term = "tab" })) return "tab";
         if (ContainsIgnoreCase(new ContainsRequest { Value = normalized, Term = "combo" })) return "drop down";
         if (ContainsIgnoreCase(new ContainsRequest { Value = normalized, Term = "menu" })) return "menu item";

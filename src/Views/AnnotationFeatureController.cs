@@ -1259,6 +1259,8 @@ internal sealed class AnnotationFeatureController
                 _annotationCanvas!.CapturePointer(e.Pointer);
                 break;
             case AnnotationMode.Box:
+                // An arrow left here by its style dialog would otherwise take the moves and release.
+                _activeArrowAnnotation = null;
                 _activeBoxAnnotation = CreateBoxAnnotation(_annotationStart);
                 _isDrawingAnnotation = true;
                 _annotationCanvas!.CapturePointer(e.Pointer);

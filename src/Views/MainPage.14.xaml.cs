@@ -328,14 +328,15 @@ public sealed partial class MainPage : Page
     /// </summary>
     private static async Task<IRandomAccessStreamWithContentType?> GetClipboardBitmapStreamAsync()
     {
-        DataPackageView content = Clipboard.GetContent();
-        if (!content.Contains(StandardDataFormats.Bitmap))
-        {
-            return null;
-        }
-
         try
         {
+            // Inside the try: reading fails while another process holds the clipboard.
+            DataPackageView content = Clipboard.GetContent();
+            if (!content.Contains(StandardDataFormats.Bitmap))
+            {
+                return null;
+            }
+
             RandomAccessStreamReference reference = await content.GetBitmapAsync();
             if (reference == null)
             {

@@ -476,8 +476,9 @@ namespace ValbeRia.Views
             }
 
             var point = e.GetCurrentPoint(_captrOverlayCanvas);
-            // While _isDraggingEvent is set, moves made without the left button held are ignored.
-            if (_isDraggingEvent && !point.Properties.IsLeftButtonPressed)
+            // In a press-drag, moves made without the left button held are ignored; a sticky drag
+            // follows the pointer with no button held.
+            if (_isDraggingEvent && !_isStickyDrag && !point.Properties.IsLeftButtonPressed)
             {
                 return;
             }
@@ -761,7 +762,8 @@ namespace ValbeRia.Views
 
         /// <summary>
         /// A press on a tagged marker starts a press-drag. The flags are reset, the marker becomes
-        /// the selected and dragged event, and the events list moves to it.
+        /// the selected and dragged event, and the events list moves to it. A press during a sticky
+        /// drag marks its release as the one that ends the sticky drag.
         /// </summary>
         private void HandleEventMarkerPointerPressed(EventMarkerPointerPressedRequest request)
         {
@@ -769,7 +771,7 @@ namespace ValbeRia.Views
             {
                 _isDraggingEvent = false;
                 _dragMovedSincePress = false;
-                _toggleStickyOnRelease = false;
+                _toggleStickyOnRelease = _isStickyDrag;
                 _selectedEventIndex = index;
                 _isStickyDrag = false;
                 _isDraggingEvent = true;

@@ -594,7 +594,7 @@ public sealed partial class MainPage : Page
 
         /// <summary>
         /// The status indicator is shown before the export action starts and is always hidden in
-        /// finally. Exceptions from the action do not reach the caller.
+        /// finally. An exception from the action is shown in a dialog and does not reach the caller.
         /// </summary>
         private async Task RunExportWithStatusAsync(ExportStatusRequest request)
         {
@@ -604,8 +604,15 @@ public sealed partial class MainPage : Page
             {
                 await request.ExportAction();
             }
-            catch
+            catch (Exception ex)
             {
+                await new ContentDialog
+                {
+                    Title = "Export failed",
+                    Content = ex.Message,
+                    CloseButtonText = "OK",
+                    XamlRoot = XamlRoot
+                }.ShowAsync();
             }
             finally
             {

@@ -117,7 +117,8 @@ internal sealed class CaptrEventMarkerController(
         var e = request.EventArgs;
         _isDraggingEvent = false;
         _dragMovedSincePress = false;
-        _toggleStickyOnRelease = false;
+        // A press during a sticky drag marks its release as the one that ends it.
+        _toggleStickyOnRelease = _isStickyDrag;
         SelectedEventIndex = index;
         _isStickyDrag = false;
         _isDraggingEvent = true;
@@ -338,8 +339,8 @@ internal sealed class CaptrEventMarkerController(
 
         var point = e.GetCurrentPoint(_overlayCanvas);
         // In a press-drag, moves without the left button held are ignored, so a missed release
-        // can't keep moving the marker.
-        if (_isDraggingEvent && !point.Properties.IsLeftButtonPressed) return;
+        // can't keep moving the marker; a sticky drag follows the pointer with no button held.
+        if (_isDraggingEvent && !_isStickyDrag && !point.Properties.IsLeftButtonPressed) return;
 
         var pos = point.Position;
         if (!TryGetNormalizedPoint(pos, out var nx, out var ny)) return;

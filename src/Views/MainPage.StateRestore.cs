@@ -31,11 +31,16 @@ namespace ValbeRia.Views
             {
                 CaptrIntroContainer.Visibility = hasCaptures ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
             }
-            // Selecting the first capture is queued on the dispatcher rather than called inline,
-            // so it runs after the current restore pass returns to the UI loop.
+            // Selecting the restored capture in the list is queued on the dispatcher rather than
+            // called inline, so it runs after the current restore pass returns to the UI loop; the
+            // list's selection change then selects its first event.
             if (hasCaptures)
             {
-                DispatcherQueue.TryEnqueue(SelectFirstCaptureAndEvent);
+                DispatcherQueue.TryEnqueue(() => EnsureListBoxSelection(new ListBoxSelectionRequest
+                {
+                    ListBox = CaptrThumbList,
+                    Index = ViewModel.Captures.IndexOf(ViewModel.SelectedCapture)
+                }));
             }
         }
 

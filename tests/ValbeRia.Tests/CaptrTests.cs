@@ -96,11 +96,13 @@ public class CaptrTests
 
         var click = await desktop.HandleEventAsync(Event("Left click", "Save", "ControlType.Button", "saveBtn"), "s", 0);
         var key = await desktop.HandleEventAsync(Event("Key Enter", "Search", "ControlType.Edit"), "s", 0);
+        var table = await desktop.HandleEventAsync(Event("Left click", "Pane", "ControlType.Table"), "s", 0);
 
         Assert.Equal("left clicked on Save (desktop app) [saveBtn]", click!.Description);
         Assert.Equal("Desktop element: Save", click.ElementName);
         Assert.Equal("Key Enter", key!.Description);
         Assert.Equal("Desktop element: Search", key.ElementName);
+        Assert.Equal("left clicked on table (desktop app)", table!.Description);
         Assert.Null(await desktop.HandleEventAsync(Event("Mouse wheel down", controlType: "ControlType.Pane"), "s", 0));
         Assert.Null(await desktop.HandleEventAsync(Event("Mouse wheel down"), "s", 0));
         Assert.NotNull(await desktop.HandleEventAsync(Event("Mouse wheel down", "Files", "ControlType.List"), "s", 0));
