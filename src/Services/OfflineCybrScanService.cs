@@ -36,11 +36,12 @@ public sealed class OfflineCybrScanService
         var tempDir = Path.Combine(Path.GetTempPath(), "velnero-cybr", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(tempDir);
 
-        ReportProgress(progress, "Extracting offline package...");
-        ZipFile.ExtractToDirectory(zipPath, tempDir, overwriteFiles: true);
-
         try
         {
+            // Inside the try, so a corrupt archive's partly extracted folder is deleted too.
+            ReportProgress(progress, "Extracting offline package...");
+            ZipFile.ExtractToDirectory(zipPath, tempDir, overwriteFiles: true);
+
             // Take is applied after the concat, so .html files fill the quota first: with MaxPages
             // 2 and three .html files, no .htm file is read.
             var htmlFiles = Directory.EnumerateFiles(tempDir, "*.html", SearchOption.AllDirectories)

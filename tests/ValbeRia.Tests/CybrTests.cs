@@ -2,9 +2,11 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using ValbeRia.Managers;
 using ValbeRia.Services;
+using ValbeRia.Views;
 
 namespace ValbeRia.Tests;
 
@@ -43,6 +45,12 @@ public class CybrTests
             Assert.Contains("http://example.test/send?a=1&amp;b=2", html);
             Assert.DoesNotContain("AKIAABCDEFGHIJKLMNOP", html);
             Assert.True(html.IndexOf("AWS access key", StringComparison.Ordinal) < html.IndexOf("Inline script", StringComparison.Ordinal));
+
+            // A corrupt archive throws and leaves no extract folder behind.
+            var extracts = Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "velnero-cybr"));
+            File.WriteAllText(zipPath, "not a zip");
+            await Assert.ThrowsAsync<InvalidDataException>(() => CreateManager().RunOfflineAsync(zipPath));
+            Assert.Equal(extracts, Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "velnero-cybr")));
         }
         finally
         {
@@ -128,6 +136,23 @@ public class CybrTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => CreateManager().RunOnlineAsync(site.Root, null, cts.Token));
 
         Assert.Equal(["/", "/p1"], site.Paths);
+    }
+
+    [Fact]
+    public void ReportOpenedFromItsFileIsNoIssueView()
+    {
+        // A report too long for NavigateToString is navigated from its file; only other pages show the return button.
+        var request = typeof(MainPage).GetNestedType("CybrReportNavigationUriRequest", BindingFlags.NonPublic)!;
+        var isReport = typeof(MainPage).GetMethod("IsCybrReportNavigationUri", BindingFlags.NonPublic | BindingFlags.Static)!;
+        bool IsReport(string uri)
+        {
+            var value = Activator.CreateInstance(request, nonPublic: true)!;
+            request.GetField("Uri")!.SetValue(value, uri);
+            return (bool)isReport.Invoke(null, [value])!;
+        }
+
+        Assert.True(IsReport(new Uri(Path.Combine(Path.GetTempPath(), "velnero", "cybr", "cybr-online-report.html")).AbsoluteUri));
+        Assert.False(IsReport(new Uri(Path.Combine(Path.GetTempPath(), "site", "page.html")).AbsoluteUri));
     }
 
     private static void AddEntry(ZipArchive zip, string name, string text)
