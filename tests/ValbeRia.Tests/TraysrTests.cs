@@ -16,6 +16,8 @@ public class TraysrTests
 
         Assert.Equal(TraysrAssessmentMode.FullAssessment, report.Mode);
         Assert.NotEmpty(report.Processes);
+        // No signature is verified, so a readable executable path claims none.
+        Assert.DoesNotContain(report.Processes, p => p.IsSigned);
         Assert.Contains($"Trust score: {report.TrustScore.Score}/100", html);
         Assert.Contains($"Process records scanned: {report.Processes.Count}", html);
         Assert.Contains($"Network records scanned: {report.NetworkActivity.Count}", html);

@@ -40,6 +40,8 @@ public sealed class AgentDiscoveryService : IAgentDiscoveryService
             }
         }
 
+        // The Process objects belong to this caller (see GetProcessesSafe).
+        processes.ForEach(process => process.Dispose());
         return Task.FromResult<IReadOnlyList<AgentDetectionResult>>(detections);
     }
 

@@ -54,7 +54,7 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
                     cancellationToken.ThrowIfCancellationRequested();
                     // A null document means the file could not be used as JSON, and it is skipped
                     // without recording an error.
-                    var doc = TraysrSupport.TryReadJson(new TraysrSupport.JsonPathRequest { Path = expandedPath });
+                    using var doc = TraysrSupport.TryReadJson(new TraysrSupport.JsonPathRequest { Path = expandedPath });
                     if (doc is null)
                     {
                         continue;

@@ -28,12 +28,16 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
         {
             ArgumentNullException.ThrowIfNull(options);
             var items = new List<ProcessRiskSnapshot>();
+            var processes = TraysrSupport.GetProcessesSafe().ToList();
 
-            foreach (var process in TraysrSupport.GetProcessesSafe().Take(options.MaxProcesses))
+            foreach (var process in processes.Take(options.MaxProcesses))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 items.Add(CreateSnapshot(process));
             }
+
+            // The Process objects belong to this caller (see GetProcessesSafe), those past the cap too.
+            processes.ForEach(process => process.Dispose());
 
             return Task.FromResult<IReadOnlyList<ProcessRiskSnapshot>>(items);
         }
@@ -44,8 +48,8 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
             var indicators = BuildRiskIndicators(details);
 
             // CpuPercent is the total processor time in milliseconds divided by 1000 and rounded
-            // to two places, so 12,345.6 ms gives 12.35. IsSigned is set from whether an
-            // executable path could be read.
+            // to two places, so 12,345.6 ms gives 12.35. IsSigned stays false: no signature is
+            // verified here, and a readable path is no proof of one.
             var snapshot = new ProcessRiskSnapshot
             {
                 ProcessName = details.ProcessName,
@@ -54,7 +58,7 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
                 CpuPercent = Math.Round(details.CpuMilliseconds / 1000, 2),
                 WorkingSetBytes = details.WorkingSetBytes,
                 IsSystemProcess = IsSystemProcess(details.FilePath),
-                IsSigned = !string.IsNullOrWhiteSpace(details.FilePath),
+                IsSigned = false,
                 RiskLevel = TraysrRiskLevel.Low
             };
 
@@ -118,7 +122,7 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
         private static ProcessDetails CaptureProcessDetails(Process process)
         {
             // FilePath falls back to null when reading MainModule throws. That null drives the
-            // unknown-path indicator and makes both IsSystemProcess and IsSigned false.
+            // unknown-path indicator and makes IsSystemProcess false.
             return new ProcessDetails
             {
                 ProcessName = Safe(() => process.ProcessName, "unknown"),
