@@ -335,7 +335,7 @@ internal sealed class InjectrFeatureController
     }
 
     /// <summary>
-    /// Used only when no Content-Type header was supplied. A body starting with "&lt;" maps to
+    /// Kept only when no Content-Type header was supplied. A body starting with "&lt;" maps to
     /// application/xml, "{" or "[" to application/json, and anything else to text/plain.
     /// </summary>
     private static string GuessContentType(string body)
@@ -416,6 +416,8 @@ internal sealed class InjectrFeatureController
             using var stringWriter = new StringWriter();
             using var writer = XmlWriter.Create(stringWriter, settings);
             doc.Save(writer);
+            // Flushed before the text is read; the writer is disposed only when the method returns.
+            writer.Flush();
             return stringWriter.ToString();
         }
         catch
@@ -460,10 +462,14 @@ internal sealed class InjectrFeatureController
 
         if (!string.IsNullOrWhiteSpace(_viewModel.InjectrRestBody))
         {
-            // A supplied Content-Type takes priority. For example, with no such header and the
-            // body "[1,2]", the type becomes application/json.
-            var resolvedContentType = contentType ?? GuessContentType(_viewModel.InjectrRestBody);
-            request.Content = new StringContent(_viewModel.InjectrRestBody, Encoding.UTF8, MediaTypeHeaderValue.Parse(resolvedContentType));
+            // A supplied Content-Type takes priority, sent as typed by ApplyContentHeaders. For
+            // example, with no such header and the body "[1,2]", the type becomes application/json.
+            request.Content = new StringContent(_viewModel.InjectrRestBody, Encoding.UTF8, MediaTypeHeaderValue.Parse(GuessContentType(_viewModel.InjectrRestBody)));
+            if (contentType != null)
+            {
+                request.Content.Headers.ContentType = null;
+            }
+
             ApplyContentHeaders(request, headers);
         }
 

@@ -247,7 +247,8 @@ public sealed partial class MainPage : Page
         }
 
         _currentMaprMindMapId = ViewModel.SelectedMaprMindMap.Id;
-        if (_maprMindMapStates.TryGetValue(_currentMaprMindMapId.Value, out var state))
+        // A map saved before it was drawn (no nodes) gets a fresh root, as one with no entry does.
+        if (_maprMindMapStates.TryGetValue(_currentMaprMindMapId.Value, out var state) && state.Nodes.Count > 0)
         {
             BuildMaprFromState(state);
             return;
@@ -681,6 +682,12 @@ public sealed partial class MainPage : Page
         _maprLinks.Add(new MaprLink(parent.Id, child.Id, line));
         UpdateMaprLinksForNode(parent);
         UpdateMaprLinksForNode(child);
+        // A child added under a collapsed parent is hidden with its siblings.
+        if (parent.IsCollapsed)
+        {
+            SetMaprSubtreeVisibility(parent, isVisible: false);
+        }
+
         // The parent now has a child, so its collapse button state is refreshed.
         UpdateMaprCollapseButton(parent, null);
     }

@@ -190,13 +190,14 @@ namespace ValbeRia.Views
             // Set before drawing, so the next SaveCurrentState writes to this map.
             _currentMaprMindMapId = _viewModel.SelectedMaprMindMap.Id;
 
-            if (_maprMindMapStates.TryGetValue(_currentMaprMindMapId.Value, out MaprMindMapState? state))
+            if (_maprMindMapStates.TryGetValue(_currentMaprMindMapId.Value, out MaprMindMapState? state) && state.Nodes.Count > 0)
             {
                 BuildMaprFromState(state);
             }
             else
             {
-                // A map with no saved entry gets a fresh root whose text is the map's name.
+                // A map with no saved entry, or one saved before it was drawn (no nodes), gets a
+                // fresh root whose text is the map's name.
                 ResetSurfaceForMindMap();
             }
         }
@@ -504,6 +505,12 @@ namespace ValbeRia.Views
             // Both ends are refreshed, which positions the new line.
             UpdateMaprLinksForNode(parent);
             UpdateMaprLinksForNode(child);
+            // A child added under a collapsed parent is hidden with its siblings.
+            if (parent.IsCollapsed)
+            {
+                SetMaprSubtreeVisibility(parent, false);
+            }
+
             // The parent's button may now show, because it appears once a node has three children.
             UpdateMaprCollapseButton(parent);
         }
