@@ -53,6 +53,9 @@ public class WindowListService : IWindowListService
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
+    [DllImport("user32.dll")]
+    private static extern bool ShowWindowAsync(IntPtr hWnd, int nCmdShow);
+
     [DllImport("user32.dll", CharSet = CharSet.Auto)]
     private static extern IntPtr SendMessageTimeout(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam, uint fuFlags, uint uTimeout, out IntPtr lpdwResult);
 
@@ -180,7 +183,8 @@ public class WindowListService : IWindowListService
             if (excludeHwnd.HasValue && hwnd == excludeHwnd.Value) return true;
             if (!IsWindowVisible(hwnd)) return true;
 
-            ShowWindow(hwnd, _swMinimize);
+            // Posted, not sent, so a window whose program has stopped responding cannot hang this.
+            ShowWindowAsync(hwnd, _swMinimize);
             return true;
         }, IntPtr.Zero);
     }
