@@ -70,18 +70,18 @@ public sealed partial class HeaderView : UserControl
     private PanelMode _activeMode = PanelMode.Captr;
     /// <summary>
     /// References to the three stacks and six images in each mode panel, looked up by name in the
-    /// constructor. The Trackr-named stack and images are the ones matched to ChartrMode.Mapr and
-    /// loaded with the mapr graphics.
+    /// constructor. The Mapr stack and images, matched to ChartrMode.Mapr and loaded with the mapr
+    /// graphics, are the elements whose XAML names end in Trackr.
     /// </summary>
     private readonly StackPanel _chartrModeLearnr;
     private readonly StackPanel _chartrModeChartr;
-    private readonly StackPanel _chartrModeTrackr;
+    private readonly StackPanel _chartrModeMapr;
     private readonly Image _chartrModeLabelLearnr;
     private readonly Image _chartrModeRadioLearnr;
     private readonly Image _chartrModeLabelChartr;
     private readonly Image _chartrModeRadioChartr;
-    private readonly Image _chartrModeLabelTrackr;
-    private readonly Image _chartrModeRadioTrackr;
+    private readonly Image _chartrModeLabelMapr;
+    private readonly Image _chartrModeRadioMapr;
     private readonly StackPanel _cybrModeCybr;
     private readonly StackPanel _cybrModeTraysr;
     private readonly StackPanel _cybrModeInjectr;
@@ -116,13 +116,13 @@ public sealed partial class HeaderView : UserControl
         // check for.
         _chartrModeLearnr = (StackPanel)FindName("ChartrModeLearnr");
         _chartrModeChartr = (StackPanel)FindName("ChartrModeChartr");
-        _chartrModeTrackr = (StackPanel)FindName("ChartrModeTrackr");
+        _chartrModeMapr = (StackPanel)FindName("ChartrModeTrackr");
         _chartrModeLabelLearnr = (Image)FindName("ChartrModeLabelLearnr");
         _chartrModeRadioLearnr = (Image)FindName("ChartrModeRadioLearnr");
         _chartrModeLabelChartr = (Image)FindName("ChartrModeLabelChartr");
         _chartrModeRadioChartr = (Image)FindName("ChartrModeRadioChartr");
-        _chartrModeLabelTrackr = (Image)FindName("ChartrModeLabelTrackr");
-        _chartrModeRadioTrackr = (Image)FindName("ChartrModeRadioTrackr");
+        _chartrModeLabelMapr = (Image)FindName("ChartrModeLabelTrackr");
+        _chartrModeRadioMapr = (Image)FindName("ChartrModeRadioTrackr");
         _cybrModeCybr = (StackPanel)FindName("CybrModeCybr");
         _cybrModeTraysr = (StackPanel)FindName("CybrModeTraysr");
         _cybrModeInjectr = (StackPanel)FindName("CybrModeInjectr");
@@ -356,8 +356,8 @@ public sealed partial class HeaderView : UserControl
     }
 
     /// <summary>
-    /// Each image gets a source only if its lookup found it. The Trackr-named images get the mapr
-    /// graphics, which agrees with the Trackr stack being shown for ChartrMode.Mapr.
+    /// Each image gets a source only if its lookup found it. The Mapr images get the mapr graphics,
+    /// which agrees with the Mapr stack being shown for ChartrMode.Mapr.
     /// </summary>
     private void PreloadChartrModeGraphics()
     {
@@ -369,10 +369,10 @@ public sealed partial class HeaderView : UserControl
             _chartrModeLabelChartr.Source = new SvgImageSource(new Uri("ms-appx:///Assets/chartrlabel.svg"));
         if (_chartrModeRadioChartr != null)
             _chartrModeRadioChartr.Source = new SvgImageSource(new Uri("ms-appx:///Assets/chartrradio.svg"));
-        if (_chartrModeLabelTrackr != null)
-            _chartrModeLabelTrackr.Source = new SvgImageSource(new Uri("ms-appx:///Assets/maprlabel.svg"));
-        if (_chartrModeRadioTrackr != null)
-            _chartrModeRadioTrackr.Source = new SvgImageSource(new Uri("ms-appx:///Assets/maprradio.svg"));
+        if (_chartrModeLabelMapr != null)
+            _chartrModeLabelMapr.Source = new SvgImageSource(new Uri("ms-appx:///Assets/maprlabel.svg"));
+        if (_chartrModeRadioMapr != null)
+            _chartrModeRadioMapr.Source = new SvgImageSource(new Uri("ms-appx:///Assets/maprradio.svg"));
     }
 
     /// <summary>
@@ -492,7 +492,7 @@ public sealed partial class HeaderView : UserControl
     private Image GetActiveChartrLabel() => _currentChartrMode switch
     {
         ChartrMode.Chartr => _chartrModeLabelChartr,
-        ChartrMode.Mapr => _chartrModeLabelTrackr,
+        ChartrMode.Mapr => _chartrModeLabelMapr,
         _ => _chartrModeLabelLearnr
     };
 
@@ -525,7 +525,7 @@ public sealed partial class HeaderView : UserControl
             },
             new ModeVisibilityTarget<ChartrMode>
             {
-                Element = _chartrModeTrackr,
+                Element = _chartrModeMapr,
                 ActiveMode = ChartrMode.Mapr
             });
 
