@@ -621,7 +621,7 @@ public sealed partial class HeaderView : UserControl
     /// empty.
     /// </summary>
     public void SetStatus(string text) =>
-        ApplyStatus(new LegacyApiContext { View = this }, new StatusRequest { Text = text });
+        ApplyStatus(new ViewContext { View = this }, new StatusRequest { Text = text });
 
     private void SetStatusCore(StatusRequest request)
     {
@@ -644,7 +644,7 @@ public sealed partial class HeaderView : UserControl
     /// </summary>
     public void SetCollapsedLabel(bool isCollapsed) =>
         ApplyCollapsedLabel(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new CollapsedLabelRequest { IsCollapsed = isCollapsed });
 
     private void SetCollapsedLabelCore(CollapsedLabelRequest request)
@@ -665,7 +665,7 @@ public sealed partial class HeaderView : UserControl
     /// </summary>
     public void SetChartrNewVisible(bool isVisible) =>
         ApplyChartrNewVisibility(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new VisibilityRequest { IsVisible = isVisible });
 
     private void SetChartrNewVisibleCore(VisibilityRequest request)
@@ -675,7 +675,7 @@ public sealed partial class HeaderView : UserControl
 
     public void SetTrackrCreateVisible(bool isVisible) =>
         ApplyTrackrCreateVisibility(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new VisibilityRequest { IsVisible = isVisible });
 
     private void SetTrackrCreateVisibleCore(VisibilityRequest request)
@@ -685,7 +685,7 @@ public sealed partial class HeaderView : UserControl
 
     public void SetMaprNewVisible(bool isVisible) =>
         ApplyMaprNewVisibility(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new VisibilityRequest { IsVisible = isVisible });
 
     private void SetMaprNewVisibleCore(VisibilityRequest request)
@@ -695,7 +695,7 @@ public sealed partial class HeaderView : UserControl
 
     public void SetInjectrNewVisible(bool isVisible) =>
         ApplyInjectrNewVisibility(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new VisibilityRequest { IsVisible = isVisible });
 
     private void SetInjectrNewVisibleCore(VisibilityRequest request)
@@ -709,7 +709,7 @@ public sealed partial class HeaderView : UserControl
     /// </summary>
     public void SetChartrModeVisible(bool isVisible) =>
         ApplyChartrModeVisibility(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new VisibilityRequest { IsVisible = isVisible });
 
     private void SetChartrModeVisibleCore(VisibilityRequest request)
@@ -719,7 +719,7 @@ public sealed partial class HeaderView : UserControl
 
     public void SetCybrModeVisible(bool isVisible) =>
         ApplyCybrModeVisibility(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new VisibilityRequest { IsVisible = isVisible });
 
     private void SetCybrModeVisibleCore(VisibilityRequest request)
@@ -729,7 +729,7 @@ public sealed partial class HeaderView : UserControl
 
     public void SetRecordVisible(bool isVisible) =>
         ApplyRecordVisibility(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new VisibilityRequest { IsVisible = isVisible });
 
     /// <summary>
@@ -750,7 +750,7 @@ public sealed partial class HeaderView : UserControl
 
     public void SetSessionButtonsVisible(bool isVisible) =>
         ApplySessionButtonsVisibility(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new VisibilityRequest { IsVisible = isVisible });
 
     private void SetSessionButtonsVisibleCore(VisibilityRequest request)
@@ -773,7 +773,7 @@ public sealed partial class HeaderView : UserControl
     /// </summary>
     public void SetIndicatorTexts(IndicatorTexts texts) =>
         ApplyIndicatorTexts(
-            new LegacyApiContext { View = this },
+            new ViewContext { View = this },
             new IndicatorTextsRequest { Texts = texts });
 
     /// <summary>
@@ -797,16 +797,16 @@ public sealed partial class HeaderView : UserControl
     /// <summary>
     /// Carries the view that the static Apply methods forward each request to.
     /// </summary>
-    private sealed class LegacyApiContext
+    private sealed class ViewContext
     {
         public required HeaderView View { get; init; }
     }
 
-    private sealed class LegacyApiExecutionContext
+    private sealed class EmptyExecutionContext
     {
     }
 
-    private sealed class LegacyApiMetadata
+    private sealed class EmptyMetadata
     {
     }
 
@@ -827,8 +827,8 @@ public sealed partial class HeaderView : UserControl
     private static void SetIndicatorState(Button button, bool isActive) =>
         ApplyIndicatorState(
             new IndicatorStateRequest { Button = button, IsActive = isActive },
-            new LegacyApiExecutionContext(),
-            new LegacyApiMetadata());
+            new EmptyExecutionContext(),
+            new EmptyMetadata());
 
     /// <summary>
     /// Paints one indicator as active or inactive. The inactive colours are fixed, while the active
@@ -866,8 +866,8 @@ public sealed partial class HeaderView : UserControl
     private static SolidColorBrush GetBrush(string key, Windows.UI.Color fallback) =>
         ApplyBrush(
             new BrushRequest { Key = key, Fallback = fallback },
-            new LegacyApiExecutionContext(),
-            new LegacyApiMetadata());
+            new EmptyExecutionContext(),
+            new EmptyMetadata());
 
     /// <summary>
     /// Resolves a brush from application-level resources by key, accepting either a brush or a raw
@@ -898,37 +898,37 @@ public sealed partial class HeaderView : UserControl
     /// <summary>
     /// Static forwarders that pass each request to the Core method on the view held in the context.
     /// </summary>
-    private static void ApplyStatus(LegacyApiContext context, StatusRequest request) =>
+    private static void ApplyStatus(ViewContext context, StatusRequest request) =>
         context.View.SetStatusCore(request);
 
-    private static void ApplyCollapsedLabel(LegacyApiContext context, CollapsedLabelRequest request) =>
+    private static void ApplyCollapsedLabel(ViewContext context, CollapsedLabelRequest request) =>
         context.View.SetCollapsedLabelCore(request);
 
-    private static void ApplyChartrNewVisibility(LegacyApiContext context, VisibilityRequest request) =>
+    private static void ApplyChartrNewVisibility(ViewContext context, VisibilityRequest request) =>
         context.View.SetChartrNewVisibleCore(request);
 
-    private static void ApplyTrackrCreateVisibility(LegacyApiContext context, VisibilityRequest request) =>
+    private static void ApplyTrackrCreateVisibility(ViewContext context, VisibilityRequest request) =>
         context.View.SetTrackrCreateVisibleCore(request);
 
-    private static void ApplyMaprNewVisibility(LegacyApiContext context, VisibilityRequest request) =>
+    private static void ApplyMaprNewVisibility(ViewContext context, VisibilityRequest request) =>
         context.View.SetMaprNewVisibleCore(request);
 
-    private static void ApplyInjectrNewVisibility(LegacyApiContext context, VisibilityRequest request) =>
+    private static void ApplyInjectrNewVisibility(ViewContext context, VisibilityRequest request) =>
         context.View.SetInjectrNewVisibleCore(request);
 
-    private static void ApplyChartrModeVisibility(LegacyApiContext context, VisibilityRequest request) =>
+    private static void ApplyChartrModeVisibility(ViewContext context, VisibilityRequest request) =>
         context.View.SetChartrModeVisibleCore(request);
 
-    private static void ApplyCybrModeVisibility(LegacyApiContext context, VisibilityRequest request) =>
+    private static void ApplyCybrModeVisibility(ViewContext context, VisibilityRequest request) =>
         context.View.SetCybrModeVisibleCore(request);
 
-    private static void ApplyRecordVisibility(LegacyApiContext context, VisibilityRequest request) =>
+    private static void ApplyRecordVisibility(ViewContext context, VisibilityRequest request) =>
         context.View.SetRecordVisibleCore(request);
 
-    private static void ApplySessionButtonsVisibility(LegacyApiContext context, VisibilityRequest request) =>
+    private static void ApplySessionButtonsVisibility(ViewContext context, VisibilityRequest request) =>
         context.View.SetSessionButtonsVisibleCore(request);
 
-    private static void ApplyIndicatorTexts(LegacyApiContext context, IndicatorTextsRequest request) =>
+    private static void ApplyIndicatorTexts(ViewContext context, IndicatorTextsRequest request) =>
         context.View.SetIndicatorTextsCore(request);
 
     /// <summary>
@@ -936,13 +936,13 @@ public sealed partial class HeaderView : UserControl
     /// </summary>
     private static void ApplyIndicatorState(
         IndicatorStateRequest request,
-        LegacyApiExecutionContext context,
-        LegacyApiMetadata metadata) =>
+        EmptyExecutionContext context,
+        EmptyMetadata metadata) =>
         SetIndicatorStateCore(request);
 
     private static SolidColorBrush ApplyBrush(
         BrushRequest request,
-        LegacyApiExecutionContext context,
-        LegacyApiMetadata metadata) =>
+        EmptyExecutionContext context,
+        EmptyMetadata metadata) =>
         GetBrushCore(request);
 }
