@@ -23,7 +23,6 @@ namespace ValbeRia.Services;
 
 public sealed class RecorderBuddyService : IRecorderBuddyService
 {
-	private const int _menuScale = 3;
 	private const string _observationPromptText = "Enter observation…";
 	private const double _observationTextBoxWidth = 432;
 	private const double _observationTextBoxFontSize = 31;
@@ -161,8 +160,7 @@ public sealed class RecorderBuddyService : IRecorderBuddyService
 		}
 
 		icon.Glyph = isPaused ? "\uE768" : "\uE769";
-		var toolTip = isPaused ? "Resume" : "Pause";
-		ToolTipService.SetToolTip(_pauseButton, toolTip);
+		ToolTipService.SetToolTip(_pauseButton, isPaused ? "Resume" : "Pause");
 	}
 
 	private void EnsureWindow()
@@ -701,7 +699,7 @@ public sealed class RecorderBuddyService : IRecorderBuddyService
 			ResolveMinimum = static panelRequest => panelRequest.IsObservationVisible
 				? ResolveMinimumObservationPanelWidth()
 				: ResolveMinimumMainPanelWidth(),
-			MeasurePanel = static panel => MeasurePanelDesiredSize(panel)
+			MeasurePanel = static panel => MeasurePanelDesiredWidth(panel)
 		});
 	}
 
@@ -746,10 +744,9 @@ public sealed class RecorderBuddyService : IRecorderBuddyService
 	/// </summary>
 	private static int ResolveMinimumMainPanelWidth()
 	{
-		var horizontalPadding = _panelHorizontalPadding;
 		const double desiredButtonWidth = _mainPanelButtonCount * _toolbarButtonSize;
 		const double desiredSpacingWidth = (_mainPanelButtonCount - 1) * _toolbarButtonSpacing;
-		return (int)Math.Ceiling(desiredButtonWidth + desiredSpacingWidth + horizontalPadding * 2 + _horizontalWindowChromePadding * 2);
+		return (int)Math.Ceiling(desiredButtonWidth + desiredSpacingWidth + _panelHorizontalPadding * 2 + _horizontalWindowChromePadding * 2);
 	}
 
 	/// <summary>
@@ -758,10 +755,9 @@ public sealed class RecorderBuddyService : IRecorderBuddyService
 	/// </summary>
 	private static int ResolveMinimumObservationPanelWidth()
 	{
-		var horizontalPadding = _panelHorizontalPadding;
 		const double desiredButtonWidth = _observationPanelButtonCount * _toolbarButtonSize;
 		const double desiredSpacingWidth = _observationPanelButtonCount * 12.0;
-		return (int)Math.Ceiling(_observationTextBoxWidth + desiredButtonWidth + desiredSpacingWidth + horizontalPadding * 2 + _horizontalWindowChromePadding * 2);
+		return (int)Math.Ceiling(_observationTextBoxWidth + desiredButtonWidth + desiredSpacingWidth + _panelHorizontalPadding * 2 + _horizontalWindowChromePadding * 2);
 	}
 
 	/// <summary>
@@ -769,9 +765,7 @@ public sealed class RecorderBuddyService : IRecorderBuddyService
 	/// </summary>
 	private static int ResolveMinimumMainPanelHeight()
 	{
-		var verticalPadding = _panelVerticalPadding;
-		var desiredButtonHeight = _toolbarButtonSize;
-		return (int)Math.Ceiling(desiredButtonHeight + verticalPadding * 2 + _verticalWindowChromePadding * 2);
+		return (int)Math.Ceiling(_toolbarButtonSize + _panelVerticalPadding * 2 + _verticalWindowChromePadding * 2);
 	}
 
 	/// <summary>
@@ -779,12 +773,10 @@ public sealed class RecorderBuddyService : IRecorderBuddyService
 	/// </summary>
 	private static int ResolveMinimumObservationPanelHeight()
 	{
-		var verticalPadding = _panelVerticalPadding;
-		var desiredButtonHeight = _toolbarButtonSize;
-		return (int)Math.Ceiling(Math.Max(desiredButtonHeight, 84) + verticalPadding * 2 + _verticalWindowChromePadding * 2);
+		return (int)Math.Ceiling(Math.Max(_toolbarButtonSize, 84) + _panelVerticalPadding * 2 + _verticalWindowChromePadding * 2);
 	}
 
-	private static double MeasurePanelDesiredSize(StackPanel? panel)
+	private static double MeasurePanelDesiredWidth(StackPanel? panel)
 	{
 		if (panel is null)
 		{
