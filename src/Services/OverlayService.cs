@@ -36,8 +36,6 @@ public sealed class OverlayService : IOverlayService
 
     private static readonly IntPtr _hwndTopmost = new IntPtr(-1);
 
-    private const int _smCxscreen = 0;
-    private const int _smCyscreen = 1;
     private const int _smXvirtualscreen = 76;
     private const int _smYvirtualscreen = 77;
     private const int _smCxvirtualscreen = 78;
