@@ -19,7 +19,7 @@ public class BrowserCaptrService : IBrowserCaptrService
     /// Last event whose details were not all generic; written only by RememberMeaningfulMetadata
     /// and read only by EnrichWithRecentMeaningfulMetadata.
     /// </summary>
-    private BrowserCaptrService.MeaningfulBrowserMetadata? _lastMeaningfulMetadata;
+    private MeaningfulBrowserMetadata? _lastMeaningfulMetadata;
     private static readonly TimeSpan _meaningfulMetadataTtl = TimeSpan.FromSeconds(3);
     /// <summary>
     /// Matched as case-insensitive substrings, not whole values, so any field merely containing one
@@ -62,7 +62,7 @@ public class BrowserCaptrService : IBrowserCaptrService
 
     private sealed class BrowserNoiseRequest
     {
-        public required BrowserCaptrService.BrowserEventShape Shape { get; init; }
+        public required BrowserEventShape Shape { get; init; }
         public required CaptureEventEntry Entry { get; init; }
     }
 
