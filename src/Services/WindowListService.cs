@@ -110,10 +110,8 @@ public class WindowListService : IWindowListService
             }
 
             var info = GetProcessInfo(processId, hwnd);
-            var processName = info.ProcessName;
-            var iconUri = info.IconUri;
 
-            candidates.Add(new WindowListItem(hwnd, title, processName, iconUri, false));
+            candidates.Add(new WindowListItem(hwnd, title, info.ProcessName, info.IconUri, false));
             return true;
         }, IntPtr.Zero);
 
