@@ -133,18 +133,18 @@ public static class CaptureEventPresentationService
     {
         // Element name wins over automation id, which wins over control type, and the chosen value
         // is trimmed.
-        var fallback = FirstNonEmpty(new FirstNonEmptyRequest
+        var candidate = FirstNonEmpty(new FirstNonEmptyRequest
         {
             Values = [request.ElementName, request.AutomationId, request.ControlType]
         });
 
-        if (!IsGenericLabel(fallback))
+        if (!IsGenericLabel(candidate))
         {
-            return fallback!;
+            return candidate!;
         }
 
         // When the best value is blank or generic, the control type decides. Example: name "Pane"
-        // with control type "ControlType.Button" gives fallback "Pane", which is generic, so the
+        // with control type "ControlType.Button" gives candidate "Pane", which is generic, so the
         // result is "button".
         var mapped = MapControlType(request.ControlType);
         if (!string.IsNullOrWhiteSpace(mapped))
@@ -152,9 +152,9 @@ public static class CaptureEventPresentationService
             return mapped;
         }
 
-        // Reached only when the control type is blank, so the result is the generic fallback
+        // Reached only when the control type is blank, so the result is the generic candidate
         // itself, or "element" when all three fields are blank.
-        return fallback ?? "element";
+        return candidate ?? "element";
     }
 
     private static string BuildDescription(DescriptionRequest request)
