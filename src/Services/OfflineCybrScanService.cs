@@ -1,6 +1,6 @@
 /*
  * Unpacks a zip of saved pages into a new temporary folder and reads up to MaxPages .html and .htm
- * files from it. Each page's text and file URI go to VelneroCybrScannerService.RunOfflineAnalysis,
+ * files from it. Each page's text and file URI go to VelneroCybrScannerService.AnalysePage,
  * which writes its findings into one shared report summary. Every progress message is also
  * appended to a log file. Once the page loop ends or throws, the folder is deleted.
  */
@@ -14,9 +14,9 @@ using System.Threading.Tasks;
 namespace ValbeRia.Services;
 
 /// <summary>
-/// Offline/forensic CYBr scanner: analyses a saved HTML export of a site
+/// Offline/forensic Cybr scanner: analyses a saved HTML export of a site
 /// without making any network requests. Populates a CybrReport using the
-/// pattern-based heuristics of VelneroCybrScannerService.RunOfflineAnalysis().
+/// pattern-based heuristics of VelneroCybrScannerService.AnalysePage().
 /// </summary>
 public sealed class OfflineCybrScanService
 {
@@ -72,7 +72,7 @@ public sealed class OfflineCybrScanService
                 report.Summary.TotalRequests++;
 
                 var pageUri = new Uri(file);
-                VelneroCybrScannerService.RunOfflineAnalysis(html, pageUri, report.Summary);
+                VelneroCybrScannerService.AnalysePage(html, pageUri, report.Summary);
             }
 
             ReportProgress(progress, $"Offline scan complete. Pages analysed: {report.Summary.TotalPages}");

@@ -3,7 +3,7 @@
  * pages on the same host that each fetched page links to, until MaxPages addresses have been
  * fetched or no new link is left. Every fetch counts as a request and every HTML page read as a
  * page. Each page's response has its security headers and cookies checked, and its markup goes
- * through RunOfflineAnalysis, the pattern-based heuristics that the offline scan uses for saved
+ * through AnalysePage, the pattern-based heuristics that the offline scan uses for saved
  * pages. A target that cannot be fetched throws, so callers can retry over http; a later address
  * that fails is reported in the progress and skipped.
  */
@@ -90,7 +90,7 @@ public sealed class VelneroCybrScannerService
             host ??= page.Page.Host;
             seen.Add(page.Page.GetLeftPart(UriPartial.Query));
             report.Summary.TotalPages++;
-            RunOfflineAnalysis(page.Html, page.Page, report.Summary);
+            AnalysePage(page.Html, page.Page, report.Summary);
 
             foreach (Match link in _linkRegex.Matches(page.Html))
             {
@@ -113,7 +113,7 @@ public sealed class VelneroCybrScannerService
     /// forms that submit over plain HTTP, scripts and media loaded over plain HTTP, inline scripts
     /// and secrets written into the page.
     /// </summary>
-    public static void RunOfflineAnalysis(string html, Uri pageUri, CybrScanSummary summary)
+    public static void AnalysePage(string html, Uri pageUri, CybrScanSummary summary)
     {
         foreach (Match form in _formRegex.Matches(html))
         {
