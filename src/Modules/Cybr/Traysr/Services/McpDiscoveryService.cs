@@ -151,7 +151,7 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
                 var transport = TryReadString(serverNode, "transport");
                 var command = TryReadString(serverNode, "command");
                 var enabled = TryReadString(serverNode, "enabled");
-                var risk = ReadShellAccess(serverNode);
+                var hasShellAccess = ReadShellAccess(serverNode);
 
                 // Enabled is false only when its text equals false ignoring case. So both JSON
                 // false (rendered as False) and the string "false" disable a server, while a
@@ -163,7 +163,7 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
                     ConfigurationPath = path,
                     TransportType = transport ?? "stdio",
                     ExecutablePath = command ?? string.Empty,
-                    HasShellAccess = risk,
+                    HasShellAccess = hasShellAccess,
                     IsEnabled = !string.Equals(enabled, "false", StringComparison.OrdinalIgnoreCase),
                     IsSigned = !string.IsNullOrWhiteSpace(command)
                 };
@@ -196,14 +196,14 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
         /// </summary>
         private static bool ReadShellAccess(JsonElement node)
         {
-            if (!node.TryGetProperty("permissions", out var p))
+            if (!node.TryGetProperty("permissions", out var permissions))
             {
                 return false;
             }
 
-            if (p.ValueKind == JsonValueKind.Array)
+            if (permissions.ValueKind == JsonValueKind.Array)
             {
-                foreach (var item in p.EnumerateArray())
+                foreach (var item in permissions.EnumerateArray())
                 {
                     var text = item.ToString();
                     if (text.Contains("shell", StringComparison.OrdinalIgnoreCase)
