@@ -21,7 +21,7 @@ public sealed class CybrAnalysisManager
         _offlineScanner = offlineScanner;
     }
 
-    public async Task<(CybrReport report, string SummaryHtml)> RunOnlineAsync(Uri target, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
+    public async Task<(CybrReport Report, string SummaryHtml)> RunOnlineAsync(Uri target, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
     {
         // Because of ConfigureAwait(false), the HTML build may run on a pool thread rather than
         // the caller's context; the caller's own await still resumes on its context.
@@ -30,7 +30,7 @@ public sealed class CybrAnalysisManager
         return (report, html);
     }
 
-    public async Task<(CybrReport report, string SummaryHtml)> RunOfflineAsync(string zipPath, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
+    public async Task<(CybrReport Report, string SummaryHtml)> RunOfflineAsync(string zipPath, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
     {
         var report = await _offlineScanner.RunAsync(zipPath, null, progress, cancellationToken).ConfigureAwait(false);
         var html = CybrHtmlBuilder.Build(report);
