@@ -3,7 +3,6 @@
  * returns a read-only list of network activity snapshots.
  */
 using System.Collections.Generic;
-using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using ValbeRia.Modules.Cybr.Traysr.Models;

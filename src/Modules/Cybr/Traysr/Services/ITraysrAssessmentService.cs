@@ -3,7 +3,6 @@
  * TraysrAssessmentReport and accepts an optional text-progress reporter and a cancellation token.
  */
 using System;
-using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using ValbeRia.Modules.Cybr.Traysr.Models;

@@ -53,7 +53,7 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
             }
             catch
             {
-                // Some environments may not expose raw adapters due hardened policies.
+                // Some environments may not expose raw adapters due to hardened policies.
             }
 
             return Task.FromResult<IReadOnlyList<NetworkActivitySnapshot>>(rows);
