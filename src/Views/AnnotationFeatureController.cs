@@ -627,7 +627,7 @@ internal sealed class AnnotationFeatureController
         // The Tag on the container carries the record for delete, drag and double tap.
         annotation.Container.Tag = annotation;
 
-        AddAnnotationToCapture(annotation);
+        AddArrowAnnotationToCapture(annotation);
         _annotationCanvas?.Children.Add(annotation.Container);
         // Start equals End here, so the geometry call returns early on the zero length. The line
         // and head stay empty until the pointer moves.
@@ -713,7 +713,7 @@ internal sealed class AnnotationFeatureController
     /// <summary>
     /// Same rule for arrows. The list is created on the capture's first mark.
     /// </summary>
-    private void AddAnnotationToCapture(ArrowAnnotation annotation)
+    private void AddArrowAnnotationToCapture(ArrowAnnotation annotation)
     {
         var capture = _viewModel.SelectedCapture;
         if (capture == null)
