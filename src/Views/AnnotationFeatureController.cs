@@ -20,28 +20,13 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
 using Windows.UI;
-using ButtonCtrl = Microsoft.UI.Xaml.Controls.Button;
-using ComboBoxCtrl = Microsoft.UI.Xaml.Controls.ComboBox;
-using StackPanelCtrl = Microsoft.UI.Xaml.Controls.StackPanel;
-using CheckBoxCtrl = Microsoft.UI.Xaml.Controls.CheckBox;
-using TextBlockCtrl = Microsoft.UI.Xaml.Controls.TextBlock;
 using UIColors = Microsoft.UI.Colors;
 using UIVisibility = Microsoft.UI.Xaml.Visibility;
 using UIColorHelper = Microsoft.UI.ColorHelper;
 using ValbeRia.ViewModels;
-using CanvasCtrl = Microsoft.UI.Xaml.Controls.Canvas;
-using ContentDialogCtrl = Microsoft.UI.Xaml.Controls.ContentDialog;
-using PanelCtrl = Microsoft.UI.Xaml.Controls.Panel;
-using BorderCtrl = Microsoft.UI.Xaml.Controls.Border;
-using TextBoxCtrl = Microsoft.UI.Xaml.Controls.TextBox;
-using SliderCtrl = Microsoft.UI.Xaml.Controls.Slider;
-using ToggleButtonCtrl = Microsoft.UI.Xaml.Controls.Primitives.ToggleButton;
-using ComboBoxItemCtrl = Microsoft.UI.Xaml.Controls.ComboBoxItem;
 
 using ValbeRia.States;
 using Point = Windows.Foundation.Point;
-using Rect = Windows.Foundation.Rect;
-using MediaTransform = Microsoft.UI.Xaml.Media.Transform;
 using Color = Windows.UI.Color;
 
 namespace ValbeRia.Views;
@@ -57,8 +42,8 @@ internal sealed class AnnotationFeatureController
     /// testing off while an annotation mode is active.
     /// </summary>
     internal sealed record CanvasRefs(
-        CanvasCtrl? AnnotationCanvas,
-        CanvasCtrl? OverlayCanvas);
+        Canvas? AnnotationCanvas,
+        Canvas? OverlayCanvas);
 
     /// <summary>
     /// Controls of the dialog shared by arrows and boxes. The head size panel is made visible only
@@ -66,28 +51,28 @@ internal sealed class AnnotationFeatureController
     /// use skips a null control.
     /// </summary>
     internal sealed record AnnotationStyleDialogRefs(
-        ContentDialogCtrl? StyleDialog,
-        SliderCtrl? StrokeThicknessSlider,
-        SliderCtrl? HeadSizeSlider,
-        StackPanelCtrl? HeadSizePanel,
-        ComboBoxCtrl? StrokeColorCombo,
-        ComboBoxCtrl? FillColorCombo,
-        CheckBoxCtrl? FillTransparentCheckBox);
+        ContentDialog? StyleDialog,
+        Slider? StrokeThicknessSlider,
+        Slider? HeadSizeSlider,
+        StackPanel? HeadSizePanel,
+        ComboBox? StrokeColorCombo,
+        ComboBox? FillColorCombo,
+        CheckBox? FillTransparentCheckBox);
 
     /// <summary>
     /// Controls of the text dialog. They are read both when a text mark is created and when its
     /// style is applied, so their current values become the defaults for the next text mark.
     /// </summary>
     internal sealed record TextAnnotationStyleDialogRefs(
-        ContentDialogCtrl? StyleDialog,
-        TextBoxCtrl? TextBox,
-        SliderCtrl? StrokeThicknessSlider,
-        ComboBoxCtrl? StrokeColorCombo,
-        ComboBoxCtrl? FontColorCombo,
-        ComboBoxCtrl? FillColorCombo,
-        CheckBoxCtrl? FillTransparentCheckBox,
-        ComboBoxCtrl? FontCombo,
-        SliderCtrl? FontSizeSlider);
+        ContentDialog? StyleDialog,
+        TextBox? TextBox,
+        Slider? StrokeThicknessSlider,
+        ComboBox? StrokeColorCombo,
+        ComboBox? FontColorCombo,
+        ComboBox? FillColorCombo,
+        CheckBox? FillTransparentCheckBox,
+        ComboBox? FontCombo,
+        Slider? FontSizeSlider);
 
     /// <summary>
     /// Each colour combo item gets the label as Content and the Color as Tag. Dialogs reselect an
@@ -121,35 +106,35 @@ internal sealed class AnnotationFeatureController
     /// Parent of every shape element. All pointer positions are measured against it, so shape
     /// coordinates live in its space.
     /// </summary>
-    private readonly CanvasCtrl? _annotationCanvas;
+    private readonly Canvas? _annotationCanvas;
     /// <summary>
     /// Only its IsHitTestVisible flag is changed, in UpdateAnnotationInteractionMode.
     /// </summary>
-    private readonly CanvasCtrl? _overlayCanvas;
+    private readonly Canvas? _overlayCanvas;
     /// <summary>
     /// Shared arrow/box dialog. It is shown without awaiting, and
     /// OnAnnotationStyleDialogPrimaryClick applies the chosen values.
     /// </summary>
-    private readonly ContentDialogCtrl? _annotationStyleDialog;
-    private readonly SliderCtrl? _annotationStrokeThicknessSlider;
-    private readonly SliderCtrl? _annotationHeadSizeSlider;
-    private readonly StackPanelCtrl? _annotationHeadSizePanel;
-    private readonly ComboBoxCtrl? _annotationStrokeColorCombo;
-    private readonly ComboBoxCtrl? _annotationFillColorCombo;
-    private readonly CheckBoxCtrl? _annotationFillTransparentCheckBox;
+    private readonly ContentDialog? _annotationStyleDialog;
+    private readonly Slider? _annotationStrokeThicknessSlider;
+    private readonly Slider? _annotationHeadSizeSlider;
+    private readonly StackPanel? _annotationHeadSizePanel;
+    private readonly ComboBox? _annotationStrokeColorCombo;
+    private readonly ComboBox? _annotationFillColorCombo;
+    private readonly CheckBox? _annotationFillTransparentCheckBox;
     
     /// <summary>
     /// Text dialog, opened both for a newly placed text mark and on double tap.
     /// </summary>
-    private readonly ContentDialogCtrl? _textAnnotationStyleDialog;
-    private readonly TextBoxCtrl? _textAnnotationTextBox;
-    private readonly SliderCtrl? _textAnnotationStrokeThicknessSlider;
-    private readonly ComboBoxCtrl? _textAnnotationStrokeColorCombo;
-    private readonly ComboBoxCtrl? _textAnnotationFontColorCombo;
-    private readonly ComboBoxCtrl? _textAnnotationFillColorCombo;
-    private readonly CheckBoxCtrl? _textAnnotationFillTransparentCheckBox;
-    private readonly ComboBoxCtrl? _textAnnotationFontCombo;
-    private readonly SliderCtrl? _textAnnotationFontSizeSlider;
+    private readonly ContentDialog? _textAnnotationStyleDialog;
+    private readonly TextBox? _textAnnotationTextBox;
+    private readonly Slider? _textAnnotationStrokeThicknessSlider;
+    private readonly ComboBox? _textAnnotationStrokeColorCombo;
+    private readonly ComboBox? _textAnnotationFontColorCombo;
+    private readonly ComboBox? _textAnnotationFillColorCombo;
+    private readonly CheckBox? _textAnnotationFillTransparentCheckBox;
+    private readonly ComboBox? _textAnnotationFontCombo;
+    private readonly Slider? _textAnnotationFontSizeSlider;
 
     /// <summary>
     /// None gives hit testing back to the overlay. Arrow, Box and Text allow drawing on the canvas.
@@ -160,7 +145,7 @@ internal sealed class AnnotationFeatureController
     /// The toolbar button whose pulse animation is running. Hover enter and exit leave this
     /// button's pulse alone.
     /// </summary>
-    private ButtonCtrl? _activeAnnotationButton;
+    private Button? _activeAnnotationButton;
     /// <summary>
     /// True only between press and release while an arrow or box is being stretched. While it is
     /// set, UpdateAnnotationOverlay does not clear the canvas, so the shape under the pointer
@@ -246,9 +231,9 @@ internal sealed class AnnotationFeatureController
 
         _annotationStyleDialog.XamlRoot = xamlRoot;
         ConfigureCombo(_annotationStrokeColorCombo, _annotationColorOptions,
-            option => new ComboBoxItemCtrl { Content = option.Label, Tag = option.Color }, 0);
+            option => new ComboBoxItem { Content = option.Label, Tag = option.Color }, 0);
         ConfigureCombo(_annotationFillColorCombo, _annotationColorOptions,
-            option => new ComboBoxItemCtrl { Content = option.Label, Tag = option.Color }, 0);
+            option => new ComboBoxItem { Content = option.Label, Tag = option.Color }, 0);
     }
 
     /// <summary>
@@ -264,13 +249,13 @@ internal sealed class AnnotationFeatureController
 
         _textAnnotationStyleDialog.XamlRoot = xamlRoot;
         ConfigureCombo(_textAnnotationStrokeColorCombo, _annotationColorOptions,
-            option => new ComboBoxItemCtrl { Content = option.Label, Tag = option.Color }, 0);
+            option => new ComboBoxItem { Content = option.Label, Tag = option.Color }, 0);
         ConfigureCombo(_textAnnotationFontColorCombo, _annotationColorOptions,
-            option => new ComboBoxItemCtrl { Content = option.Label, Tag = option.Color }, 1);
+            option => new ComboBoxItem { Content = option.Label, Tag = option.Color }, 1);
         ConfigureCombo(_textAnnotationFillColorCombo, _annotationColorOptions,
-            option => new ComboBoxItemCtrl { Content = option.Label, Tag = option.Color }, 0);
+            option => new ComboBoxItem { Content = option.Label, Tag = option.Color }, 0);
         ConfigureCombo(_textAnnotationFontCombo, _annotationFontOptions,
-            font => new ComboBoxItemCtrl { Content = font, Tag = font }, 0);
+            font => new ComboBoxItem { Content = font, Tag = font }, 0);
     }
 
     /// <summary>
@@ -318,7 +303,7 @@ internal sealed class AnnotationFeatureController
     /// Skipping the active button keeps its pulse running, so hover enter and exit only animate the
     /// other buttons.
     /// </summary>
-    public void OnAnnotationButtonPointerEntered(ButtonCtrl button)
+    public void OnAnnotationButtonPointerEntered(Button button)
     {
         if (button != _activeAnnotationButton)
         {
@@ -326,7 +311,7 @@ internal sealed class AnnotationFeatureController
         }
     }
 
-    public void OnAnnotationButtonPointerExited(ButtonCtrl button)
+    public void OnAnnotationButtonPointerExited(Button button)
     {
         if (button != _activeAnnotationButton)
         {
@@ -338,7 +323,7 @@ internal sealed class AnnotationFeatureController
     /// Clicking the active button again toggles it off. The pulse stops, the mode returns to None,
     /// and the overlay takes hits again.
     /// </summary>
-    public void OnAnnotationButtonClick(ButtonCtrl button)
+    public void OnAnnotationButtonClick(Button button)
     {
         if (_activeAnnotationButton == button)
         {
@@ -358,7 +343,7 @@ internal sealed class AnnotationFeatureController
         UpdateAnnotationInteractionMode();
     }
 
-    private void DeactivatePreviousAnnotationButton(ButtonCtrl button)
+    private void DeactivatePreviousAnnotationButton(Button button)
     {
         if (_activeAnnotationButton != null && _activeAnnotationButton != button)
         {
@@ -366,7 +351,7 @@ internal sealed class AnnotationFeatureController
         }
     }
 
-    private void ActivateAnnotationButton(ButtonCtrl button)
+    private void ActivateAnnotationButton(Button button)
     {
         _activeAnnotationButton = button;
         SetAnnotationButtonPulse(button, true);
@@ -485,7 +470,7 @@ internal sealed class AnnotationFeatureController
         SetFillColorComboEnabled(_textAnnotationFillTransparentCheckBox, _textAnnotationFillColorCombo);
     }
 
-    private void SetAnnotationButtonPulse(ButtonCtrl button, bool isActive)
+    private void SetAnnotationButtonPulse(Button button, bool isActive)
     {
         if (isActive)
         {
@@ -523,7 +508,7 @@ internal sealed class AnnotationFeatureController
         var content = _textAnnotationTextBox?.Text ?? "Text";
 
         // The foreground falls back to White when no font colour item is selected.
-        var textBlock = new TextBlockCtrl
+        var textBlock = new TextBlock
         {
             Text = content,
             Foreground = new SolidColorBrush(GetSelectedAnnotationColor(_textAnnotationFontColorCombo, UIColors.White)),
@@ -534,7 +519,7 @@ internal sealed class AnnotationFeatureController
 
         // A Border gives the text its outline and background. Padding 6 keeps the text off the
         // outline.
-        var border = new BorderCtrl
+        var border = new Border
         {
             Background = new SolidColorBrush(fillColor),
             BorderBrush = new SolidColorBrush(GetSelectedAnnotationColor(_textAnnotationStrokeColorCombo, UIColors.White)),
@@ -582,7 +567,7 @@ internal sealed class AnnotationFeatureController
     /// </summary>
     private ArrowAnnotation? CreateArrowAnnotation(Point start)
     {
-        var container = new CanvasCtrl
+        var container = new Canvas
         {
             Width = _annotationCanvas?.Width ?? 0,
             Height = _annotationCanvas?.Height ?? 0,
@@ -973,7 +958,7 @@ internal sealed class AnnotationFeatureController
         element.Visibility = visibility;
     }
 
-    private static void SetComboEnabled(ComboBoxCtrl? comboBox, bool isEnabled)
+    private static void SetComboEnabled(ComboBox? comboBox, bool isEnabled)
     {
         if (comboBox == null)
         {
@@ -983,7 +968,7 @@ internal sealed class AnnotationFeatureController
         comboBox.IsEnabled = isEnabled;
     }
 
-    private static void SetSliderValue(SliderCtrl? slider, double value)
+    private static void SetSliderValue(Slider? slider, double value)
     {
         if (slider == null)
         {
@@ -993,7 +978,7 @@ internal sealed class AnnotationFeatureController
         slider.Value = value;
     }
 
-    private static void SetCheckBoxState(CheckBoxCtrl? checkBox, bool isChecked)
+    private static void SetCheckBoxState(CheckBox? checkBox, bool isChecked)
     {
         if (checkBox == null)
         {
@@ -1133,7 +1118,7 @@ internal sealed class AnnotationFeatureController
     /// </summary>
     private FontFamily GetCurrentTextFontFamily()
     {
-        if (_textAnnotationFontCombo?.SelectedItem is Microsoft.UI.Xaml.Controls.ComboBoxItem comboItem &&
+        if (_textAnnotationFontCombo?.SelectedItem is ComboBoxItem comboItem &&
             comboItem.Tag is string fontName)
         {
             return new FontFamily(fontName);
@@ -1146,9 +1131,9 @@ internal sealed class AnnotationFeatureController
     /// The colour comes from the selected item's Tag. A missing combo, no selection or a non-Color
     /// Tag all return the fallback.
     /// </summary>
-    private static Color GetSelectedAnnotationColor(ComboBoxCtrl? comboBox, Color fallback)
+    private static Color GetSelectedAnnotationColor(ComboBox? comboBox, Color fallback)
     {
-        return comboBox?.SelectedItem is Microsoft.UI.Xaml.Controls.ComboBoxItem item && item.Tag is Color color
+        return comboBox?.SelectedItem is ComboBoxItem item && item.Tag is Color color
             ? color
             : fallback;
     }
@@ -1158,9 +1143,9 @@ internal sealed class AnnotationFeatureController
     /// index.
     /// </summary>
     private static void ConfigureCombo<TItem>(
-        ComboBoxCtrl? comboBox,
+        ComboBox? comboBox,
         IEnumerable<TItem> items,
-        Func<TItem, Microsoft.UI.Xaml.Controls.ComboBoxItem> createComboItem,
+        Func<TItem, ComboBoxItem> createComboItem,
         int selectedIndex)
     {
         if (comboBox == null)
@@ -1180,14 +1165,14 @@ internal sealed class AnnotationFeatureController
     /// Selects the first item that matches. With no match the selection stays unchanged and false
     /// is returned; no caller here uses the result.
     /// </summary>
-    private static bool TrySelectComboItem(ComboBoxCtrl? comboBox, Func<Microsoft.UI.Xaml.Controls.ComboBoxItem, bool> isMatch)
+    private static bool TrySelectComboItem(ComboBox? comboBox, Func<ComboBoxItem, bool> isMatch)
     {
         if (comboBox == null)
         {
             return false;
         }
 
-        foreach (var item in comboBox.Items.OfType<Microsoft.UI.Xaml.Controls.ComboBoxItem>())
+        foreach (var item in comboBox.Items.OfType<ComboBoxItem>())
         {
             if (!isMatch(item))
             {
@@ -1205,7 +1190,7 @@ internal sealed class AnnotationFeatureController
     /// A checked box gives Transparent. An unchecked or indeterminate box uses the combo colour,
     /// and Transparent when nothing is selected.
     /// </summary>
-    private static Color GetCurrentFillColor(CheckBoxCtrl? transparentCheckBox, ComboBoxCtrl? fillColorCombo)
+    private static Color GetCurrentFillColor(CheckBox? transparentCheckBox, ComboBox? fillColorCombo)
     {
         if (transparentCheckBox?.IsChecked == true)
         {
@@ -1219,7 +1204,7 @@ internal sealed class AnnotationFeatureController
     /// Disables the combo only when IsChecked is exactly true. A null IsChecked counts as
     /// unchecked.
     /// </summary>
-    private static void SetFillColorComboEnabled(CheckBoxCtrl? transparentCheckBox, ComboBoxCtrl? fillColorCombo)
+    private static void SetFillColorComboEnabled(CheckBox? transparentCheckBox, ComboBox? fillColorCombo)
     {
         if (transparentCheckBox == null || fillColorCombo == null)
         {
@@ -1346,7 +1331,7 @@ internal sealed class AnnotationFeatureController
     /// <summary>
     /// Reuses the storyboard cached on the button, so repeated hovers do not pile up animations.
     /// </summary>
-    private void BeginAnnotationButtonPulse(ButtonCtrl button)
+    private void BeginAnnotationButtonPulse(Button button)
     {
         var storyboard = GetOrCreateAnnotationPulseStoryboard(button);
         storyboard.Begin();
@@ -1355,7 +1340,7 @@ internal sealed class AnnotationFeatureController
     /// <summary>
     /// After stopping, opacity is set directly: 1 for an enabled button, 0.5 for a disabled one.
     /// </summary>
-    private void StopAnnotationButtonPulse(ButtonCtrl button)
+    private void StopAnnotationButtonPulse(Button button)
     {
         if (TryGetAnnotationPulseStoryboard(button, out var storyboard))
         {
@@ -1370,7 +1355,7 @@ internal sealed class AnnotationFeatureController
     /// lasts two seconds. The storyboard is cached in the button's Resources under a fixed key for
     /// later stop and reuse.
     /// </summary>
-    private static Storyboard GetOrCreateAnnotationPulseStoryboard(ButtonCtrl button)
+    private static Storyboard GetOrCreateAnnotationPulseStoryboard(Button button)
     {
         if (TryGetAnnotationPulseStoryboard(button, out var storyboard))
         {
@@ -1402,7 +1387,7 @@ internal sealed class AnnotationFeatureController
     /// Finds the cached storyboard. A missing key, or a resource that is not a Storyboard, gives
     /// false and null.
     /// </summary>
-    private static bool TryGetAnnotationPulseStoryboard(ButtonCtrl button, out Storyboard? storyboard)
+    private static bool TryGetAnnotationPulseStoryboard(Button button, out Storyboard? storyboard)
     {
         if (button.Resources.TryGetValue("AnnotationPulseStoryboard", out var resource) &&
             resource is Storyboard storyboardResource)
@@ -1569,7 +1554,7 @@ internal sealed class AnnotationFeatureController
     /// </summary>
     private sealed class ArrowAnnotation
     {
-        public CanvasCtrl Container { get; init; } = null!;
+        public Canvas Container { get; init; } = null!;
         public Line Line { get; init; } = null!;
         public Polygon Head { get; init; } = null!;
         public Point Start { get; set; }
@@ -1586,8 +1571,8 @@ internal sealed class AnnotationFeatureController
     /// </summary>
     private sealed class TextAnnotation
     {
-        public BorderCtrl Container { get; init; } = null!;
-        public TextBlockCtrl Text { get; init; } = null!;
+        public Border Container { get; init; } = null!;
+        public TextBlock Text { get; init; } = null!;
         public Point Position { get; set; }
         public double StrokeThickness { get; set; }
         public SolidColorBrush StrokeBrush { get; set; } = null!;
