@@ -1333,8 +1333,7 @@ internal sealed class AnnotationFeatureController
     /// </summary>
     private void BeginAnnotationButtonPulse(Button button)
     {
-        var storyboard = GetOrCreateAnnotationPulseStoryboard(button);
-        storyboard.Begin();
+        GetOrCreateAnnotationPulseStoryboard(button).Begin();
     }
 
     /// <summary>

@@ -253,8 +253,7 @@ internal sealed class CaptrEventMarkerController(
     {
         if (isActive)
         {
-            var pulseStoryboard = GetOrCreatePulseStoryboard(marker!);
-            pulseStoryboard.Begin();
+            GetOrCreatePulseStoryboard(marker!).Begin();
             return;
         }
 
