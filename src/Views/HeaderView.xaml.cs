@@ -70,8 +70,7 @@ public sealed partial class HeaderView : UserControl
     private PanelMode _activeMode = PanelMode.Captr;
     /// <summary>
     /// References to the three stacks and six images in each mode panel, looked up by name in the
-    /// constructor. The Mapr stack and images, matched to ChartrMode.Mapr and loaded with the mapr
-    /// graphics, are the elements whose XAML names end in Trackr.
+    /// constructor.
     /// </summary>
     private readonly StackPanel _chartrModeLearnr;
     private readonly StackPanel _chartrModeChartr;
@@ -116,13 +115,13 @@ public sealed partial class HeaderView : UserControl
         // check for.
         _chartrModeLearnr = (StackPanel)FindName("ChartrModeLearnr");
         _chartrModeChartr = (StackPanel)FindName("ChartrModeChartr");
-        _chartrModeMapr = (StackPanel)FindName("ChartrModeTrackr");
+        _chartrModeMapr = (StackPanel)FindName("ChartrModeMapr");
         _chartrModeLabelLearnr = (Image)FindName("ChartrModeLabelLearnr");
         _chartrModeRadioLearnr = (Image)FindName("ChartrModeRadioLearnr");
         _chartrModeLabelChartr = (Image)FindName("ChartrModeLabelChartr");
         _chartrModeRadioChartr = (Image)FindName("ChartrModeRadioChartr");
-        _chartrModeLabelMapr = (Image)FindName("ChartrModeLabelTrackr");
-        _chartrModeRadioMapr = (Image)FindName("ChartrModeRadioTrackr");
+        _chartrModeLabelMapr = (Image)FindName("ChartrModeLabelMapr");
+        _chartrModeRadioMapr = (Image)FindName("ChartrModeRadioMapr");
         _cybrModeCybr = (StackPanel)FindName("CybrModeCybr");
         _cybrModeTraysr = (StackPanel)FindName("CybrModeTraysr");
         _cybrModeInjectr = (StackPanel)FindName("CybrModeInjectr");
