@@ -218,8 +218,7 @@ public sealed partial class MainPage : Page
 
     private static bool IsBrowserWindow(WindowListItem window)
     {
-        string processName = window.ProcessName;
-        return IsBrowserProcess(new ProcessNameRequest { ProcessName = processName });
+        return IsBrowserProcess(new ProcessNameRequest { ProcessName = window.ProcessName });
     }
 
     private static bool IsWebAppLikeWindow(WindowListItem window)
@@ -691,7 +690,6 @@ public sealed partial class MainPage : Page
     private void SetCybrPanelMode(CybrPanelModeRequest request)
     {
         ViewModel.SelectedCybrPanelMode = request.Mode;
-        HeaderView chromeHeader = Header;
         HeaderView.IndicatorTexts indicatorTexts = new()
         {
             Captr = ViewModel.SelectedCaptrPanelMode == CaptrPanelMode.Trackr ? "Trackr" : "Captr",
@@ -703,7 +701,7 @@ public sealed partial class MainPage : Page
                 : (request.Mode == CybrPanelMode.Traysr ? "Traysr" : "Cybr")
         };
 
-        chromeHeader.SetIndicatorTexts(indicatorTexts);
+        Header.SetIndicatorTexts(indicatorTexts);
 
         // Panel visibility and header state are applied before the Traysr refresh, which only runs
         // when Traysr is the requested mode, and the Mapr footer and export buttons are updated
@@ -711,7 +709,7 @@ public sealed partial class MainPage : Page
         ApplyCybrPanelVisibility(request);
         ApplyCybrHeaderModeState(request);
         RefreshTraysrPanelIfVisible(request);
-        UpdateMaprPrintButtonVisibility();
+        UpdateMaprFooterVisibility();
         UpdateExportButtons();
     }
 
@@ -729,7 +727,7 @@ public sealed partial class MainPage : Page
     /// One visibility decision drives the print and center buttons, the zoom panel and the zoom
     /// label together.
     /// </summary>
-    private void UpdateMaprPrintButtonVisibility()
+    private void UpdateMaprFooterVisibility()
     {
         var request = new MaprFooterVisibilityRequest
         {
@@ -813,7 +811,7 @@ public sealed partial class MainPage : Page
     /// </summary>
     private static string FormatCybrHtml(CybrHtmlFormatRequest request)
     {
-        return $"<html><body style='font-family:Roboto; background:#ffffff; color:#111; padding:16px'><h2>{request.Heading}</h2><p>{request.Body}</p></body></html>";
+        return $"<html><body style='font-family:{_cybrHtmlFontFamily}; background:#ffffff; color:#111; padding:16px'><h2>{request.Heading}</h2><p>{request.Body}</p></body></html>";
     }
 
     /// <summary>

@@ -1029,9 +1029,9 @@ namespace ValbeRia.Views
                     continue;
                 }
 
-                if (child.Children[0] is Ellipse point)
+                if (child.Children[0] is Ellipse markerDot)
                 {
-                    point.Fill = new SolidColorBrush(index == _selectedEventIndex
+                    markerDot.Fill = new SolidColorBrush(index == _selectedEventIndex
                         ? Microsoft.UI.Colors.Black
                         : Microsoft.UI.Colors.Red);
                 }

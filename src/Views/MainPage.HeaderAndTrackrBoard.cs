@@ -442,17 +442,17 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
     /// </summary>
     private async void OnTrackrSessionLinkClickAsync(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button button || button.Tag is not string localPath)
+        if (sender is not Button button || button.Tag is not string link)
         {
             return;
         }
         
-        if (string.IsNullOrWhiteSpace(localPath))
+        if (string.IsNullOrWhiteSpace(link))
         {
             return;
         }
 
-        var uri = new Uri(localPath);
+        var uri = new Uri(link);
         if (uri.IsFile)
         {
             _ = await Launcher.LaunchFileAsync(await StorageFile.GetFileFromPathAsync(uri.LocalPath));
@@ -510,8 +510,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
             if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
                 return;
 
-            var localPath = sourcePath;
-            var request = new TrackrSession.ExportLinkRequest { Link = localPath };
+            var request = new TrackrSession.ExportLinkRequest { Link = sourcePath };
             if (_editingTrackrSession is not null)
             {
                 _editingTrackrSession.AddExportLink(request);

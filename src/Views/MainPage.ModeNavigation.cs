@@ -29,7 +29,7 @@ namespace ValbeRia.Views
             HideExportOptions();
             ApplyModeHeaderState(request);
             ApplyModeSpecificState(request);
-            UpdateMaprPrintButtonVisibility();
+            UpdateMaprFooterVisibility();
             UpdateExportButtons();
         }
 

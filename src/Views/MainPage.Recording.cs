@@ -213,53 +213,53 @@ public sealed partial class MainPage : Page
         {
             Message = "StopRecordingAsync begin."
         });
-        Stopwatch stopSw = Stopwatch.StartNew();
+        Stopwatch totalStopwatch = Stopwatch.StartNew();
         // StopAsync runs on the thread pool, and ConfigureAwait(false) keeps its continuation off
         // the UI thread. The UI steps below therefore run while the stop finishes, and the task is
         // awaited only once the UI is restored.
-        Task<RecordingResult> recordingTask = Task.Run(async () => await _recordingService.StopAsync().ConfigureAwait(continueOnCapturedContext: false));
+        Task<RecordingResult> stopTask = Task.Run(async () => await _recordingService.StopAsync().ConfigureAwait(continueOnCapturedContext: false));
         // Unhooked right after the stop begins, so OnRecordingEvent receives nothing raised while
         // the service shuts down.
         _eventService.EventRecorded -= OnRecordingEvent;
-        Stopwatch stopwatch = Stopwatch.StartNew();
+        Stopwatch overlayHideStopwatch = Stopwatch.StartNew();
         _overlayService.Hide();
-        stopwatch.Stop();
+        overlayHideStopwatch.Stop();
         LogCapture(new CaptureLogRequest
         {
-            Message = $"Stop UI timing. OverlayHideMs={stopwatch.ElapsedMilliseconds}"
+            Message = $"Stop UI timing. OverlayHideMs={overlayHideStopwatch.ElapsedMilliseconds}"
         });
         _captureState.IsPaused = false;
         // Mirrors the check in StartRecordingAsync: the buddy is hidden and unhooked only when it
         // was shown for this recording.
         if (_recorderBuddyState.IsEnabled)
         {
-            Stopwatch stopwatch2 = Stopwatch.StartNew();
+            Stopwatch buddyHideStopwatch = Stopwatch.StartNew();
             _recorderBuddyService.Hide();
             UnsubscribeBuddyEvents();
-            stopwatch2.Stop();
+            buddyHideStopwatch.Stop();
             LogCapture(new CaptureLogRequest
             {
-                Message = $"Stop UI timing. BuddyHideMs={stopwatch2.ElapsedMilliseconds}"
+                Message = $"Stop UI timing. BuddyHideMs={buddyHideStopwatch.ElapsedMilliseconds}"
             });
         }
 
-        Stopwatch stopwatch3 = Stopwatch.StartNew();
+        Stopwatch taskbarStopStopwatch = Stopwatch.StartNew();
         _taskbarService.StopFlashing(_windowService.Hwnd);
-        stopwatch3.Stop();
+        taskbarStopStopwatch.Stop();
         LogCapture(new CaptureLogRequest
         {
-            Message = $"Stop UI timing. TaskbarStopMs={stopwatch3.ElapsedMilliseconds}"
+            Message = $"Stop UI timing. TaskbarStopMs={taskbarStopStopwatch.ElapsedMilliseconds}"
         });
         LogCapture(new CaptureLogRequest
         {
             Message = $"Taskbar stop flashing requested. hwnd=0x{_windowService.Hwnd.ToInt64():X}"
         });
-        Stopwatch stopwatch4 = Stopwatch.StartNew();
+        Stopwatch maximizeFocusStopwatch = Stopwatch.StartNew();
         _windowService.MaximizeAndFocus();
-        stopwatch4.Stop();
+        maximizeFocusStopwatch.Stop();
         LogCapture(new CaptureLogRequest
         {
-            Message = $"Stop UI timing. MaximizeFocusMs={stopwatch4.ElapsedMilliseconds}"
+            Message = $"Stop UI timing. MaximizeFocusMs={maximizeFocusStopwatch.ElapsedMilliseconds}"
         });
         LogCapture(new CaptureLogRequest
         {
@@ -270,12 +270,12 @@ public sealed partial class MainPage : Page
             Mode = PanelMode.Captr
         });
         Header.SetStatus(string.Empty);
-        Stopwatch awaitSw = Stopwatch.StartNew();
-        RecordingResult result = await recordingTask;
-        awaitSw.Stop();
+        Stopwatch stopAwaitStopwatch = Stopwatch.StartNew();
+        RecordingResult result = await stopTask;
+        stopAwaitStopwatch.Stop();
         LogCapture(new CaptureLogRequest
         {
-            Message = $"Stop complete. Captures={result.Captures.Count} StopAwaitMs={awaitSw.ElapsedMilliseconds}"
+            Message = $"Stop complete. Captures={result.Captures.Count} StopAwaitMs={stopAwaitStopwatch.ElapsedMilliseconds}"
         });
         // With no captures, the previous view stays as it is; only the export buttons and the
         // activation flag are updated below.
@@ -287,12 +287,12 @@ public sealed partial class MainPage : Page
             _isCaptureScrollDirectionInverted = false;
             _lastCaptureWheelNavigationUtc = DateTime.MinValue;
             _lastCaptureWheelStep = 0;
-            Stopwatch stopwatch5 = Stopwatch.StartNew();
+            Stopwatch loadRecordingStopwatch = Stopwatch.StartNew();
             ViewModel.LoadRecording(result);
-            stopwatch5.Stop();
+            loadRecordingStopwatch.Stop();
             LogCapture(new CaptureLogRequest
             {
-                Message = $"LoadRecording complete. Captures={result.Captures.Count} LoadMs={stopwatch5.ElapsedMilliseconds}"
+                Message = $"LoadRecording complete. Captures={result.Captures.Count} LoadMs={loadRecordingStopwatch.ElapsedMilliseconds}"
             });
             if (CaptrRecordingContainer != null)
             {
@@ -310,10 +310,10 @@ public sealed partial class MainPage : Page
         }
 
         UpdateExportButtons();
-        stopSw.Stop();
+        totalStopwatch.Stop();
         LogCapture(new CaptureLogRequest
         {
-            Message = $"StopRecordingAsync total duration. TotalMs={stopSw.ElapsedMilliseconds}"
+            Message = $"StopRecordingAsync total duration. TotalMs={totalStopwatch.ElapsedMilliseconds}"
         });
         LogCapture(new CaptureLogRequest
         {

@@ -446,7 +446,7 @@ public sealed partial class MainPage : Page
 
             // Runs in either Chartr mode, so the print button also updates when Mapr is being
             // hidden.
-            UpdateMaprPrintButtonVisibility();
+            UpdateMaprFooterVisibility();
         }
 
         /// <summary>
