@@ -58,7 +58,6 @@ using WinCapture = Windows.Graphics.Capture;
 using WinGraphicsDirectX = Windows.Graphics.DirectX;
 
 #pragma warning disable CA1416
-#pragma warning disable CA1416
 namespace ValbeRia.Views
 {
     public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
@@ -902,5 +901,4 @@ namespace ValbeRia.Views
         }
     }
 }
-#pragma warning restore CA1416
 #pragma warning restore CA1416

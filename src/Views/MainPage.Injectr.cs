@@ -899,17 +899,17 @@ public sealed partial class MainPage : Page
     {
         // Both intro handlers act only when the sender's Tag is a string. Pressing follows the
         // same path as hovering, so the description is shown the same way for either.
-        if (sender is FrameworkElement element && element.Tag is string description)
+        if (sender is FrameworkElement element && element.Tag is string mode)
         {
-            UpdateIntroDescription(description, true);
+            UpdateIntroDescription(mode, true);
         }
     }
 
     private void OnIntroCirclePointerPressed(object sender, PointerRoutedEventArgs e)
     {
-        if (sender is FrameworkElement element && element.Tag is string description)
+        if (sender is FrameworkElement element && element.Tag is string mode)
         {
-            UpdateIntroDescription(description, true);
+            UpdateIntroDescription(mode, true);
         }
     }
 }

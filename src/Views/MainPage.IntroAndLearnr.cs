@@ -453,7 +453,7 @@ public sealed partial class MainPage
         }
 
         _selectedLearnrCategoryKey = categoryKey;
-        var knowledgeEntries = ResolvePointers(categoryKey);
+        var knowledgeEntries = ResolveLearnrEntries(categoryKey);
         // Four columns here match the four text boxes that ApplyLearnrColumns writes to.
         var columns = BuildNumberedColumns(knowledgeEntries, columnCount: 4);
 
@@ -509,7 +509,7 @@ public sealed partial class MainPage
     /// An unknown key gives a single message. BuildNumberedColumns then shows it as "1. ..." in the
     /// first column, with the other three empty.
     /// </summary>
-    private static IReadOnlyList<string> ResolvePointers(string categoryKey)
+    private static IReadOnlyList<string> ResolveLearnrEntries(string categoryKey)
     {
         if (!_learnrContentByCategory.TryGetValue(categoryKey, out var knowledgeEntries))
         {
@@ -572,7 +572,7 @@ public sealed partial class MainPage
     /// Numbering runs across the whole list, not per column, so column two continues where column
     /// one stopped.
     /// </summary>
-    private static IReadOnlyList<string> BuildNumberedColumns(IReadOnlyList<string> pointers, int columnCount)
+    private static IReadOnlyList<string> BuildNumberedColumns(IReadOnlyList<string> entries, int columnCount)
     {
         if (columnCount <= 0)
         {
@@ -581,14 +581,14 @@ public sealed partial class MainPage
 
         // Entries are trimmed and blank or null ones are dropped before numbering, so numbers have
         // no gaps.
-        var normalizedPointers = pointers
-            .Select(pointer => pointer?.Trim())
-            .Where(pointer => !string.IsNullOrWhiteSpace(pointer))
+        var normalizedEntries = entries
+            .Select(entry => entry?.Trim())
+            .Where(entry => !string.IsNullOrWhiteSpace(entry))
             .Cast<string>()
             .ToList();
 
         var columns = new string[columnCount];
-        if (normalizedPointers.Count == 0)
+        if (normalizedEntries.Count == 0)
         {
             return columns;
         }
@@ -596,16 +596,16 @@ public sealed partial class MainPage
         // Columns are filled front to back with up to ceil(count / columns) entries each. For
         // example, 10 entries over 4 columns gives 3 per column: 1-3, 4-6, 7-9, 10. With 5 entries
         // it gives 2 per column: 1-2, 3-4, 5, and an empty last column.
-        var itemsPerColumn = (int)Math.Ceiling(normalizedPointers.Count / (double)columnCount);
+        var itemsPerColumn = (int)Math.Ceiling(normalizedEntries.Count / (double)columnCount);
         for (var columnIndex = 0; columnIndex < columnCount; columnIndex++)
         {
             var builder = new StringBuilder();
             var startIndex = columnIndex * itemsPerColumn;
             // When startIndex is past the end, the loop does not run and that column gets an empty
             // string.
-            var endExclusive = Math.Min(startIndex + itemsPerColumn, normalizedPointers.Count);
+            var endExclusive = Math.Min(startIndex + itemsPerColumn, normalizedEntries.Count);
 
-            for (var pointerIndex = startIndex; pointerIndex < endExclusive; pointerIndex++)
+            for (var entryIndex = startIndex; entryIndex < endExclusive; entryIndex++)
             {
                 if (builder.Length > 0)
                 {
@@ -613,9 +613,9 @@ public sealed partial class MainPage
                     builder.AppendLine().AppendLine();
                 }
 
-                builder.Append(pointerIndex + 1)
+                builder.Append(entryIndex + 1)
                     .Append(". ")
-                    .Append(normalizedPointers[pointerIndex]);
+                    .Append(normalizedEntries[entryIndex]);
             }
 
             columns[columnIndex] = builder.ToString();

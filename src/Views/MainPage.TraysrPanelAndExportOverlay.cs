@@ -303,9 +303,9 @@ public sealed partial class MainPage : Page
     /// the Mapr section is null or not parented by a Grid, the page's named "CybrPanel" grid is
     /// used, and null is returned if that is not a Grid either.
     /// </summary>
-    private Grid? ResolveTraysrHostGrid(FrameworkElement? fallbackParentElement)
+    private Grid? ResolveTraysrHostGrid(FrameworkElement? siblingElement)
     {
-        if (fallbackParentElement?.Parent is Grid parentGrid)
+        if (siblingElement?.Parent is Grid parentGrid)
         {
             return parentGrid;
         }
