@@ -316,7 +316,7 @@ public partial class MainPage
 
         // Shift+wheel zoom wins over panning. Plain wheel is left unhandled so the scroll viewer
         // scrolls as usual.
-        if (TryHandleMaprShiftWheelZoom(sender as UIElement ?? viewer, e))
+        if (TryHandleMaprShiftWheelZoom(viewer, e))
             return;
 
         if (!IsCtrlPressed())
@@ -367,10 +367,10 @@ public partial class MainPage
             return;
 
         // Only the sign of the delta counts, so every wheel event moves one fixed
-        // _maprWheelZoomStep. The result is kept between _maprMinZoom and 2.0; setting the slider
-        // value goes through OnMaprZoomSliderValueChanged to apply the scale.
+        // _maprWheelZoomStep. The result is kept between _maprMinZoom and _maprMaxZoom;
+        // setting the slider value goes through OnMaprZoomSliderValueChanged to apply the scale.
         var step = request.WheelDelta < 0 ? -_maprWheelZoomStep : _maprWheelZoomStep;
-        var next = Math.Clamp(slider.Value + step, _maprMinZoom, 2.0);
+        var next = Math.Clamp(slider.Value + step, _maprMinZoom, _maprMaxZoom);
         slider.Value = next;
     }
 
@@ -401,7 +401,7 @@ public partial class MainPage
             return;
 
         // Clamped again here, since the slider can be changed by means other than the wheel.
-        var zoom = Math.Clamp(e.NewValue, _maprMinZoom, 2.0);
+        var zoom = Math.Clamp(e.NewValue, _maprMinZoom, _maprMaxZoom);
         var scaleTransform = content.RenderTransform as ScaleTransform;
         // A ScaleTransform is created on first use and also replaces any other kind of
         // RenderTransform on the Grid.
@@ -640,13 +640,13 @@ public partial class MainPage
         // Data is restored first, then the panel and tool modes are set, then the selected mind
         // map is loaded onto the board once both maps and modes are in place, and the export
         // buttons are updated last.
-        RestoreMaprCaptures(state);
+        RestoreCaptures(state);
         RestoreCaptrSessionVisibility();
-        RestoreMaprCharters(state);
-        RestoreMaprTrackrSessions(state);
-        RestoreMaprInjectrState(state);
+        RestoreCharters(state);
+        RestoreTrackrSessions(state);
+        RestoreInjectrState(state);
         RestoreMaprMindMaps(state);
-        RestoreMaprModes(state);
+        RestoreModesAndScanState(state);
         SetMode(new MainPage.PanelModeRequest { Mode = state.SelectedPanel });
         SetCaptrMode(new MainPage.CaptrModeRequest { Mode = state.SelectedCaptrPanelMode });
         SetChartrMode(new MainPage.ChartrModeRequest { Mode = state.SelectedChartrMode });

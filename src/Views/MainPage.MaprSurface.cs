@@ -416,8 +416,8 @@ public sealed partial class MainPage : Page
 
         // Setting the TextBox text raises its TextChanged handler, which writes the same value
         // back into node.Text.
-        if (element is Border { Child: Grid appRoot }
-            && appRoot.Children.OfType<TextBox>().FirstOrDefault() is { } textBox)
+        if (element is Border { Child: Grid nodeGrid }
+            && nodeGrid.Children.OfType<TextBox>().FirstOrDefault() is { } textBox)
         {
             textBox.Text = _maprRoot.Text;
         }

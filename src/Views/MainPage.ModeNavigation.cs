@@ -23,8 +23,7 @@ namespace ValbeRia.Views
         /// </summary>
         private void SetMode(PanelModeRequest request)
         {
-            var mode = request.Mode;
-            _uiState.CurrentPanel = mode;
+            _uiState.CurrentPanel = request.Mode;
             ApplyModePanelVisibility(request);
             HideExportOptions();
             ApplyModeHeaderState(request);
@@ -151,8 +150,7 @@ namespace ValbeRia.Views
         /// </summary>
         private void ApplyModeSpecificState(PanelModeRequest request)
         {
-            var mode = request.Mode;
-            switch (mode)
+            switch (request.Mode)
             {
                 case PanelMode.Captr:
                     SetCaptrMode(new CaptrModeRequest { Mode = ViewModel.SelectedCaptrPanelMode });

@@ -6,7 +6,7 @@
  * TrackrSession and InjectrTest to and from their state records. Only the fields those records
  * carry are kept; brushes, for example, are reduced to colours and rebuilt on load.
  * RestoreCaptrSessionVisibility reads the refilled Captures list, so it must run after
- * RestoreMaprCaptures.
+ * RestoreCaptures.
  */
 using System.Linq;
 using ValbeRia.States;
@@ -44,12 +44,12 @@ namespace ValbeRia.Views
             }
         }
 
-        private void RestoreMaprCaptures(VelneroSessionState state)
+        private void RestoreCaptures(VelneroSessionState state)
         {
             ViewModel.Captures.Clear();
-            foreach (var cap in state.Captures)
+            foreach (var capture in state.Captures)
             {
-                ViewModel.Captures.Add(cap);
+                ViewModel.Captures.Add(capture);
             }
             // With no saved id, the first capture is chosen, or null if the list is empty. With an
             // id that matches nothing, for example a saved "abc" when only "x" and "y" were
@@ -60,16 +60,16 @@ namespace ValbeRia.Views
                 : ViewModel.Captures.FirstOrDefault(c => c.Id == state.SelectedCaptureId);
         }
 
-        private void RestoreMaprCharters(VelneroSessionState state)
+        private void RestoreCharters(VelneroSessionState state)
         {
             ViewModel.Charters.Clear();
-            foreach (var ch in state.Charters)
+            foreach (var charter in state.Charters)
             {
-                ViewModel.Charters.Add(ch);
+                ViewModel.Charters.Add(charter);
             }
         }
 
-        private void RestoreMaprTrackrSessions(VelneroSessionState state)
+        private void RestoreTrackrSessions(VelneroSessionState state)
         {
             ViewModel.TrackrToDo.Clear();
             ViewModel.TrackrInProgress.Clear();
@@ -108,7 +108,7 @@ namespace ValbeRia.Views
         /// the view-model's current value when the saved one is null, so existing content is not
         /// blanked.
         /// </summary>
-        private void RestoreMaprModes(VelneroSessionState state)
+        private void RestoreModesAndScanState(VelneroSessionState state)
         {
             ViewModel.SelectedCaptrPanelMode = state.SelectedCaptrPanelMode;
             ViewModel.SelectedChartrMode = state.SelectedChartrMode;
@@ -145,7 +145,7 @@ namespace ValbeRia.Views
         /// Panel visibility is refreshed only after every value is in place, so it sees the full
         /// restored state.
         /// </summary>
-        private void RestoreMaprInjectrState(VelneroSessionState state)
+        private void RestoreInjectrState(VelneroSessionState state)
         {
             RestoreInjectrTests(state);
             RestoreInjectrRequestFields(state);
