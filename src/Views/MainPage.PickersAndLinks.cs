@@ -45,7 +45,7 @@ namespace ValbeRia.Views;
 
 public sealed partial class MainPage : Page
 {
-    private async void TakeTrackrSessionScreenshotAsync()
+    private async void SaveMaprScreenshotAsync()
     {
         // Returns before the save dialog opens whenever ShouldSkipMaprPrint reports true, so no
         // file is written.

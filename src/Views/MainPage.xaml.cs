@@ -181,7 +181,7 @@ namespace ValbeRia.Views
 
             // Matches the only entry PopulateTextFontCombo adds, so the fallback and the list
             // agree.
-            return new FontFamily("Roboto");
+            return new FontFamily(_annotationFontFamilyName);
         }
 
         private static Windows.UI.Color GetSelectedAnnotationColor(ComboBox comboBox, Windows.UI.Color fallback)
@@ -534,7 +534,7 @@ namespace ValbeRia.Views
         private static void PopulateTextFontCombo(ComboBox comboBox)
         {
             comboBox.Items.Clear();
-            foreach (var font in new[] { "Roboto" })
+            foreach (var font in new[] { _annotationFontFamilyName })
             {
                 comboBox.Items.Add(new ComboBoxItem
                 {
