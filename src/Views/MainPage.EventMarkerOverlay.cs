@@ -90,7 +90,7 @@ namespace ValbeRia.Views
                 return false;
             }
 
-            var imageOrigin = TryGetImageOriginOnOverlayCanvas();
+            var imageOrigin = GetImageOriginOnOverlayCanvas();
             containerSize = new OverlayContainerSize
             {
                 Width = containerWidth,
@@ -101,7 +101,7 @@ namespace ValbeRia.Views
             return true;
         }
 
-        private Point TryGetImageOriginOnOverlayCanvas()
+        private Point GetImageOriginOnOverlayCanvas()
         {
             if (_captrFocusedImage is null || _captrOverlayCanvas is null)
             {

@@ -2,7 +2,7 @@
  * Drives the API-testing part of the page. It creates and deletes REST or SOAP test entries,
  * switches the request panels to match the selected test type, builds HttpRequestMessage objects
  * from view-model text fields, sends them, and writes raw and formatted response text back to the
- * view model. REST and SOAP sends both go through SendInjectrRestRequestAsync, which uses either
+ * view model. REST and SOAP sends both go through SendInjectrRequestAsync, which uses either
  * the shared _injectrHttpClient or a one-off client that carries a client certificate. Loading a
  * WSDL fills the service and operation lists and rebuilds _injectrSoapActionByOperation, which
  * later supplies a SOAPAction when the user picks an operation. Network, certificate and parse
@@ -395,17 +395,17 @@ public sealed partial class MainPage : Page
         // client path.
         using (requestBuildResult.Request)
         {
-            await SendInjectrRestRequestAsync(requestBuildResult.Request);
+            await SendInjectrRequestAsync(requestBuildResult.Request);
         }
     }
 
-    private async Task SendInjectrRestRequestAsync(HttpRequestMessage request)
+    private async Task SendInjectrRequestAsync(HttpRequestMessage request)
     {
         // With no certificate path, the shared client sends the request. SOAP sends also pass
         // through here, so a certificate path applies to them too.
         if (string.IsNullOrWhiteSpace(ViewModel.InjectrClientCertificatePath))
         {
-            await SendInjectrRequestAsync(request);
+            await SendInjectrRequestWithSharedClientAsync(request);
             return;
         }
 
@@ -522,7 +522,7 @@ public sealed partial class MainPage : Page
         // SOAP uses its own auth field; the REST header text is never applied. The request then
         // goes through the certificate-aware send path.
         ApplyInjectrSoapAuthorizationHeader(request);
-        await SendInjectrRestRequestAsync(request);
+        await SendInjectrRequestAsync(request);
     }
 
     private string? ResolveInjectrSoapAction(InjectrSoapSendRequest sendRequest)
@@ -615,7 +615,7 @@ public sealed partial class MainPage : Page
         }
     }
 
-    private async Task SendInjectrRequestAsync(HttpRequestMessage request)
+    private async Task SendInjectrRequestWithSharedClientAsync(HttpRequestMessage request)
     {
         try
         {

@@ -514,12 +514,12 @@ public sealed partial class MainPage : Page
         {
             _exportSelectedOnly = request.SelectedOnly;
 
-            var hasScreencast = ViewModel.Captures.Count > 0;
+            var hasCaptures = ViewModel.Captures.Count > 0;
             var hasCharters = ViewModel.Charters.Count > 0;
             var hasCybr = _hasOnlineCybrResults || _hasOfflineCybrResults;
             // Each section's checkbox is configured from whether data exists: captures for the
             // test session, charters, and either online or offline Cybr results.
-            ConfigureExportSection(new ExportSectionState { CheckBox = _exportTestSessionCheckBox, IsAvailable = hasScreencast });
+            ConfigureExportSection(new ExportSectionState { CheckBox = _exportTestSessionCheckBox, IsAvailable = hasCaptures });
             ConfigureExportSection(new ExportSectionState { CheckBox = _exportChartersCheckBox, IsAvailable = hasCharters });
             ConfigureExportSection(new ExportSectionState { CheckBox = _exportCybrCheckBox, IsAvailable = hasCybr });
             // Optimized output is switched back on every time the overlay opens, so an earlier
@@ -668,10 +668,10 @@ public sealed partial class MainPage : Page
         /// </summary>
         private void UpdateExportButtons()
         {
-            var hasScreencast = ViewModel.Captures.Count > 0;
+            var hasCaptures = ViewModel.Captures.Count > 0;
             var hasCybr = _hasOnlineCybrResults || _hasOfflineCybrResults;
             var hasCharters = ViewModel.Charters.Count > 0;
-            var hasAnything = hasScreencast || hasCybr || hasCharters;
+            var hasAnything = hasCaptures || hasCybr || hasCharters;
 
             if (ExportPdfButton is not null)
                 ExportPdfButton.IsEnabled = hasAnything;
