@@ -303,9 +303,9 @@ public sealed partial class MainPage : Page
     /// the Mapr section is null or not parented by a Grid, the page's named "CybrPanel" grid is
     /// used, and null is returned if that is not a Grid either.
     /// </summary>
-    private Grid? ResolveTraysrHostGrid(FrameworkElement? fallbackParentElement)
+    private Grid? ResolveTraysrHostGrid(FrameworkElement? siblingElement)
     {
-        if (fallbackParentElement?.Parent is Grid parentGrid)
+        if (siblingElement?.Parent is Grid parentGrid)
         {
             return parentGrid;
         }
@@ -446,7 +446,7 @@ public sealed partial class MainPage : Page
 
             // Runs in either Chartr mode, so the print button also updates when Mapr is being
             // hidden.
-            UpdateMaprPrintButtonVisibility();
+            UpdateMaprFooterVisibility();
         }
 
         /// <summary>
@@ -514,12 +514,12 @@ public sealed partial class MainPage : Page
         {
             _exportSelectedOnly = request.SelectedOnly;
 
-            var hasScreencast = ViewModel.Captures.Count > 0;
+            var hasCaptures = ViewModel.Captures.Count > 0;
             var hasCharters = ViewModel.Charters.Count > 0;
             var hasCybr = _hasOnlineCybrResults || _hasOfflineCybrResults;
             // Each section's checkbox is configured from whether data exists: captures for the
             // test session, charters, and either online or offline Cybr results.
-            ConfigureExportSection(new ExportSectionState { CheckBox = _exportTestSessionCheckBox, IsAvailable = hasScreencast });
+            ConfigureExportSection(new ExportSectionState { CheckBox = _exportTestSessionCheckBox, IsAvailable = hasCaptures });
             ConfigureExportSection(new ExportSectionState { CheckBox = _exportChartersCheckBox, IsAvailable = hasCharters });
             ConfigureExportSection(new ExportSectionState { CheckBox = _exportCybrCheckBox, IsAvailable = hasCybr });
             // Optimized output is switched back on every time the overlay opens, so an earlier
@@ -668,10 +668,10 @@ public sealed partial class MainPage : Page
         /// </summary>
         private void UpdateExportButtons()
         {
-            var hasScreencast = ViewModel.Captures.Count > 0;
+            var hasCaptures = ViewModel.Captures.Count > 0;
             var hasCybr = _hasOnlineCybrResults || _hasOfflineCybrResults;
             var hasCharters = ViewModel.Charters.Count > 0;
-            var hasAnything = hasScreencast || hasCybr || hasCharters;
+            var hasAnything = hasCaptures || hasCybr || hasCharters;
 
             if (ExportPdfButton is not null)
                 ExportPdfButton.IsEnabled = hasAnything;
