@@ -223,8 +223,7 @@ public sealed partial class MainPage : Page
 
     private static bool IsWebAppLikeWindow(WindowListItem window)
     {
-        var request = new ProcessNameRequest { ProcessName = window.ProcessName };
-        return IsWebViewHostProcess(request) || IsWhatsAppRootWindow(window);
+        return IsWebViewHostProcess(new ProcessNameRequest { ProcessName = window.ProcessName }) || IsWhatsAppRootWindow(window);
     }
 
     /// <summary>
@@ -734,7 +733,7 @@ public sealed partial class MainPage : Page
             IsVisible = ShouldShowMaprFooterControls()
         };
 
-        SetMaprPrintButtonVisibility(request);
+        SetMaprFooterButtonsVisibility(request);
         SetMaprZoomPanelVisibility(request);
         UpdateMaprZoomLabel(request);
     }
@@ -752,7 +751,7 @@ public sealed partial class MainPage : Page
     /// <summary>
     /// The center-node button is toggled only when the print button exists.
     /// </summary>
-    private void SetMaprPrintButtonVisibility(MaprFooterVisibilityRequest request)
+    private void SetMaprFooterButtonsVisibility(MaprFooterVisibilityRequest request)
     {
         if (MaprPrintButton is null)
         {

@@ -389,7 +389,7 @@ namespace ValbeRia.Views
                 $"#{(value >> 24) & 0xFF:X2}{(value >> 16) & 0xFF:X2}{(value >> 8) & 0xFF:X2}{value & 0xFF:X2}");
         }
 
-        // Resolves a CybR export payload, preferring online title/content and falling back to offline.
+        // Resolves a Cybr export payload, preferring online title/content and falling back to offline.
         private MainPage.CybrExportPayload GetCybrExportPayload(ExportOptionsSelection options)
         {
             // An unselected section yields a payload with its properties left at their defaults.
@@ -555,7 +555,7 @@ namespace ValbeRia.Views
             });
         }
 
-        // Exports CybR scan output from the currently rendered response content.
+        // Exports Cybr scan output from the currently rendered response content.
         private async Task ExportCybrSectionAsync(ExportPackage package)
         {
             // Checked before the save dialog, so no file is asked for when the section is off or
@@ -586,7 +586,7 @@ namespace ValbeRia.Views
             });
         }
 
-        // Verifies that CybR export is both selected and backed by online or offline results.
+        // Verifies that Cybr export is both selected and backed by online or offline results.
         private bool CanExportCybr(ExportPackage package)
         {
             // True when the cyber section is ticked and either online or offline results exist;
@@ -701,14 +701,13 @@ namespace ValbeRia.Views
         {
             // Candidates are tried in this order and the first non-blank one wins: a string
             // tooltip (a ToolTip object is ignored), the automation name, a string Tag, string
-            // content of a button or other content control, a TextBlock's text, a TextBox's
+            // content of a content control (buttons included), a TextBlock's text, a TextBox's
             // placeholder, then a ToggleSwitch's string header.
             var candidates = new[]
             {
                 ToolTipService.GetToolTip(element) as string,
                 AutomationProperties.GetName(element),
                 element.Tag as string,
-                (element as Button)?.Content as string,
                 (element as ContentControl)?.Content as string,
                 (element as TextBlock)?.Text,
                 (element as TextBox)?.PlaceholderText,

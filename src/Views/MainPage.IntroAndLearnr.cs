@@ -416,16 +416,12 @@ public sealed partial class MainPage
     /// </summary>
     private void OnLearnrTilePointerExited(object sender, PointerRoutedEventArgs e)
     {
-        if (sender is not Button { Tag: string categoryKey })
+        if (sender is not Button { Tag: string categoryKey } button)
         {
             return;
         }
 
-        var opacity = ResolveLearnrTileOpacity(new LearnrTileOpacityRequest { CategoryKey = categoryKey, SelectedCategoryKey = _selectedLearnrCategoryKey });
-        if (sender is Button pointerButton)
-        {
-            pointerButton.Opacity = opacity;
-        }
+        button.Opacity = ResolveLearnrTileOpacity(new LearnrTileOpacityRequest { CategoryKey = categoryKey, SelectedCategoryKey = _selectedLearnrCategoryKey });
     }
 
     /// <summary>

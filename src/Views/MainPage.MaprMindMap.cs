@@ -327,8 +327,8 @@ public partial class MainPage
             return;
 
         // Wheel up (positive delta) pans left and wheel down pans right by _maprWheelPanStep. Only
-        // the left edge is clamped: an offset of 30 with a step of 100 and wheel up gives max(0,
-        // -70) = 0. The view jumps without animation.
+        // the left edge is clamped: an offset of 30 with a step of 120 and wheel up gives max(0,
+        // -90) = 0. The view jumps without animation.
         var direction = delta > 0 ? -1 : 1;
         var next = Math.Max(0, viewer.HorizontalOffset + direction * _maprWheelPanStep);
         viewer.ChangeView(next, null, null, true);
@@ -508,8 +508,7 @@ public partial class MainPage
         if (ShouldSkipMaprPrint())
             return;
 
-        var mindMapRoot = _maprRoot;
-        if (mindMapRoot is null)
+        if (_maprRoot is null)
             return;
 
         // The file goes in the app's Mapr folder, named from the sanitized map name or "mind-map";

@@ -107,7 +107,7 @@ public sealed partial class MainPage : Page
             {
                 Message = "Header status set to recording."
             });
-            // Set here and cleared at the end of StopRecordingAsync, so it stays true for the
+            // Set here and cleared first thing in StopRecordingAsync, so it stays true for the
             // whole recording.
             _awaitingStopOnActivate = true;
             // Subscribed only after the service has started. StopRecordingAsync removes this same
@@ -277,8 +277,8 @@ public sealed partial class MainPage : Page
         {
             Message = $"Stop complete. Captures={result.Captures.Count} StopAwaitMs={stopAwaitStopwatch.ElapsedMilliseconds}"
         });
-        // With no captures, the previous view stays as it is; only the export buttons and the
-        // activation flag are updated below.
+        // With no captures, the previous view stays as it is; only the export buttons are updated
+        // below.
         if (result.Captures.Count > 0)
         {
             // Scroll navigation state is reset, so wheel input in the new recording starts forward

@@ -299,9 +299,9 @@ public sealed partial class MainPage : Page
     }
 
     /// <summary>
-    /// Uses the grid that already holds the Mapr section, so Traysr lands in the same container. If
-    /// the Mapr section is null or not parented by a Grid, the page's named "CybrPanel" grid is
-    /// used, and null is returned if that is not a Grid either.
+    /// Uses the grid that already holds the given sibling element, so Traysr lands in the same
+    /// container. If the sibling is null or not parented by a Grid, the page's named "CybrPanel"
+    /// grid is used, and null is returned if that is not a Grid either.
     /// </summary>
     private Grid? ResolveTraysrHostGrid(FrameworkElement? siblingElement)
     {
@@ -406,8 +406,8 @@ public sealed partial class MainPage : Page
         private void ApplyCybrHeaderModeState(CybrPanelModeRequest request)
         {
             Header.SetCybrMode(request.Mode);
-            var isHeaderInCybrMode = _uiState.CurrentPanel == States.PanelMode.Cybr;
-            Header.SetInjectrNewVisible(isHeaderInCybrMode && request.Mode == ViewModels.CybrPanelMode.Injectr);
+            var isCybrPanelCurrent = _uiState.CurrentPanel == States.PanelMode.Cybr;
+            Header.SetInjectrNewVisible(isCybrPanelCurrent && request.Mode == ViewModels.CybrPanelMode.Injectr);
         }
 
         /// <summary>
@@ -444,7 +444,7 @@ public sealed partial class MainPage : Page
                 QueueMaprViewportCentering();
             }
 
-            // Runs in either Chartr mode, so the print button also updates when Mapr is being
+            // Runs in either Chartr mode, so the Mapr footer also updates when Mapr is being
             // hidden.
             UpdateMaprFooterVisibility();
         }
