@@ -355,8 +355,7 @@ public sealed partial class HeaderView : UserControl
     }
 
     /// <summary>
-    /// Each image gets a source only if its lookup found it. The Mapr images get the mapr graphics,
-    /// which agrees with the Mapr stack being shown for ChartrMode.Mapr.
+    /// Each image gets a source only if its lookup found it.
     /// </summary>
     private void PreloadChartrModeGraphics()
     {
@@ -415,7 +414,7 @@ public sealed partial class HeaderView : UserControl
     private void SetChartrModeCore(ChartrModeRequest request)
     {
         _currentChartrMode = request.Mode;
-        ApplyChartrModeVisibility(request);
+        ApplyChartrModeStackVisibility(request);
         AnimateChartrModeGraphic();
     }
 
@@ -426,7 +425,7 @@ public sealed partial class HeaderView : UserControl
     private void SetCybrModeCore(CybrModeRequest request)
     {
         _currentCybrMode = request.Mode;
-        ApplyCybrModeVisibility(request);
+        ApplyCybrModeStackVisibility(request);
         AnimateCybrModeGraphic();
     }
 
@@ -485,7 +484,7 @@ public sealed partial class HeaderView : UserControl
     }
 
     /// <summary>
-    /// Picks the label image inside the stack that ApplyChartrModeVisibility shows for the current
+    /// Picks the label image inside the stack that ApplyChartrModeStackVisibility shows for the current
     /// mode; Learnr and any unmatched value use the Learnr label.
     /// </summary>
     private Image GetActiveChartrLabel() => _currentChartrMode switch
@@ -510,7 +509,7 @@ public sealed partial class HeaderView : UserControl
     /// Pairs each stack with the mode that shows it, so that for any mode one stack ends Visible
     /// and the other two Collapsed.
     /// </summary>
-    private void ApplyChartrModeVisibility(ChartrModeRequest request) =>
+    private void ApplyChartrModeStackVisibility(ChartrModeRequest request) =>
         ApplyModeVisibility(request.Mode,
             new ModeVisibilityTarget<ChartrMode>
             {
@@ -532,7 +531,7 @@ public sealed partial class HeaderView : UserControl
     /// The pairs here are in cycle order (Cybr, Injectr, Traysr); order has no effect on the
     /// result, since each target is tested on its own.
     /// </summary>
-    private void ApplyCybrModeVisibility(CybrModeRequest request) =>
+    private void ApplyCybrModeStackVisibility(CybrModeRequest request) =>
         ApplyModeVisibility(request.Mode,
             new ModeVisibilityTarget<CybrPanelMode>
             {
@@ -874,12 +873,9 @@ public sealed partial class HeaderView : UserControl
     /// </summary>
     private static SolidColorBrush GetBrushCore(BrushRequest request)
     {
-        var key = request.Key;
-        var fallback = request.Fallback;
-
         // When there is no Application.Current, the null-conditional gives null and the test is
         // false, so the fallback is used.
-        if (Application.Current?.Resources.TryGetValue(key, out var resource) == true)
+        if (Application.Current?.Resources.TryGetValue(request.Key, out var resource) == true)
         {
             // A brush found in resources is returned as that same object, not a copy.
             if (resource is SolidColorBrush brush)
@@ -891,7 +887,7 @@ public sealed partial class HeaderView : UserControl
         }
 
         // Used when the key is missing or maps to a resource that is neither a brush nor a colour.
-        return new SolidColorBrush(fallback);
+        return new SolidColorBrush(request.Fallback);
     }
 
     /// <summary>
