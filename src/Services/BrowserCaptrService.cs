@@ -136,7 +136,7 @@ public class BrowserCaptrService : IBrowserCaptrService
     }
 
     /// <summary>
-    /// For Chromium click events that return generic root metadata, borrow recent meaningful metadata
+    /// For Chromium events that return generic root metadata, borrow recent meaningful metadata
     /// from prior events so downstream artifacts still inherit useful "clicked on ..." labels.
     /// </summary>
     private CaptureEventEntry EnrichWithRecentMeaningfulMetadata(CaptureEventEntry entry)

@@ -1,7 +1,6 @@
 /*
  * Lists the three capture services a recording can be started with.
  */
-using ValbeRia.States;
 
 namespace ValbeRia.Services;
 

@@ -4,7 +4,6 @@
  * checkout or license-key activation that report Succeeded, Cancelled or Failed.
  */
 using System.Net.Http;
-using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace ValbeRia.Services;

@@ -1,7 +1,6 @@
 /*
  * Declares showing an overlay for one window handle or the desktop, and hiding it.
  */
-using Microsoft.UI.Xaml;
 
 namespace ValbeRia.Services;
 

@@ -4,7 +4,6 @@
  * toggle and observation text.
  */
 using System;
-using Microsoft.UI.Xaml;
 
 namespace ValbeRia.Services;
 

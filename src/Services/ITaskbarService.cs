@@ -1,7 +1,6 @@
 /*
  * Declares starting and stopping taskbar flashing for a given window handle.
  */
-using Microsoft.UI.Xaml;
 
 namespace ValbeRia.Services;
 

@@ -11,9 +11,6 @@
 using System;
 using System.IO;
 using Microsoft.UI;
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Text;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;

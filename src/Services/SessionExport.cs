@@ -1,6 +1,6 @@
 /*
  * Request shapes for recording one input event and for writing PDF exports of a capture, a
- * combined report and a chart, plus a CPU, RAM and GPU usage record. They hold data only and
+ * combined report and a charter, plus a CPU, RAM and GPU usage record. They hold data only and
  * validate nothing, so callers must fill OutputPath, which starts empty rather than null.
  */
 namespace ValbeRia.Services;
@@ -55,7 +55,7 @@ public sealed class CombinedExportRequest
 }
 
 /// <summary>
-/// Like CaptureExportRequest but for a chart export.
+/// Like CaptureExportRequest but for a charter export.
 /// </summary>
 public sealed class CharterExportRequest
 {

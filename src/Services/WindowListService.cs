@@ -2,7 +2,7 @@
  * Lists the visible, titled top-level windows and lets the caller focus one or minimize every
  * visible window. GetOpenWindows walks the windows through EnumWindows, drops folder and desktop
  * shells, and looks up each window's process name and icon. Each icon is written once as a PNG per
- * process id into a temp folder and handed out as a file URI. Unless duplicates are requested,
+ * process id and name into a temp folder and handed out as a file URI. Unless duplicates are requested,
  * windows with the same title are merged into one entry. Every lookup failure is turned into
  * "Unknown" or a null icon, so one unreadable process never removes a window from the list.
  */

@@ -4,9 +4,6 @@
  * all nine values.
  */
 using System;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using ValbeRia.ViewModels;
 
 namespace ValbeRia.States
 {
