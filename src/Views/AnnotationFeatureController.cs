@@ -18,14 +18,12 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
-using Windows.Foundation;
 using Windows.UI;
 using UIColors = Microsoft.UI.Colors;
 using UIVisibility = Microsoft.UI.Xaml.Visibility;
 using UIColorHelper = Microsoft.UI.ColorHelper;
 using ValbeRia.ViewModels;
 
-using ValbeRia.States;
 using Point = Windows.Foundation.Point;
 using Color = Windows.UI.Color;
 
@@ -500,7 +498,7 @@ internal sealed class AnnotationFeatureController
     /// use of that dialog. The fallbacks are size 16, border 2 and the word Text. The dialog the
     /// caller opens afterwards lets the user replace them.
     /// </summary>
-    private TextAnnotation? CreateTextAnnotation(Point start)
+    private TextAnnotation CreateTextAnnotation(Point start)
     {
         var fillColor = GetCurrentTextFillColor();
         var fontFamily = GetCurrentTextFontFamily();
@@ -565,7 +563,7 @@ internal sealed class AnnotationFeatureController
     /// Each arrow gets its own child canvas sized like the annotation canvas. Line and head
     /// coordinates use the same values as the pointer positions.
     /// </summary>
-    private ArrowAnnotation? CreateArrowAnnotation(Point start)
+    private ArrowAnnotation CreateArrowAnnotation(Point start)
     {
         var container = new Canvas
         {
@@ -625,7 +623,7 @@ internal sealed class AnnotationFeatureController
     /// The initial fill follows the box dialog's transparent checkbox and fill combo. A checked box
     /// gives a transparent fill.
     /// </summary>
-    private BoxAnnotation? CreateBoxAnnotation(Point start)
+    private BoxAnnotation CreateBoxAnnotation(Point start)
     {
         var fillColor = GetCurrentBoxFillColor();
 
@@ -1253,9 +1251,7 @@ internal sealed class AnnotationFeatureController
             case AnnotationMode.Text:
                 var textAnnotation = CreateTextAnnotation(_annotationStart);
                 _activeTextAnnotation = textAnnotation;
-                // The null-forgiving operator holds because CreateTextAnnotation always returns
-                // the record it built.
-                ShowTextAnnotationStyleDialog(textAnnotation!);
+                ShowTextAnnotationStyleDialog(textAnnotation);
                 break;
         }
     }

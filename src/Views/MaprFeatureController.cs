@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.UI;
-using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -20,17 +19,9 @@ using Microsoft.UI.Xaml.Shapes;
 using ValbeRia.ViewModels;
 using Windows.Foundation;
 
-using Button = Microsoft.UI.Xaml.Controls.Button;
-using Grid = Microsoft.UI.Xaml.Controls.Grid;
-using TextBox = Microsoft.UI.Xaml.Controls.TextBox;
-using TextChangedEventArgs = Microsoft.UI.Xaml.Controls.TextChangedEventArgs;
-using TextChangedEventHandler = Microsoft.UI.Xaml.Controls.TextChangedEventHandler;
-using Line = Microsoft.UI.Xaml.Shapes.Line;
-using Rectangle = Microsoft.UI.Xaml.Shapes.Rectangle;
-
 namespace ValbeRia.Views
 {
-    // Encapsulates all Maps-view mind map behavior so the main page stays small.
+    // Encapsulates all Mapr mind map behavior so the main page stays small.
     internal sealed class MaprFeatureController
     {
         // Controller-specific node model.
@@ -63,7 +54,7 @@ namespace ValbeRia.Views
         /// </summary>
         private sealed class MaprLink
         {
-            public MaprLink(Guid parentId, Guid childId, Microsoft.UI.Xaml.Shapes.Line line)
+            public MaprLink(Guid parentId, Guid childId, Line line)
             {
                 ParentId = parentId;
                 ChildId = childId;
@@ -72,7 +63,7 @@ namespace ValbeRia.Views
 
             public Guid ParentId { get; }
             public Guid ChildId { get; }
-            public Microsoft.UI.Xaml.Shapes.Line Line { get; }
+            public Line Line { get; }
         }
 
         private enum MaprSide
@@ -82,8 +73,8 @@ namespace ValbeRia.Views
         }
 
         private readonly MainPageViewModel _viewModel;
-        private readonly Microsoft.UI.Xaml.Controls.Canvas _maprCanvas;
-        private readonly Microsoft.UI.Xaml.Controls.Canvas _maprLinkCanvas;
+        private readonly Canvas _maprCanvas;
+        private readonly Canvas _maprLinkCanvas;
         /// <summary>
         /// Maps node id to its Border; the Border's Tag holds the MaprNode, which is how saving and
         /// dragging get back to the model.
@@ -112,14 +103,14 @@ namespace ValbeRia.Views
         /// </summary>
         private Guid? _currentMaprMindMapId;
 
-        public MaprFeatureController(MainPageViewModel viewModel, Microsoft.UI.Xaml.Controls.Canvas maprCanvas, Microsoft.UI.Xaml.Controls.Canvas maprLinkCanvas)
+        public MaprFeatureController(MainPageViewModel viewModel, Canvas maprCanvas, Canvas maprLinkCanvas)
         {
             _viewModel = viewModel;
             _maprCanvas = maprCanvas;
             _maprLinkCanvas = maprLinkCanvas;
         }
 
-        // Initializes the Maps surface and creates the root node.
+        // Initializes the Mapr surface and creates the root node.
         public void InitializeSurface()
         {
             // Repeat calls return here, so the SizeChanged handler is subscribed only once.
@@ -269,7 +260,7 @@ namespace ValbeRia.Views
             CenterRootNode();
         }
 
-        // Restarts the Maps surface for a mind map that has no saved state yet.
+        // Restarts the Mapr surface for a mind map that has no saved state yet.
         private void ResetSurfaceForMindMap()
         {
             if (_maprCanvas == null || _maprLinkCanvas == null)
@@ -324,7 +315,7 @@ namespace ValbeRia.Views
 
             // Relies on the Border > Grid > TextBox structure built in CreateMaprNodeVisual and
             // takes the first TextBox in the grid.
-            if (element is Microsoft.UI.Xaml.Controls.Border border && border.Child is Grid grid)
+            if (element is Border border && border.Child is Grid grid)
             {
                 TextBox? textBox = grid.Children.OfType<TextBox>().FirstOrDefault();
                 if (textBox != null)
@@ -360,7 +351,7 @@ namespace ValbeRia.Views
         private FrameworkElement CreateMaprNodeVisual(MaprNode node, string placeholder)
         {
             // Each node is a bordered text field with placeholder explaining its purpose.
-            var border = new Microsoft.UI.Xaml.Controls.Border
+            var border = new Border
             {
                 Background = new SolidColorBrush(ColorHelper.FromArgb(0xFF, 0x1A, 0x1A, 0x1A)),
                 BorderBrush = new SolidColorBrush(ColorHelper.FromArgb(0xFF, 0xFF, 0x3B, 0x30)),
@@ -494,7 +485,7 @@ namespace ValbeRia.Views
             Canvas.SetLeft(element, child.Position.X);
             Canvas.SetTop(element, child.Position.Y);
 
-            var line = new Microsoft.UI.Xaml.Shapes.Line
+            var line = new Line
             {
                 Stroke = new SolidColorBrush(ColorHelper.FromArgb(0xFF, 0xFF, 0x3B, 0x30)),
                 StrokeThickness = 2
@@ -630,7 +621,7 @@ namespace ValbeRia.Views
                     continue;
                 }
 
-                var line = new Microsoft.UI.Xaml.Shapes.Line
+                var line = new Line
                 {
                     Stroke = new SolidColorBrush(ColorHelper.FromArgb(0xFF, 0xFF, 0x3B, 0x30)),
                     StrokeThickness = 2
@@ -711,7 +702,7 @@ namespace ValbeRia.Views
         private Button? FindMaprCollapseButton(Guid nodeId)
         {
             if (_maprNodeElements.TryGetValue(nodeId, out FrameworkElement? element)
-                && element is Microsoft.UI.Xaml.Controls.Border border
+                && element is Border border
                 && border.Child is Grid grid)
             {
                 // The collapse button is the last Button added to the grid, after both plus
@@ -731,7 +722,7 @@ namespace ValbeRia.Views
                 return;
             }
 
-            if (sender is not Microsoft.UI.Xaml.Controls.Border border || border.Tag is not MaprNode node)
+            if (sender is not Border border || border.Tag is not MaprNode node)
             {
                 return;
             }
@@ -773,7 +764,7 @@ namespace ValbeRia.Views
 
         private void OnMaprNodePointerReleased(object sender, PointerRoutedEventArgs e)
         {
-            if (sender is Microsoft.UI.Xaml.Controls.Border border)
+            if (sender is Border border)
             {
                 border.ReleasePointerCaptures();
             }
