@@ -86,7 +86,7 @@ public sealed class OfflineCybrScanService
         }
     }
 
-    private static readonly string _cybrLogPath = Path.Combine(System.IO.Path.GetTempPath(), "velnero", "cybr-scan.log");
+    private static readonly string _cybrLogPath = Path.Combine(Path.GetTempPath(), "velnero", "cybr-scan.log");
 
     private static void ReportProgress(IProgress<string>? progress, string message)
     {

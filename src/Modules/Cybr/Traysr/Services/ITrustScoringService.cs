@@ -1,9 +1,11 @@
 /*
  * Declares the calculation of a trust score result from a Traysr assessment report.
  */
+using ValbeRia.Modules.Cybr.Traysr.Models;
+
 namespace ValbeRia.Modules.Cybr.Traysr.Services;
 
 public interface ITrustScoringService
 {
-    ValbeRia.Modules.Cybr.Traysr.Models.TrustScoreResult Calculate(ValbeRia.Modules.Cybr.Traysr.Models.TraysrAssessmentReport report);
+    TrustScoreResult Calculate(TraysrAssessmentReport report);
 }

@@ -87,10 +87,7 @@ namespace ValbeRia.Modules.Cybr.Traysr.Services
 
         private static bool IsPrivateIpv4(byte[] bytes)
         {
-            var classA = IsClassAPrivate(bytes);
-            var classB = IsClassBPrivate(bytes);
-            var classC = IsClassCPrivate(bytes);
-            return classA || classB || classC;
+            return IsClassAPrivate(bytes) || IsClassBPrivate(bytes) || IsClassCPrivate(bytes);
         }
 
         private static bool IsClassAPrivate(byte[] bytes)
